@@ -119,7 +119,7 @@ namespace NiVE2.Plugin.Controls
         /// <param name="name">名前。</param>
         /// <param name="increment">値の変化量。</param>
         /// <param name="type">編集対象。</param>
-        public VertexPropertyEditControl(string name, double increment, VertexPropertyEditControlType type)
+        public VertexPropertyEditControl(string name, double increment = 1, VertexPropertyEditControlType type = VertexPropertyEditControlType.Vertex)
             : this(name, increment,-1 ,type)
         { }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using NiVE2.Plugin.Property;
-using NiVE2.Plugin.Script;
 using NiVE2.Plugin.Utils;
 using NiVE2.Utils;
 using NiVE2.Drawing;

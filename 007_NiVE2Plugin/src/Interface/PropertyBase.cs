@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using NiVE2.Plugin.Script;
 using NiVE2.Plugin.Utils;
 using NiVE2.Plugin.Property;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Utils;
-using NiVE2.Plugin.Script;
 using NiVE2.Drawing;
 using NiVE2.Utils;
 
@@ -66,7 +65,7 @@ namespace NiVE2.Plugin.Property
             get
             {
                 return
-                    PropertyInterpolationType.Hold |
+                    PropertyInterpolationType.Fixed |
                     PropertyInterpolationType.Liner |
                     PropertyInterpolationType.CatmullRom;
             }

@@ -28,7 +28,7 @@ namespace NiVE2.Plugin.Property
 		/// <param name="name">プロパティ名</param>
 		/// <param name="rotation">周回</param>
 		/// <param name="angle">角度</param>
-		public RadianProperty(string name, int rotation, double angle)
+		public RadianProperty(string name, int rotation = 0, double angle = 0)
 			:base(name)
 		{
 			rot = rotation;

@@ -14,7 +14,7 @@ namespace NiVE2.Plugin.Property
 		int selectedItem;
 		string[] items;
 
-		public SelectableProperty(string name, int index, string[] items)
+		public SelectableProperty(string name, int index, params string[] items)
 			: base(name)
 		{
 			this.selectedItem = index;
