@@ -137,7 +137,7 @@ namespace NiVE2.Plugin.Property
                 return keyFrame[0].Property.Copy();
 
             KeyFrame knf = keyFrame[baseKey];
-            // The last keyframe, or an interpolation type with no case below, such as Hold, falls
+            // The last keyframe, or an interpolation type with no case below, such as Fixed, falls
             // through to a copy of the base keyframe.
             if (baseKey < keyFrame.Length - 1)
             {

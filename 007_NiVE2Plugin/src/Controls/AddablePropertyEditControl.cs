@@ -1,0 +1,90 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using NiVE2.Plugin.Interface;
+using NiVE2.Plugin.Utils;
+
+namespace NiVE2.Plugin.Controls
+{
+	/// <summary>
+	/// Adds a property set to an addable property, or removes the last one, through the row's
+	/// manager. The set is of the given type when that is a set type, else of the first of the
+	/// property's PropertyTypes.
+	/// </summary>
+	public class AddablePropertyEditControl : PropertyEditControlBase
+	{
+		private Type type;
+		private AddablePropertyBase addable;
+		private Button addButton;
+		private Button removeButton;
+
+		public AddablePropertyEditControl(string name, Type propertyType)
+		{
+			this.type = propertyType;
+			this.addButton = new Button();
+			this.addButton.Text = "追加";
+			this.addButton.Size = new Size(48, 20);
+			this.addButton.Click += new EventHandler(this.addButton_Click);
+			this.removeButton = new Button();
+			this.removeButton.Text = "削除";
+			this.removeButton.Size = new Size(48, 20);
+			this.removeButton.Click += new EventHandler(this.removeButton_Click);
+			this.Controls.Add(this.addButton);
+			this.Controls.Add(this.removeButton);
+			this.Height = 22;
+			PropertyName = name;
+			SpliterDistance = SpliterDistance;
+		}
+
+		/// <summary>
+		/// The step and interpolation are those of the set's own rows.
+		/// </summary>
+		public AddablePropertyEditControl(string name, double increment, PropertyInterpolationType interpolation, Type propertyType)
+			: this(name, propertyType)
+		{ }
+
+		public override int SpliterDistance
+		{
+			get { return base.SpliterDistance; }
+			set
+			{
+				base.SpliterDistance = value;
+				this.addButton.Left = value + 6;
+				this.removeButton.Left = value + 60;
+			}
+		}
+
+		public override Type UseProperetyType()
+		{
+			return this.type;
+		}
+
+		public override void ChangeProperty(PropertyBase property)
+		{
+			this.addable = property as AddablePropertyBase;
+		}
+
+		public override void SetDefaultProperty(PropertyBase property)
+		{
+			ChangeProperty(property);
+		}
+
+		private void addButton_Click(object sender, EventArgs e)
+		{
+			IAddablePropertyManager m = Manager as IAddablePropertyManager;
+			if (m != null && this.addable != null)
+				m.AddProperty(this.addable.CreateProperty(typeof(PropertySetBase).IsAssignableFrom(this.type) ? this.type : this.addable.PropertyTypes[0]), true);
+		}
+
+		private void removeButton_Click(object sender, EventArgs e)
+		{
+			IAddablePropertyManager m = Manager as IAddablePropertyManager;
+			if (m != null)
+			{
+				PropertySetBase[] sets = m.GetPropertySet();
+				if (sets.Length > 0)
+					m.RemoveProperty(sets[sets.Length - 1]);
+			}
+		}
+	}
+}
