@@ -48,7 +48,7 @@ namespace NiVE2.Data.Project.Version1
 
         public InputData Input = null;
 
-        public LayerSwitch Switch = LayerSwitch.Null;
+        public LayerSwitch Switch = null;
 
         public MaterialData LayerMaterial = null;
 

@@ -52,7 +52,7 @@ namespace NiVE2.Data.Project.Version2
 
         public InputData Input = null;
 
-        public LayerSwitch Switch = LayerSwitch.Null;
+        public LayerSwitch Switch = null;
 
         public MaterialData LayerMaterial = null;
 

@@ -32,7 +32,7 @@ namespace NiVE2.Data.Project.Version3
 		public bool EnableEffect = false;
 		public bool Shy = false;
 		public bool Reverse = false;
-		public FrameBlendMode FrameBlendMode = FrameBlendMode.Nearist;
+		public FrameBlendMode FrameBlendMode = FrameBlendMode.None;
 		public InputData Input = null;
 		public LayerSwitch Switch = null ;
 		public MaterialData LayerMaterial = null;
