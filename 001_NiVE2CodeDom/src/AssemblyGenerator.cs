@@ -61,9 +61,9 @@ namespace NiVE2.CodeDom
             CSharpCodeProvider csc = new CSharpCodeProvider();
             CompilerParameters param = new CompilerParameters();
 
-            // The output path is passed as a compiler switch rather than through OutputAssembly;
-            // quotes allow paths that contain spaces.
-            param.CompilerOptions = "/out:\"" + path + "\"";
+            // The assembly is written to path, whose folder is made when it is missing.
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            param.OutputAssembly = path;
             param.IncludeDebugInformation = false;
 
             if (release)

@@ -324,7 +324,7 @@ namespace NiVE2./*Area:Namespace*/
                             }
                             catch
                             {
-                                result = new RefuseType(null, null, RefuseCause.TypeLoadError);
+                                result = new RefuseType(null, null, RefuseCause.Unknown);
                             }
 
                             if (result != null)

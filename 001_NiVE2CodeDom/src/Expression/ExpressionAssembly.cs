@@ -508,16 +508,29 @@ namespace NiVE2.CodeDom.Expression
         private static void RefreshField()
         {
             List<string> l = new List<string>();
-            l.AddRange(GetFullNames(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), @"RedistList\FrameworkList.xml")));
+            string frameworkList = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), @"RedistList/FrameworkList.xml");
+            if (File.Exists(frameworkList))
+            {
+                l.AddRange(GetFullNames(frameworkList));
+            }
+            else
+            {
+                // Mono keeps no such list: its framework is the assemblies of its runtime folder.
+                foreach (string dll in Directory.GetFiles(RuntimeEnvironment.GetRuntimeDirectory(), "*.dll"))
+                {
+                    try { l.Add(AssemblyName.GetAssemblyName(dll).FullName); }
+                    catch { }
+                }
+            }
             try
             {
-                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies\Microsoft\Framework\v3.0\RedistList\FrameworkList.xml")))
+                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies/Microsoft/Framework/v3.0/RedistList/FrameworkList.xml")))
                 {
-                    l.AddRange(GetFullNames(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies\Microsoft\Framework\v3.0\RedistList\FrameworkList.xml")));
+                    l.AddRange(GetFullNames(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies/Microsoft/Framework/v3.0/RedistList/FrameworkList.xml")));
                 }
-                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies\Microsoft\Framework\v3.5\RedistList\FrameworkList.xml")))
+                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies/Microsoft/Framework/v3.5/RedistList/FrameworkList.xml")))
                 {
-                    l.AddRange(GetFullNames(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies\Microsoft\Framework\v3.5\RedistList\FrameworkList.xml")));
+                    l.AddRange(GetFullNames(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Reference Assemblies/Microsoft/Framework/v3.5/RedistList/FrameworkList.xml")));
                 }
             }
             catch { }

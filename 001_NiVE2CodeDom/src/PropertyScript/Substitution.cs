@@ -81,8 +81,8 @@ namespace NiVE2.CodeDom.PropertyScript
 						// A name that is not a local is accepted only as a method call, whose
 						// result is discarded.
 						if(!(
-							Util.DefinedStaticMethod(identifier) ||
-							Util.DefinedInstanceMethod(identifier)
+							Util.DefinedStaticMethod(identifier, null) ||
+							Util.DefinedInstanceMethod(identifier, null)
 						))throw new SyntaxException("変数 \""+lex.Current.Text+"\" は定義されていません",lex.Current);
 						//メソッド呼出SyntaxTree
 						Method method = new Method(Manager);

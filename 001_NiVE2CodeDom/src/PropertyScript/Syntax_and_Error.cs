@@ -1,6 +1,5 @@
 using NiVE2.Data;
 using NiVE2.Drawing;
-using NiVE2.PluginUtility;
 using System;
 
 namespace NiVE2.CodeDom.PropertyScript {
