@@ -4,8 +4,6 @@ using System.Windows.Forms;
 
 using NiVE2.CodeDom.Expression;
 using NiVE2.Plugin;
-using NiVE2.Plugin.Expression;
-using NiVE2.Plugin.Graphics;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Utils;
 using NiVE2.Utils;

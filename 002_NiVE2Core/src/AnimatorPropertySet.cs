@@ -46,14 +46,14 @@ namespace NiVE2.Core
 
         public override PropertyEditControlBase[] GetControl()
       => new PropertyEditControlBase[] { new VertexPropertyEditControl("位置", 1,
-          VertexPropertyEditControlType.XY_Position) };
+          VertexPropertyEditControlType.PointFOrSizeF) };
 
     /// <summary>
     /// The maximum and minimum bounds are float.MaxValue and float.MinValue, so the position is
     /// effectively unbounded.
     /// </summary>
     public override void InitializeDefaultProperty()
-      => p = new VertexProperty("位置", default, float.MaxValue, float.MinValue);
+      => p = new VertexProperty("位置", default(NiVE2.Drawing.Vertex), float.MaxValue, float.MinValue);
 
     /// <summary>
     /// Takes the last keyframe at or before time. When time precedes every keyframe, the first

@@ -53,7 +53,7 @@ namespace NiVE2.Core
 
         public Composition(Type rendererType, Project project, CompositionSetting setting, int code)
         {
-            this.state = CompositionState.WAITING;
+            this.state = CompositionState.None;
             this.proj = project;
             this.csetting = setting;
             this.resolution = 1;
@@ -66,7 +66,7 @@ namespace NiVE2.Core
             this.itemCode = code;
             // Set through the property so the layers' resolution and the cache are set up and the
             // state event fires.
-            this.State = CompositionState.RENDERING_STOP;
+            this.State = CompositionState.Preview;
             this.layerPicker = this.renderer.GetLayerPicker();
             this.layerPicker.Initialize(this);
         }
@@ -87,7 +87,7 @@ namespace NiVE2.Core
         /// <param name="rendererType"></param>
         public Composition(Type rendererType, Project project)
         {
-            this.state = CompositionState.WAITING;
+            this.state = CompositionState.None;
             this.proj = project;
             this.renderer = (RendererBase)Activator.CreateInstance(rendererType);
             this.layered = new List<Layer>();
@@ -138,7 +138,7 @@ namespace NiVE2.Core
         /// </summary>
         public void StartRendering()
         {
-            this.State = CompositionState.RENDERING;
+            this.State = CompositionState.Rendering;
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace NiVE2.Core
         /// </summary>
         public void EndRendering()
         {
-            this.State = CompositionState.RENDERING_STOP;
+            this.State = CompositionState.Preview;
         }
 
         /// <summary>
@@ -310,7 +310,7 @@ namespace NiVE2.Core
             {
                 // While rendering, full resolution is always reported regardless of the preview
                 // rate.
-                if (this.state == CompositionState.RENDERING)
+                if (this.state == CompositionState.Rendering)
                 {
                     return 1;
                 }
@@ -440,7 +440,7 @@ namespace NiVE2.Core
                     // Entering or leaving RENDERING switches layers between full and preview
                     // resolution and drops the cache, since frames at the other resolution no
                     // longer apply.
-                    if (value == CompositionState.RENDERING_STOP)
+                    if (value == CompositionState.Preview)
                     {
                         for (int i = 0; i < this.layered.Count; i++)
                         {
@@ -448,7 +448,7 @@ namespace NiVE2.Core
                         }
                         this.ClearCache();
                     }
-                    else if (value == CompositionState.RENDERING)
+                    else if (value == CompositionState.Rendering)
                     {
                         for (int i = 0; i < this.layered.Count; i++)
                         {
@@ -713,7 +713,7 @@ namespace NiVE2.Core
         {
             // The field is set directly so no state-change work runs during loading; the closing
             // State assignment then triggers the normal stop handling.
-            this.state = CompositionState.WAITING;
+            this.state = CompositionState.None;
             this.itemCode = data.ItemCode;
             this.enableFrameBlend = data.EnableFrameBlend;
             this.enableMotionBlur = data.EnableMotionBlur;
@@ -760,7 +760,7 @@ namespace NiVE2.Core
             this.layerPicker = this.renderer.GetLayerPicker();
             this.layerPicker.Initialize(this);
             this.ClearCache();
-            this.State = CompositionState.RENDERING_STOP;
+            this.State = CompositionState.Preview;
         }
 
         /// <summary>
@@ -834,6 +834,30 @@ namespace NiVE2.Core
             this.RemoveLayerRange(layer);
 
             return datas;
+        }
+
+        /// <summary>
+        /// 指定された複製を基に貼り付けます。
+        /// </summary>
+        /// <param name="data">基にする複製</param>
+        /// <returns>作成されたレイヤー</returns>
+        public ILayerProperty[] PasteLayer(LayerData[] data)
+        {
+            // Rebuilt as in LoadData under new item codes. Each layer is added before the next
+            // code is drawn, because NewItemCode only avoids the codes of added layers.
+            List<ILayerProperty> layer = new List<ILayerProperty>();
+            for (int i = 0; i < data.Length; i++)
+            {
+                var input = this.proj.GetInput(data[i].Input, data[i].InputChildCode, data[i].HaveVideo, data[i].HaveAudio, data[i].IsImage);
+                if (input != null && (!(input is CompositionInput) || ((CompositionInput)input).InternalComposition.CheckComposition(this)))
+                {
+                    data[i].ItemCode = this.NewItemCode();
+                    Layer temp = new Layer(input, this.renderer, this);
+                    temp.LoadData(data[i]);
+                    layer.AddRange(this.AddLayerRange(new ILayerProperty[] { temp }));
+                }
+            }
+            return layer.ToArray();
         }
 
         /// <summary>
@@ -1490,21 +1514,21 @@ namespace NiVE2.Core
                 {
                     if (this.layered[i].EnableAudio == true)
                     {
-                        LayerPropertyContainer[] temp = new LayerPropertyContainer[property.Length];
-                        for (int j = 0; j < temp.Length; j++)
-                            temp[j] = property[j][this.layered[i].ItemCode];
+                        LayerPropertyContainer[] tmp = new LayerPropertyContainer[property.Length];
+                        for (int j = 0; j < tmp.Length; j++)
+                            tmp[j] = property[j][this.layered[i].ItemCode];
 
                         // Layers that start at or after the end of the requested span are skipped.
                         // Layers that start later inside the span are still read from their local
                         // time.
                         if (time + length > this.layered[i].Position)
                         {
-                            audio.Add(this.layered[i].GetAudio(this.layered[i].ToLocalTime(time), length, temp));
+                            audio.Add(this.layered[i].GetAudio(this.layered[i].ToLocalTime(time), length, tmp));
                             times.Add(this.layered[i].ToLocalTime(time));
                             // cons is indexed by the position in audio, not by layer index, so
                             // cons[i], audio[i] and times[i] stay aligned even when layers are
                             // skipped.
-                            cons[audio.Count - 1] = temp;
+                            cons[audio.Count - 1] = tmp;
                         }
                     }
                 }
@@ -1919,7 +1943,7 @@ namespace NiVE2.Core
         {
             // Set to CLOSED before layers are disposed so that listeners to the state change can
             // still see the layers.
-            this.State = CompositionState.CLOSED;
+            this.State = CompositionState.Unloading;
             for (int i = 0; i < this.layered.Count; i++)
             {
                 this.layered[i].Dispose();

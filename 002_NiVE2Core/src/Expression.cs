@@ -357,7 +357,7 @@ namespace NiVE2./*Area:Namespace*/
                     IExpression rtn = (IExpression)AssemblyGenerator.GetObject(asm, name);
                     rtn.Initialize();
                     rtn.Expression(time, property, item, compositions);
-                    if (state != CompositionState.Compositing)
+                    if (state != CompositionState.Rendering)
                         OnRefreshPropertyMonitor(new NiVE2.CodeDom.Expression.PropertyMonitorEventArgs(rtn.GetMonitor()));
                 }
                 catch (Exception e)

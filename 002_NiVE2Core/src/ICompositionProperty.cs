@@ -5,7 +5,6 @@ using NiVE2.Drawing;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Utils;
 using NiVE2.Utils;
-using NiVE2.CodeDom.Compiled;
 
 namespace NiVE2.Core
 {

@@ -1,5 +1,4 @@
 using System;
-using NiVE2.CodeDom.Compiled;
 using NiVE2.Data.Project;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Utils;

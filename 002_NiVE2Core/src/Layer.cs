@@ -39,7 +39,7 @@ namespace NiVE2.Core
 			{
 				if (!input.HaveVideo)
 				{
-					this.blendMode = FrameBlendMode.Loop;
+					this.blendMode = FrameBlendMode.Seamless;
 				}
 
 				this.duration = input.Length;
@@ -57,11 +57,11 @@ namespace NiVE2.Core
 			}
 			else if (this.inputChild is LightInput)
 			{
-				this.type = SpecialItemType.LightItem;
+				this.type = SpecialItemType.Light;
 			}
 			else if (this.inputChild is UnknownFileInput)
 			{
-				this.type = SpecialItemType.UnknownItem;
+				this.type = SpecialItemType.UnknownFile;
 			}
 			else if (Attribute.IsDefined(input.GetType(), typeof(RendererItemAttribute)))
 			{
@@ -69,7 +69,7 @@ namespace NiVE2.Core
 			}
 			else
 			{
-				this.type = SpecialItemType.None;
+				this.type = SpecialItemType.NoSpecial;
 			}
 
 			// Inputs that can pre-check content changes let the cache drop frames whose source
@@ -297,7 +297,7 @@ namespace NiVE2.Core
 			{
 				// Special items such as cameras count as video even without source video, so they
 				// can be enabled.
-				return (this.HaveVideo || this.IsImage || this.type != SpecialItemType.None) && this.enableVideo;
+				return (this.HaveVideo || this.IsImage || this.type != SpecialItemType.NoSpecial) && this.enableVideo;
 			}
 			set
 			{
@@ -448,7 +448,7 @@ namespace NiVE2.Core
 
 		public bool IsSpecialItem
 		{
-			get { return this.type != SpecialItemType.None; }
+			get { return this.type != SpecialItemType.NoSpecial; }
 		}
 
 		public string BaseItemName
@@ -465,7 +465,7 @@ namespace NiVE2.Core
 				// A layer without video cannot use Rendering blend mode.
 				if (!this.HaveVideo && v == FrameBlendMode.Rendering)
 				{
-					v = FrameBlendMode.Frame;
+					v = FrameBlendMode.FrameBlend;
 				}
 
 				if (this.blendMode != value)
@@ -927,6 +927,26 @@ namespace NiVE2.Core
 			return res;
 		}
 
+		/// <summary>
+		/// Rebuilt as in LoadData under new item codes. Each effect is added before the next code
+		/// is drawn, because NewItemCode only avoids the codes of added effects.
+		/// </summary>
+		public IEffectProperty[] PasteEffect(EffectData[] data)
+		{
+			List<IEffectProperty> res = new List<IEffectProperty>();
+			for (int i = 0; i < data.Length; i++)
+			{
+				if (Project.EffectPlugin.ContainsKey(data[i].EffectPlugin))
+				{
+					var plugin = (EffectBase)Activator.CreateInstance(Project.EffectPlugin[data[i].EffectPlugin]);
+					plugin.Initialize(this);
+					data[i].ItemCode = this.NewItemCode();
+					res.AddRange(this.AddEffectRange(new IEffectProperty[] { new Effect(plugin, this, data[i]) }));
+				}
+			}
+			return res.ToArray();
+		}
+
 		public bool HaveSimulationEffect
 		{
 			get { return this.haveSimulation; }
@@ -990,7 +1010,7 @@ namespace NiVE2.Core
 
 		public ReadOnlyDictionary<string, PropertyBase> GetLightProperty(double time)
 		{
-			if (this.type == SpecialItemType.LightItem)
+			if (this.type == SpecialItemType.Light)
 			{
 				return this.GetInputProperty(time);
 			}
@@ -1229,7 +1249,7 @@ namespace NiVE2.Core
 						new RadianPropertyEditControl("Z回転"),
 						new PropertyNestEndControl(),
 						new PropertyNestBeginControl("オプション"),
-						new NumberPropertyEditControl("ズーム",0.1,NumberPropertyEditControlType.NoZero),
+						new NumberPropertyEditControl("ズーム",0.1,NumberPropertyEditControlType.Double),
 						new PropertyNestEndControl()
 					};
 
@@ -1247,7 +1267,7 @@ namespace NiVE2.Core
 						new PropertyNestEndControl(),
 					};
 
-				case SpecialItemType.LightItem:
+				case SpecialItemType.Light:
 					return new PropertyEditControlBase[]
 					{
 						new PropertyNestBeginControl("トランスフォーム"),
@@ -1286,7 +1306,7 @@ namespace NiVE2.Core
 						res[res.Length - 5] = new RadianPropertyEditControl("X回転");
 						res[res.Length - 4] = new RadianPropertyEditControl("Y回転");
 						res[res.Length - 3] = new RadianPropertyEditControl("Z回転");
-						res[res.Length - 2] = new NumberPropertyEditControl("不透明度", 1, NumberPropertyEditControlType.Minus);
+						res[res.Length - 2] = new NumberPropertyEditControl("不透明度", 1, NumberPropertyEditControlType.Double);
 						res[res.Length - 1] = new PropertyNestEndControl();
 					}
 					else
@@ -1298,8 +1318,8 @@ namespace NiVE2.Core
 					{
 						Array.Resize(ref res, res.Length + 4);
 						res[res.Length - 4] = new PropertyNestBeginControl("オーディオ");
-						res[res.Length - 3] = new NumberPropertyEditControl("ボリューム:右", 1, NumberPropertyEditControlType.Minus);
-						res[res.Length - 2] = new NumberPropertyEditControl("ボリューム:左", 1, NumberPropertyEditControlType.Minus);
+						res[res.Length - 3] = new NumberPropertyEditControl("ボリューム:右", 1, NumberPropertyEditControlType.Double);
+						res[res.Length - 2] = new NumberPropertyEditControl("ボリューム:左", 1, NumberPropertyEditControlType.Double);
 						res[res.Length - 1] = new PropertyNestEndControl();
 					}
 
@@ -1982,7 +2002,7 @@ namespace NiVE2.Core
 				if (this.comp.EnableFrameBlend && this.blendMode != FrameBlendMode.Rendering)
 				{
 					var bm = this.blendMode;
-					if (bm == FrameBlendMode.Loop)
+					if (bm == FrameBlendMode.Seamless)
 					{
 						if (t >= len)
 						{
@@ -2099,7 +2119,7 @@ namespace NiVE2.Core
 				{
 					switch (this.blendMode)
 					{
-						case FrameBlendMode.Frame:
+						case FrameBlendMode.FrameBlend:
 							// diff is how many source frames one composition frame spans. For
 							// example, a 10 s source stretched to 5 s (speed 2) at 30 fps in both
 							// the source and the composition gives diff = 2 × 1 = 2. At exactly
@@ -2137,7 +2157,7 @@ namespace NiVE2.Core
 								// FrameBlender controls every weight rather than the graphics
 								// object.
 								gra.Interpolation = false;
-								gra.BlendMethod = BlendMethod.Replace;
+								gra.BlendMethod = 1; // Replace
 
 								// Converts seconds to a fractional source frame index.
 								double itime = time * this.info.FrameRate;
@@ -2244,7 +2264,7 @@ namespace NiVE2.Core
 								return this.inputChild.GetImage(time, this.comp, property);
 							}
 
-						case FrameBlendMode.Loop:
+						case FrameBlendMode.Seamless:
 							// IEEERemainder can return a negative value: IEEERemainder(7, 4) = 7 −
 							// 4 × 2 = −1. Adding len gives 3, the correct loop position.
 							if (time >= len)
@@ -2301,7 +2321,7 @@ namespace NiVE2.Core
 
 			// Loop mode for audio repeats the source end-to-end until the requested length is
 			// filled.
-			if (this.comp.EnableFrameBlend && this.blendMode == FrameBlendMode.Loop)
+			if (this.comp.EnableFrameBlend && this.blendMode == FrameBlendMode.Seamless)
 			{
 				int sampleR = ReferenceData.GetSampleSize(length);
 				int sampleL = ReferenceData.GetSampleSize(len);
@@ -2532,7 +2552,7 @@ namespace NiVE2.Core
 					if (this.comp.EnableFrameBlend && this.blendMode != FrameBlendMode.Rendering)
 					{
 						var bm = this.blendMode;
-						if (bm == FrameBlendMode.Loop)
+						if (bm == FrameBlendMode.Seamless)
 						{
 							if (t >= len)
 							{
@@ -2734,7 +2754,7 @@ namespace NiVE2.Core
 						new RadianProperty("Z回転"),
 					};
 
-				case SpecialItemType.LightItem:
+				case SpecialItemType.Light:
 					return new PropertyBase[]
 					{
 						new VertexProperty("目標点",new Vertex(cs.Width * 0.5, cs.Height * 0.5, 0),double.MaxValue,double.MinValue),

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using NiVE2.Plugin;
 using NiVE2.Plugin.Interface;
-using NiVE2.Plugin.Expression;
 using NiVE2.Plugin.Utils;
 using NiVE2.Utils;
 

@@ -3,8 +3,6 @@ namespace NiVE2.Core {
     using System.Collections.Generic;
     using NiVE2.CodeDom.Expression;
     using NiVE2.CodeDom.PropertyScript;
-    using NiVE2.CodeDom.LexicalAnalyzer;
-    using NiVE2.CodeDom.SyntaxAnalyzer;
     using NiVE2.Plugin;
     using NiVE2.Plugin.Interface;
 

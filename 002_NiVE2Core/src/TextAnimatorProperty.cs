@@ -146,9 +146,9 @@ namespace NiVE2.Core
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[] {
-                new NumberPropertyEditControl("開始", 1, NumberPropertyEditControlType.NumberWithSlider),
-                new NumberPropertyEditControl("終了", 1, NumberPropertyEditControlType.NumberWithSlider),
-                new NumberPropertyEditControl("オフセット", 1, NumberPropertyEditControlType.NumberWithSlider),
+                new NumberPropertyEditControl("開始", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("終了", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("オフセット", 1, NumberPropertyEditControlType.Double),
                 new AddablePropertyEditControl("アニメータ", typeof(TextAnimatorAddableProperty))
             };
         }
@@ -622,7 +622,7 @@ namespace NiVE2.Core
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[] { 
-                new VertexPropertyEditControl("アンカーポイント", 1, VertexPropertyEditControlType.XYNumber)
+                new VertexPropertyEditControl("アンカーポイント", 1, VertexPropertyEditControlType.PointFOrSizeF)
             };
         }
 
@@ -806,7 +806,7 @@ namespace NiVE2.Core
 
         public override PropertyEditControlBase[] GetControl()
         {
-            return new PropertyEditControlBase[] { new VertexPropertyEditControl("スケール", 1, VertexPropertyEditControlType.XYNumber) };
+            return new PropertyEditControlBase[] { new VertexPropertyEditControl("スケール", 1, VertexPropertyEditControlType.PointFOrSizeF) };
         }
 
         /// <summary>

@@ -180,12 +180,31 @@ namespace NiVE2.Core.Input
         {
             return new PropertyEditControlBase[] {
                       new SelectablePropertyEditControl(CE.LightInput_CaptionA_Light_Type),
-                      new NumberPropertyEditControl(CE.General_CaptionA_Strength, 1.0, NumberPropertyEditControlType.SliderAndEditBox),
+                      new NumberPropertyEditControl(CE.General_CaptionA_Strength, 1.0, NumberPropertyEditControlType.Double),
                       new ColorPropertyEditControl(CE.General_CaptionA_Color),
-                      new NumberPropertyEditControl(CE.LightInput_CaptionA_Cone_Vertex, 1.0, NumberPropertyEditControlType.SliderAndEditBox),
-                      new NumberPropertyEditControl(CE.LightInput_CaptionA_Cone_Blur, 1.0, NumberPropertyEditControlType.SliderAndEditBox),
+                      new NumberPropertyEditControl(CE.LightInput_CaptionA_Cone_Vertex, 1.0, NumberPropertyEditControlType.Double),
+                      new NumberPropertyEditControl(CE.LightInput_CaptionA_Cone_Blur, 1.0, NumberPropertyEditControlType.Double),
                       new BooleanPropertyEditControl(CE.LightInput_CaptionA_Shadow1)
             };
+        }
+
+        /// <summary>
+        /// A light has no image, bounds or audio, as the camera. Callers check HaveVideo, IsImage
+        /// and HaveAudio before calling these.
+        /// </summary>
+        public override RectangleF GetBounds(double time, IComposition composition, ReadOnlyDictionary<string, PropertyBase> property)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override NBitmap GetImage(double time, IComposition composition, ReadOnlyDictionary<string, PropertyBase> property)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override byte[] GetAudio(double time, int length, IComposition composition)
+        {
+            throw new NotSupportedException();
         }
 
         public override void Dispose()

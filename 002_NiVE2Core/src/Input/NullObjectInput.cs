@@ -106,6 +106,22 @@ namespace NiVE2.Core.Input
         {
             return new PropertyEditControlBase[0];
         }
+        /// <summary>
+        /// A null object has no image, bounds or audio, as the camera. Callers check HaveVideo,
+        /// IsImage and HaveAudio before calling these.
+        /// </summary>
+        public override System.Drawing.RectangleF GetBounds(double time, IComposition composition, ReadOnlyDictionary<string, PropertyBase> property)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override NBitmap GetImage(double time, IComposition composition, ReadOnlyDictionary<string, PropertyBase> property)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override byte[] GetAudio(double time, int length, IComposition composition)
+        {
+            throw new System.NotSupportedException();
+        }
         public override void Dispose()
         {
         }

@@ -171,7 +171,7 @@ namespace NiVE2.Core.Input
                     BlendableGraphics gra = new BlendableGraphics(tmp);
                     Matrix3D mat = new Matrix3D();
                     mat.Scale((float)composition.ResolutionRate, (float)composition.ResolutionRate);
-                    gra.BlendMethod = BlendMethod.Normal;
+                    gra.BlendMethod = 0; // Normal
                     gra.Interpolation = true;
                     gra.Transform = mat;
                     gra.DrawImage(img, new PointF());
@@ -267,9 +267,9 @@ namespace NiVE2.Core.Input
 
                 foreach (ICompositionProperty comp in proj.GetComposition())
                 {
-                    // Marks every composition as rendering and preview so it can produce frames
+                    // Marks every composition as rendering so it produces full-resolution frames
                     // and audio while used as source media.
-                    comp.State = CompositionState.Rendering | CompositionState.Preview;
+                    comp.State = CompositionState.Rendering;
                 }
 
                 // A project with no compositions loads, but it is reported as a failure because it

@@ -32,7 +32,8 @@ namespace NiVE2.Plugin.Utils
     {
         None = 0,
         FrameBlend,
-        Seamless
+        Seamless,
+        Rendering
     }
 
     public enum CompositionState
@@ -41,6 +42,7 @@ namespace NiVE2.Plugin.Utils
         Loading,
         Complete,
         Rendering,
-        Unloading
+        Unloading,
+        Preview
     }
 }

@@ -98,10 +98,10 @@ namespace NiVE2.PresetPlugin.Effect
 		{
 			return new PropertyEditControlBase[] { 
 				new LayerSelectablePropertyEditControl("オーディオレイヤー",l.Composition, false, true, false, false),
-				new VertexPropertyEditControl("開始ポイント",1,VertexPropertyEditControlType.Single),
-				new VertexPropertyEditControl("終了ポイント",1,VertexPropertyEditControlType.Single),
+				new VertexPropertyEditControl("開始ポイント",1,VertexPropertyEditControlType.PointFOrSizeF),
+				new VertexPropertyEditControl("終了ポイント",1,VertexPropertyEditControlType.PointFOrSizeF),
 				new NumberPropertyEditControl("最大高さ",1,NumberPropertyEditControlType.Double),
-				new NumberPropertyEditControl("表示サンプル数",1,NumberPropertyEditControlType.Int32),
+				new NumberPropertyEditControl("表示サンプル数",1,NumberPropertyEditControlType.Int),
 				new NumberPropertyEditControl("オーディオのデュレーション",1,NumberPropertyEditControlType.Double),
 				new NumberPropertyEditControl("オーディオのオフセット",1,NumberPropertyEditControlType.Double),
 				new NumberPropertyEditControl("太さ",1,NumberPropertyEditControlType.Double),
@@ -247,7 +247,7 @@ namespace NiVE2.PresetPlugin.Effect
 						// The waveform is drawn onto a separate transparent bitmap and then
 						// blended over the frame with Normal, only inside the region of interest.
 						new BlendableGraphics(image){
-							BlendMethod = BlendMethod.Normal,
+							BlendMethod = 0 /* Normal */,
 							Clip = roi.Interest,
 							Interpolation = false
 						}.DrawImage(wf, new PointF());

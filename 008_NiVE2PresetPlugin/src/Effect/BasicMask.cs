@@ -9,7 +9,6 @@ using System.Drawing.Text;
 using System.Drawing.Imaging;
 using NiVE2.Utils;
 using NiVE2.Drawing;
-using NiVE2.Effect;
 using NiVE2.PresetPlugin.Utils;
 using NiVE2.Utils.Cache;
 
@@ -67,12 +66,12 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[] { 
-                new VertexPropertyEditControl("位置", 1, VertexPropertyEditControlType.XYOnly),
-                new VertexPropertyEditControl("サイズ", 1, VertexPropertyEditControlType.XYOnly),
+                new VertexPropertyEditControl("位置", 1, VertexPropertyEditControlType.PointFOrSizeF),
+                new VertexPropertyEditControl("サイズ", 1, VertexPropertyEditControlType.PointFOrSizeF),
                 new BooleanPropertyEditControl("中心を基準とする"),
                 new SelectablePropertyEditControl("図形"),
                 new SelectablePropertyEditControl("マスク方向"),
-                new NumberPropertyEditControl("境界をぼかす", 1,NumberPropertyEditControlType.Normal),
+                new NumberPropertyEditControl("境界をぼかす", 1,NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("高速モード")
             };
         }

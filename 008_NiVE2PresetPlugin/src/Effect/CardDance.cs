@@ -158,42 +158,42 @@ namespace NiVE2.PresetPlugin.Effect
             RadianPropertyEditControl transformRotateZ = new RadianPropertyEditControl("トランスフォームZ回転") { LabelName = "Z回転" };
             
             SelectablePropertyEditControl x位置ソース = new SelectablePropertyEditControl("X位置ソース") { LabelName = "ソース" };
-            NumberPropertyEditControl x位置乗数 = new NumberPropertyEditControl("X位置乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl x位置オフセット = new NumberPropertyEditControl("X位置オフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl x位置乗数 = new NumberPropertyEditControl("X位置乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl x位置オフセット = new NumberPropertyEditControl("X位置オフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl y位置ソース = new SelectablePropertyEditControl("Y位置ソース") { LabelName = "ソース" };
-            NumberPropertyEditControl y位置乗数 = new NumberPropertyEditControl("Y位置乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl y位置オフセット = new NumberPropertyEditControl("Y位置オフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl y位置乗数 = new NumberPropertyEditControl("Y位置乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl y位置オフセット = new NumberPropertyEditControl("Y位置オフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl z位置ソース = new SelectablePropertyEditControl("Z位置ソース") { LabelName = "ソース" };
-            NumberPropertyEditControl z位置乗数 = new NumberPropertyEditControl("Z位置乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl z位置オフセット = new NumberPropertyEditControl("Z位置オフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl z位置乗数 = new NumberPropertyEditControl("Z位置乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl z位置オフセット = new NumberPropertyEditControl("Z位置オフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl x回転ソース = new SelectablePropertyEditControl("X回転ソース") { LabelName = "ソース" };
-            NumberPropertyEditControl x回転乗数 = new NumberPropertyEditControl("X回転乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl x回転オフセット = new NumberPropertyEditControl("X回転オフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl x回転乗数 = new NumberPropertyEditControl("X回転乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl x回転オフセット = new NumberPropertyEditControl("X回転オフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl y回転ソース = new SelectablePropertyEditControl("Y回転ソース") { LabelName = "ソース" };
-            NumberPropertyEditControl y回転乗数 = new NumberPropertyEditControl("Y回転乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl y回転オフセット = new NumberPropertyEditControl("Y回転オフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl y回転乗数 = new NumberPropertyEditControl("Y回転乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl y回転オフセット = new NumberPropertyEditControl("Y回転オフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl z回転ソース = new SelectablePropertyEditControl("Z回転ソース") { LabelName = "ソース" };
-            NumberPropertyEditControl z回転乗数 = new NumberPropertyEditControl("Z回転乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl z回転オフセット = new NumberPropertyEditControl("Z回転オフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl z回転乗数 = new NumberPropertyEditControl("Z回転乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl z回転オフセット = new NumberPropertyEditControl("Z回転オフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl xスケールソース = new SelectablePropertyEditControl("Xスケールソース") { LabelName = "ソース" };
-            NumberPropertyEditControl xスケール乗数 = new NumberPropertyEditControl("Xスケール乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl xスケールオフセット = new NumberPropertyEditControl("Xスケールオフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl xスケール乗数 = new NumberPropertyEditControl("Xスケール乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl xスケールオフセット = new NumberPropertyEditControl("Xスケールオフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
             
             SelectablePropertyEditControl yスケールソース = new SelectablePropertyEditControl("Yスケールソース") { LabelName = "ソース" };
-            NumberPropertyEditControl yスケール乗数 = new NumberPropertyEditControl("Yスケール乗数", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "乗数" };
-            NumberPropertyEditControl yスケールオフセット = new NumberPropertyEditControl("Yスケールオフセット", 1.0, NumberPropertyEditControlType.DoubleScroll) { LabelName = "オフセット" };
+            NumberPropertyEditControl yスケール乗数 = new NumberPropertyEditControl("Yスケール乗数", 1.0, NumberPropertyEditControlType.Double) { LabelName = "乗数" };
+            NumberPropertyEditControl yスケールオフセット = new NumberPropertyEditControl("Yスケールオフセット", 1.0, NumberPropertyEditControlType.Double) { LabelName = "オフセット" };
 
             return new PropertyEditControlBase[]
             {
                 new SelectablePropertyEditControl("行と列"),
-                new NumberPropertyEditControl("行", 1, NumberPropertyEditControlType.Integer),
-                new NumberPropertyEditControl("列", 1, NumberPropertyEditControlType.Integer),
+                new NumberPropertyEditControl("行", 1, NumberPropertyEditControlType.Int),
+                new NumberPropertyEditControl("列", 1, NumberPropertyEditControlType.Int),
                 new LayerSelectablePropertyEditControl("グラデーションレイヤー1", l.Composition, true, false, true, false),
                 new LayerSelectablePropertyEditControl("グラデーションレイヤー2", l.Composition, true, false, true, false),
                 new SelectablePropertyEditControl("回転順序"),
@@ -215,7 +215,7 @@ namespace NiVE2.PresetPlugin.Effect
                 cameraRatotateX,
                 cameraRatotateY,
                 cameraRatotateZ,
-                new PropertyNestBeginControl("オプション"), new NumberPropertyEditControl("ズーム", 1, NumberPropertyEditControlType.DoubleScroll), new PropertyNestEndControl(),
+                new PropertyNestBeginControl("オプション"), new NumberPropertyEditControl("ズーム", 1, NumberPropertyEditControlType.Double), new PropertyNestEndControl(),
                 new PropertyNestEndControl(),
                 new SelectablePropertyEditControl("スーパーサンプリング"),
             };

@@ -157,7 +157,7 @@ namespace NiVE2.PresetPlugin.Effect
                         // page instead of the blurred picture.
                         Utils.Util.FillRect(image.GetData(), Color.White.ToArgb(), roi.Interest.Left, roi.Interest.Top, roi.Interest.Right, roi.Interest.Bottom, image.Width * 4);
                         BlendableGraphics bg2 = new BlendableGraphics(image);
-                        bg2.BlendMethod = NiVE2.Drawing.Drawing2D.BlendMethod.通常;
+                        bg2.BlendMethod = 0; // Normal
                         bg2.Interpolation = false;
                         bg2.Clip = roi.Interest;
                         bg2.DrawImage(edge, new PointF());
@@ -179,7 +179,7 @@ namespace NiVE2.PresetPlugin.Effect
                             BlendableGraphics bg = new BlendableGraphics(image);
                             // A multiply blend lets the dark edges darken the shading while white
                             // edge pixels leave it unchanged.
-                            bg.BlendMethod = NiVE2.Drawing.Drawing2D.BlendMethod.乗算;
+                            bg.BlendMethod = 4; // Multiply
                             bg.Interpolation = false;
                             bg.Clip = roi.Interest;
                             bg.DrawImage(edge, new PointF());

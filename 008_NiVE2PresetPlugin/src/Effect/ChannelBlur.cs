@@ -76,7 +76,7 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[]{
-            new NumberPropertyEditControl("範囲",1.0,NumberPropertyEditControlType.Percent),
+            new NumberPropertyEditControl("範囲",1.0,NumberPropertyEditControlType.Double),
             new SelectablePropertyEditControl("チャンネル"),
             new BooleanPropertyEditControl("高速モード")};
         }

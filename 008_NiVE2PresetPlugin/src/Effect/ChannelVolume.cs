@@ -79,10 +79,10 @@ namespace NiVE2.PresetPlugin.Effect
 		{
 			return new PropertyEditControlBase[]
 			{
-				new NumberPropertyEditControl("赤", 1, NumberPropertyEditControlType.Absolute),
-				new NumberPropertyEditControl("緑", 1, NumberPropertyEditControlType.Absolute),
-				new NumberPropertyEditControl("青", 1, NumberPropertyEditControlType.Absolute),
-				new NumberPropertyEditControl("アルファ", 1, NumberPropertyEditControlType.Absolute)
+				new NumberPropertyEditControl("赤", 1, NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("緑", 1, NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("青", 1, NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("アルファ", 1, NumberPropertyEditControlType.Double)
 			};
 		}
 

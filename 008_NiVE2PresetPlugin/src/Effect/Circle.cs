@@ -105,7 +105,7 @@ namespace NiVE2.PresetPlugin.Effect {
 				new PropertyNestEndControl(),
 				new BooleanPropertyEditControl("\u5186\u3092\u53CD\u8EE2"),
 				new ColorPropertyEditControl("\u30AB\u30E9\u30FC"),
-				new NumberPropertyEditControl("\u4E0D\u900f\u660e\u5EA6", 1, NumberPropertyEditControlType.Slider),
+				new NumberPropertyEditControl("\u4E0D\u900f\u660e\u5EA6", 1, NumberPropertyEditControlType.Double),
 				new SelectablePropertyEditControl("\u30D6\u30EC\u30F3\u30C9\u30E2\u30FC\u30C9")
 			};
 		}

@@ -73,9 +73,9 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[]{
-            new NumberPropertyEditControl("ソースの不透明度",1.0,NumberPropertyEditControlType.Percent),
+            new NumberPropertyEditControl("ソースの不透明度",1.0,NumberPropertyEditControlType.Double),
             new ColorPropertyEditControl("カラー"),
-            new NumberPropertyEditControl("不透明度",1.0,NumberPropertyEditControlType.Percent),
+            new NumberPropertyEditControl("不透明度",1.0,NumberPropertyEditControlType.Double),
             new SelectablePropertyEditControl("ブレンドモード"),
             new SelectablePropertyEditControl("重ね順")};
         }

@@ -145,7 +145,11 @@ namespace NiVE2.PresetPlugin.Effect
 			if (propertySet.Properties.Length > 0)
 			{
 				ColorRemapElement[] remap;
-				remap = Array.ConvertAll<PropertyBase, ColorRemapElement>(propertySet.Properties, p => new ColorRemapElement((ColorRemapPropertySet)p));
+				List<ColorRemapElement> points = new List<ColorRemapElement>();
+				foreach (ColorRemapPropertySet p in propertySet.Properties)
+					foreach (PointPropertySet point in p.ColorMap.Properties)
+						points.Add(new ColorRemapElement(point.Position));
+				remap = points.ToArray();
 				List<ColorRemapElement> listremap = new List<ColorRemapElement>();
 				bool changeAlpha = ((BooleanProperty)property["アルファを変更"]).Boolean;
 				bool changeNullPixel = ((BooleanProperty)property["空ピクセルを変更"]).Boolean;

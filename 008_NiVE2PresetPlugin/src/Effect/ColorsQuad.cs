@@ -96,16 +96,16 @@ namespace NiVE2.PresetPlugin.Effect
 			{
 				new PropertyNestBeginControl("位置とカラー"),
 				new ColorPropertyEditControl("カラー1"),
-				new VertexPropertyEditControl("ポイント1", 1, VertexPropertyEditControlType.Absolute),
+				new VertexPropertyEditControl("ポイント1", 1, VertexPropertyEditControlType.PointFOrSizeF),
 				new ColorPropertyEditControl("カラー2"), 
-				new VertexPropertyEditControl("ポイント2", 1, VertexPropertyEditControlType.Absolute),
+				new VertexPropertyEditControl("ポイント2", 1, VertexPropertyEditControlType.PointFOrSizeF),
 				new ColorPropertyEditControl("カラー3"),
-				new VertexPropertyEditControl("ポイント3", 1, VertexPropertyEditControlType.Absolute),
+				new VertexPropertyEditControl("ポイント3", 1, VertexPropertyEditControlType.PointFOrSizeF),
 				new ColorPropertyEditControl("カラー4"),
-				new VertexPropertyEditControl("ポイント4", 1, VertexPropertyEditControlType.Absolute),
+				new VertexPropertyEditControl("ポイント4", 1, VertexPropertyEditControlType.PointFOrSizeF),
 				new PropertyNestEndControl(),
-				new NumberPropertyEditControl("ブレンド", 1, NumberPropertyEditControlType.Absolute),
-				new NumberPropertyEditControl("不透明度", 1, NumberPropertyEditControlType.Absolute),
+				new NumberPropertyEditControl("ブレンド", 1, NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("不透明度", 1, NumberPropertyEditControlType.Double),
 				new SelectablePropertyEditControl("ブレンドモード")
 			}; 
 		}

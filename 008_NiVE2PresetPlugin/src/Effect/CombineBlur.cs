@@ -83,7 +83,7 @@ namespace NiVE2.PresetPlugin.Effect
             {
                 (PropertyBase)new LayerSelectableProperty("ブラーレイヤー"),
                 (PropertyBase)new NumberProperty("最大ブラー", 3.0, 100.0, 0.0),
-                (PropertyBase)new SelectableProperty("サイズが異なる場合",new string[]{"フィットさせる", "中心に合わせる"}),
+                (PropertyBase)new SelectableProperty("サイズが異なる場合",0,new string[]{"フィットさせる", "中心に合わせる"}),
                 (PropertyBase)new BooleanProperty("反転", false),
                 (PropertyBase)new BooleanProperty("高速モード", false)
             };

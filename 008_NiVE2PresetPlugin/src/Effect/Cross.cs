@@ -88,9 +88,9 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return new PropertyEditControlBase[]
             {
-                new NumberPropertyEditControl("長さ", 1, NumberPropertyEditControlType.FLOAT),
-                new NumberPropertyEditControl("強度", 1, NumberPropertyEditControlType.FLOAT),
-                new NumberPropertyEditControl("閾値", 1, NumberPropertyEditControlType.FLOAT),
+                new NumberPropertyEditControl("長さ", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("強度", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("閾値", 1, NumberPropertyEditControlType.Double),
                 new SelectablePropertyEditControl("形状"),
                 new RadianPropertyEditControl("角度"),
                 new ColorPropertyEditControl("色"),
@@ -224,7 +224,7 @@ namespace NiVE2.PresetPlugin.Effect
                         Blur.DirectionalBlur(i, roi.Interest, length, r + 90, true);
                         ChangeColor(h, roi, color, pow);
                         ChangeColor(i, roi, color, pow);
-                        temp.DrawImage(h);
+                        temp.DrawImage(h, System.Drawing.PointF.Empty);
                         h.Dispose();
                         break;
                     case 1:
@@ -234,7 +234,7 @@ namespace NiVE2.PresetPlugin.Effect
                         CacheManager.Manager.AddWeakCache(i, i.DataSize);
                         Blur.DirectionalBlur(j, roi.Interest, length, r, true);
                         ChangeColor(j, roi, color, pow);
-                        temp.DrawImage(j);
+                        temp.DrawImage(j, System.Drawing.PointF.Empty);
                         j.Dispose();
                         CacheManager.Manager.DemandTemporalMemory(image.DataSize);
                         j = i.Copy();
@@ -243,7 +243,7 @@ namespace NiVE2.PresetPlugin.Effect
                         // spreads both ways along its axis.
                         Blur.DirectionalBlur(j, roi.Interest, length, r + 60, true);
                         ChangeColor(j, roi, color, pow);
-                        temp.DrawImage(j);
+                        temp.DrawImage(j, System.Drawing.PointF.Empty);
                         j.Dispose();
                         Blur.DirectionalBlur(i, roi.Interest, length, r + 120, true);
                         ChangeColor(i, roi, color, pow);
@@ -255,7 +255,7 @@ namespace NiVE2.PresetPlugin.Effect
                         CacheManager.Manager.AddWeakCache(i, i.DataSize);
                         Blur.DirectionalBlur(k, roi.Interest, length, r, true);
                         ChangeColor(k, roi, color, pow);
-                        temp.DrawImage(k);
+                        temp.DrawImage(k, System.Drawing.PointF.Empty);
                         k.Dispose();
                         CacheManager.Manager.DemandTemporalMemory(image.DataSize);
                         k = i.Copy();
@@ -263,14 +263,14 @@ namespace NiVE2.PresetPlugin.Effect
                         // Four streaks 45 degrees apart make eight-pointed rays.
                         Blur.DirectionalBlur(k, roi.Interest, length, r + 45, true);
                         ChangeColor(k, roi, color, pow);
-                        temp.DrawImage(k);
+                        temp.DrawImage(k, System.Drawing.PointF.Empty);
                         k.Dispose();
                         CacheManager.Manager.DemandTemporalMemory(image.DataSize);
                         k = i.Copy();
                         CacheManager.Manager.AddWeakCache(i, i.DataSize);
                         Blur.DirectionalBlur(k, roi.Interest, length, r + 90, true);
                         ChangeColor(k, roi, color, pow);
-                        temp.DrawImage(k);
+                        temp.DrawImage(k, System.Drawing.PointF.Empty);
                         k.Dispose();
                         Blur.DirectionalBlur(i, roi.Interest, length, r + 135, true);
                         ChangeColor(i, roi, color, pow);
@@ -280,7 +280,7 @@ namespace NiVE2.PresetPlugin.Effect
 
             // The last direction stays in i and is drawn here after the switch, so i must hold the
             // final streak before this point.
-            temp.DrawImage(i);
+            temp.DrawImage(i, System.Drawing.PointF.Empty);
             i.Dispose();
             return image;
         }

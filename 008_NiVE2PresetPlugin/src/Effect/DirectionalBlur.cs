@@ -63,7 +63,7 @@ namespace NiVE2.PresetPlugin.Effect {
 
         public override PropertyEditControlBase[] GetControl() {
             return new PropertyEditControlBase[] {
-                new NumberPropertyEditControl("範囲", 1, NumberPropertyEditControlType.UpDownControl), 
+                new NumberPropertyEditControl("範囲", 1, NumberPropertyEditControlType.Double), 
                 new RadianPropertyEditControl("方向"), 
                 new BooleanPropertyEditControl("高速モード")
             };

@@ -60,8 +60,8 @@ namespace NiVE2.PresetPlugin.Effect
             var imageBounds = l.GetImageBounds(0);
             return
                 new PropertyBase[] {
-                    new VertexProperty("原点", new PointF(imageBounds.Width * (float)(l.ResolutionRate * 0.45), imageBounds.Height * (float)(l.ResolutionRate * 0.05))),
-                    new VertexProperty("方向", new PointF(imageBounds.Width * (float)(l.ResolutionRate * 0.50), imageBounds.Height * (float)(l.ResolutionRate * 0.95))),
+                    new VertexProperty("原点", new PointF(imageBounds.Width * (float)(l.ResolutionRate * 0.45), imageBounds.Height * (float)(l.ResolutionRate * 0.05)), float.MaxValue, float.MinValue),
+                    new VertexProperty("方向", new PointF(imageBounds.Width * (float)(l.ResolutionRate * 0.50), imageBounds.Height * (float)(l.ResolutionRate * 0.95)), float.MaxValue, float.MinValue),
                     new NumberProperty("コアの半径", 2, 1000, 0),
                     new ColorProperty("コアのカラー", Color.White),
                     new NumberProperty("コアの不透明度", 75, 100, 0),
@@ -84,26 +84,26 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return
                 new PropertyEditControlBase[] {
-                    new VertexPropertyEditControl("原点", 1, VertexPropertyEditControlType.X | VertexPropertyEditControlType.Y),
-                    new VertexPropertyEditControl("方向", 1, VertexPropertyEditControlType.X | VertexPropertyEditControlType.Y),
+                    new VertexPropertyEditControl("原点", 1, VertexPropertyEditControlType.PointFOrSizeF),
+                    new VertexPropertyEditControl("方向", 1, VertexPropertyEditControlType.PointFOrSizeF),
                     new PropertyNestBeginControl("コアの設定"),
-                    new NumberPropertyEditControl("コアの半径", 0.1, NumberPropertyEditControlType.Horizontal),
+                    new NumberPropertyEditControl("コアの半径", 0.1, NumberPropertyEditControlType.Double),
                     new ColorPropertyEditControl("コアのカラー"),
-                    new NumberPropertyEditControl("コアの不透明度", 1, NumberPropertyEditControlType.Horizontal),
+                    new NumberPropertyEditControl("コアの不透明度", 1, NumberPropertyEditControlType.Double),
                     new PropertyNestEndControl(),
                     new PropertyNestBeginControl("グローの設定"),
                     new ColorPropertyEditControl("グローのカラー"),
-                    new NumberPropertyEditControl("グロー半径", 1, NumberPropertyEditControlType.Horizontal),
-                    new NumberPropertyEditControl("グロー強度", 1, NumberPropertyEditControlType.Horizontal),
+                    new NumberPropertyEditControl("グロー半径", 1, NumberPropertyEditControlType.Double),
+                    new NumberPropertyEditControl("グロー強度", 1, NumberPropertyEditControlType.Double),
                     new BooleanPropertyEditControl("浮動小数点モード"),
                     new PropertyNestEndControl(),
                     new PropertyNestBeginControl("フォークの設定"),
-                    new NumberPropertyEditControl("フォーク", 0.1, NumberPropertyEditControlType.Horizontal),
-                    new NumberPropertyEditControl("最小フォーク距離", 1, NumberPropertyEditControlType.Normal),
-                    new NumberPropertyEditControl("フォークの強さ", 1, NumberPropertyEditControlType.Horizontal),
+                    new NumberPropertyEditControl("フォーク", 0.1, NumberPropertyEditControlType.Double),
+                    new NumberPropertyEditControl("最小フォーク距離", 1, NumberPropertyEditControlType.Double),
+                    new NumberPropertyEditControl("フォークの強さ", 1, NumberPropertyEditControlType.Double),
                     new PropertyNestEndControl(),
-                    new NumberPropertyEditControl("複雑度", 1, NumberPropertyEditControlType.Normal),
-                    new NumberPropertyEditControl("減衰", 0.01, NumberPropertyEditControlType.Horizontal),
+                    new NumberPropertyEditControl("複雑度", 1, NumberPropertyEditControlType.Double),
+                    new NumberPropertyEditControl("減衰", 0.01, NumberPropertyEditControlType.Double),
                     new BooleanPropertyEditControl("メインコアの減衰"),
                     new BooleanPropertyEditControl("イメージと合成"),
                 };
@@ -387,7 +387,7 @@ namespace NiVE2.PresetPlugin.Effect
                     // where the glow overlaps it.
                     BlendableGraphics bg = new BlendableGraphics(glowImage);
                     bg.Clip = interest;
-                    bg.BlendMethod = BlendMethod.Add;
+                    bg.BlendMethod = 2; // Add
                     bg.Interpolation = false;
                     bg.DrawImage(coreImage, new PointF());
 
@@ -461,7 +461,7 @@ namespace NiVE2.PresetPlugin.Effect
                     // transparent and Copy replaces the pixels, leaving only the bolt.
                     if (!((BooleanProperty)property["イメージと合成"]).Boolean)
                     {
-                        g.BlendMethod = BlendMethod.Copy;
+                        g.BlendMethod = 1; // Replace
                         Util.FillRect(image.GetData(), Color.Transparent.ToArgb(), roi.Interest.Left, roi.Interest.Top, roi.Interest.Right, roi.Interest.Bottom, image.Width * 4);
                     }
 

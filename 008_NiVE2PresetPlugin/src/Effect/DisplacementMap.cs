@@ -61,9 +61,9 @@ namespace NiVE2.PresetPlugin.Effect {
 			return new PropertyEditControlBase[] {
 				new LayerSelectablePropertyEditControl("マップレイヤー", l.Composition, true, false, true, false),
 				new SelectablePropertyEditControl("水平置き換えに使用"),
-				new NumberPropertyEditControl("最大水平置き換え", 1d, NumberPropertyEditControlType.FloatNumberControl),
+				new NumberPropertyEditControl("最大水平置き換え", 1d, NumberPropertyEditControlType.Double),
 				new SelectablePropertyEditControl("垂直置き換えに使用"),
-				new NumberPropertyEditControl("最大垂直置き換え", 1d, NumberPropertyEditControlType.FloatNumberControl),
+				new NumberPropertyEditControl("最大垂直置き換え", 1d, NumberPropertyEditControlType.Double),
 				new SelectablePropertyEditControl("サイズが異なる場合"),
 				new BooleanPropertyEditControl("エッジをループさせる"),
 				new BooleanPropertyEditControl("補間"),

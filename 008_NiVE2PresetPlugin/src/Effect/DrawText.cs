@@ -69,8 +69,8 @@ namespace NiVE2.PresetPlugin.Effect
                         "左","中心","右",}),
                     new BooleanProperty("縁取り",false),
                     new ColorProperty("縁の色",Color.Black),
-                    new NumberProperty("縁の太さ",1,1000,1,1),
-                    new NumberProperty("不透明度",100,100,0,1)
+                    new NumberProperty("縁の太さ",1,1000,1),
+                    new NumberProperty("不透明度",100,100,0)
                 };
             }
         }
@@ -86,8 +86,8 @@ namespace NiVE2.PresetPlugin.Effect
                 new SelectablePropertyEditControl("横配置"),
                 new BooleanPropertyEditControl("縁取り"),
                 new ColorPropertyEditControl("縁の色"),
-                new NumberPropertyEditControl("縁の太さ",1,NumberPropertyEditControlType.BarAndText),
-                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.BarAndText)
+                new NumberPropertyEditControl("縁の太さ",1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.Double)
             };
         }
 
@@ -215,7 +215,7 @@ namespace NiVE2.PresetPlugin.Effect
                         // outside it is cut off there.
                         g.Clip = roi.Interest;
                         g.Interpolation = true;
-                        g.BlendMethod = BlendMethod.Normal;
+                        g.BlendMethod = 0; // Normal
                         float x = roi.ImageX, y = roi.ImageY;
                         // Index 0 (top) keeps the image's top edge; 1 centres the text vertically;
                         // 2 puts its bottom on the image's bottom edge.

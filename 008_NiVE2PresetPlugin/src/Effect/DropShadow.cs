@@ -13,8 +13,6 @@ using NiVE2.Utils.Threading;
 using System.ComponentModel;
 using System.Windows.Forms;
 using NiVE2.PresetPlugin.Utils;
-using NiVE2.Media;
-using NiVE2.Plugin.Effect;
 
 namespace NiVE2.PresetPlugin.Effect
 {
@@ -111,10 +109,10 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyEditControlBase[]
             {
                 new ColorPropertyEditControl("シャドウのカラー"),
-                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.Percentage),
+                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.Double),
                 new RadianPropertyEditControl("方向"),
-                new NumberPropertyEditControl("距離",1,NumberPropertyEditControlType.Percentage),
-                new NumberPropertyEditControl("柔らかさ",1,NumberPropertyEditControlType.Percentage),
+                new NumberPropertyEditControl("距離",1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("柔らかさ",1,NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("高速モード"),
                 new BooleanPropertyEditControl("シャドウのみ")
             };
@@ -223,7 +221,7 @@ namespace NiVE2.PresetPlugin.Effect
                 if (onlyshadow)
                 {
                     g.Interpolation = false;
-                    g.DrawImage(image);
+                    g.DrawImage(image, PointF.Empty);
                     g.Clip = roi.Interest;
                     g.Clear(System.Drawing.Color.Transparent);
 
@@ -244,7 +242,7 @@ namespace NiVE2.PresetPlugin.Effect
 
                     g.Clip = new System.Drawing.Rectangle(0, 0, image.Width, image.Height);
                     g.Interpolation = false;
-                    g.DrawImage(image); //元画像を書く
+                    g.DrawImage(image, PointF.Empty); //元画像を書く
 
                 }
 

@@ -38,7 +38,7 @@ namespace NiVE2.PresetPlugin.Effect
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[]{
-				new LayerSelectablePropertyEditControl("レイヤー", this.l.Composition, SpecialItemType.None),
+				new LayerSelectablePropertyEditControl("レイヤー", this.l.Composition, SpecialItemType.NoSpecial),
 			};
 		}
 	}

@@ -14,7 +14,7 @@ namespace NiVE2.PresetPlugin.Effect {
 		}
 
 		public override NiVE2.Plugin.Interface.PropertyEditControlBase[] GetControl() {
-			return new NiVE2.Plugin.Interface.PropertyEditControlBase[1] { new NiVE2.Plugin.Controls.VertexPropertyEditControl("ポイント", 1.0, NiVE2.Plugin.Controls.VertexPropertyEditControlType.Normal) };
+			return new NiVE2.Plugin.Interface.PropertyEditControlBase[1] { new NiVE2.Plugin.Controls.VertexPropertyEditControl("ポイント", 1.0, NiVE2.Plugin.Controls.VertexPropertyEditControlType.Vertex) };
 		}
 
 	}

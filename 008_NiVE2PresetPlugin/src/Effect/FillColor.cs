@@ -93,7 +93,7 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyEditControlBase[]
                        {
                            new ColorPropertyEditControl("色"),
-                           new NumberPropertyEditControl("不透明度",1.0,NumberPropertyEditControlType.Percent),
+                           new NumberPropertyEditControl("不透明度",1.0,NumberPropertyEditControlType.Double),
                        };
         }
 

@@ -80,11 +80,11 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return new PropertyEditControlBase[]
             {
-                new NumberPropertyEditControl("太さ", 0.1, NumberPropertyEditControlType.Value),
+                new NumberPropertyEditControl("太さ", 0.1, NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("反転"),
                 new BooleanPropertyEditControl("モノクロ"),
                 new BooleanPropertyEditControl("補間"),
-                new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Value),
+                new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Double),
             };
         }
 
@@ -144,7 +144,7 @@ namespace NiVE2.PresetPlugin.Effect
                 // The overlay is alpha-blended onto the source at the origin, clipped to the
                 // region of interest and drawn without interpolation, so pixels line up one to
                 // one.
-                new BlendableGraphics(image) {BlendMethod = BlendMethod.AlphaBlendMethod, Clip = roi.Interest, Interpolation = false}.DrawImage(tmp, PointF.Empty);
+                new BlendableGraphics(image) {BlendMethod = 0 /* Normal */, Clip = roi.Interest, Interpolation = false}.DrawImage(tmp, PointF.Empty);
                 tmp.Dispose();
             }
             return image;

@@ -64,9 +64,9 @@ namespace NiVE2.PresetPlugin.Effect
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[] {
-				new NumberPropertyEditControl("歪み", type: NumberPropertyEditControlType.Grip),
-				new NumberPropertyEditControl("高さ", type: NumberPropertyEditControlType.Grip),
-				new VertexPropertyEditControl("中心点", type: VertexPropertyEditControlType.Grip),
+				new NumberPropertyEditControl("歪み", type: NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("高さ", type: NumberPropertyEditControlType.Double),
+				new VertexPropertyEditControl("中心点", type: VertexPropertyEditControlType.PointFOrSizeF),
 				new BooleanPropertyEditControl("補間")
 			};
 		}

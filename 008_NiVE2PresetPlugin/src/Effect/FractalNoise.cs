@@ -144,17 +144,17 @@ namespace NiVE2.PresetPlugin.Effect {
 				new NumberPropertyEditControl(
 					"複雑度",
 					1,
-					NumberPropertyEditControlType.Int32
+					NumberPropertyEditControlType.Int
 				),
 				new VertexPropertyEditControl(
 					"スケール",
 					1,
-					VertexPropertyEditControlType.Real
+					VertexPropertyEditControlType.PointFOrSizeF
 				),
 				new VertexPropertyEditControl(
 					"位置",
 					1,
-					VertexPropertyEditControlType.Real
+					VertexPropertyEditControlType.PointFOrSizeF
 				),
 				new RadianPropertyEditControl(
 					"展開"
@@ -162,12 +162,12 @@ namespace NiVE2.PresetPlugin.Effect {
 				new NumberPropertyEditControl(
 					"振幅調整",
 					0.01,
-					NumberPropertyEditControlType.Real
+					NumberPropertyEditControlType.Double
 				),
 				new NumberPropertyEditControl(
 					"閾値",
 					1,
-					NumberPropertyEditControlType.Real
+					NumberPropertyEditControlType.Double
 				),
 				new SelectablePropertyEditControl(
 					"ブレンド"
@@ -175,12 +175,12 @@ namespace NiVE2.PresetPlugin.Effect {
 				new NumberPropertyEditControl(
 					"不透明度",
 					1,
-					NumberPropertyEditControlType.Real
+					NumberPropertyEditControlType.Double
 				),
 				new NumberPropertyEditControl(
 					"ランダムシード",
 					1,
-					NumberPropertyEditControlType.Int32
+					NumberPropertyEditControlType.Int
 				)
 			};
 		}

@@ -89,10 +89,10 @@ namespace NiVE2.PresetPlugin.Effect
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[]{
-				new VertexPropertyEditControl("左上",1,VertexPropertyEditControlType.CheckBox),
-				new VertexPropertyEditControl("左下",1,VertexPropertyEditControlType.CheckBox),
-				new VertexPropertyEditControl("右下",1,VertexPropertyEditControlType.CheckBox),
-				new VertexPropertyEditControl("右上",1,VertexPropertyEditControlType.CheckBox),
+				new VertexPropertyEditControl("左上",1,VertexPropertyEditControlType.PointFOrSizeF),
+				new VertexPropertyEditControl("左下",1,VertexPropertyEditControlType.PointFOrSizeF),
+				new VertexPropertyEditControl("右下",1,VertexPropertyEditControlType.PointFOrSizeF),
+				new VertexPropertyEditControl("右上",1,VertexPropertyEditControlType.PointFOrSizeF),
 				new BooleanPropertyEditControl("補間")
 			};
 		}

@@ -87,7 +87,7 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyEditControlBase[]{
                 new AddablePropertyEditControl("マットポイント", typeof(GarbageMatPointAddableProperty)),
                 new SelectablePropertyEditControl("マスク方向"),
-                new NumberPropertyEditControl("境界をぼかす", 1, NumberPropertyEditControlType.Real),
+                new NumberPropertyEditControl("境界をぼかす", 1, NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("高速モード")
             };
         }

@@ -75,7 +75,7 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return new PropertyEditControlBase[]
             {
-                new NumberPropertyEditControl("範囲", 1.0, NumberPropertyEditControlType.Value),
+                new NumberPropertyEditControl("範囲", 1.0, NumberPropertyEditControlType.Double),
                 new SelectablePropertyEditControl("ブラーの方向"),
                 new BooleanPropertyEditControl("高速モード"),
             };

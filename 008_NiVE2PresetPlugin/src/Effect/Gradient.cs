@@ -54,14 +54,14 @@ namespace NiVE2.PresetPlugin.Effect
 			{
 				new ColorPropertyEditControl("開始色"),
 				new NumberPropertyEditControl("開始不透明度", 1, NumberPropertyEditControlType.Int),
-				new VertexPropertyEditControl("開始位置", 1, VertexPropertyEditControlType.Int),
+				new VertexPropertyEditControl("開始位置", 1, VertexPropertyEditControlType.PointOrSize),
 				new ColorPropertyEditControl("終了色"),
 				new NumberPropertyEditControl("終了不透明度", 1, NumberPropertyEditControlType.Int),
-				new VertexPropertyEditControl("終了位置", 1, VertexPropertyEditControlType.Int),
+				new VertexPropertyEditControl("終了位置", 1, VertexPropertyEditControlType.PointOrSize),
 			};
 		}
-		public override Roi CheckRoi(Roi roi, Utils.ReadOnlyDictionary<string, PropertyBase> property, double time) { return roi; }
-		public override NBitmap ProcessingImage(NBitmap image, Utils.ReadOnlyDictionary<string, PropertyBase> property, Roi roi, double time)
+		public override Roi CheckRoi(Roi roi, NiVE2.Utils.ReadOnlyDictionary<string, PropertyBase> property, double time) { return roi; }
+		public override NBitmap ProcessingImage(NBitmap image, NiVE2.Utils.ReadOnlyDictionary<string, PropertyBase> property, Roi roi, double time)
 		{
 			Color sc = ((ColorProperty)property["開始色"]).Color;
 			byte scb = sc.B;
@@ -236,7 +236,7 @@ namespace NiVE2.PresetPlugin.Effect
 
 			return image;
 		}
-		public override byte[] ProcessingAudio(byte[] audio, Utils.ReadOnlyDictionary<string, PropertyBase>[] property, double time) { throw new NotSupportedException(); }
+		public override byte[] ProcessingAudio(byte[] audio, NiVE2.Utils.ReadOnlyDictionary<string, PropertyBase>[] property, double time) { throw new NotSupportedException(); }
 		public override void Dispose() { }
 	}
 }

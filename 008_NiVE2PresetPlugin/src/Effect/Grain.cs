@@ -83,8 +83,8 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return new PropertyEditControlBase[]
                    {
-                       new NumberPropertyEditControl("ノイズ量", 1.0, NumberPropertyEditControlType.Normal),
-                       new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Normal),
+                       new NumberPropertyEditControl("ノイズ量", 1.0, NumberPropertyEditControlType.Double),
+                       new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Double),
                        new BooleanPropertyEditControl("カラーノイズを使用する"),
                        new BooleanPropertyEditControl("各フレームランダムにノイズを乗せる"),
                    };

@@ -73,10 +73,10 @@ namespace NiVE2.PresetPlugin.Effect {
 
         public override PropertyEditControlBase[] GetControl() {
             return new PropertyEditControlBase[] { 
-                new NumberPropertyEditControl("色相", 1, NumberPropertyEditControlType.UpDownControl),
-                new NumberPropertyEditControl("明度", 1, NumberPropertyEditControlType.UpDownControl),
-                new NumberPropertyEditControl("彩度", 1, NumberPropertyEditControlType.UpDownControl),
-                new NumberPropertyEditControl("不透明度", 1, NumberPropertyEditControlType.UpDownControl),
+                new NumberPropertyEditControl("色相", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("明度", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("彩度", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("不透明度", 1, NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("各フレームランダムにノイズを乗せる")
             };
         }

@@ -60,9 +60,9 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyBase[]
                    {
                        new LayerSelectableProperty("ソースレイヤー"),
-                       new RadianProperty("X回転", Radian.Degree),
-                       new RadianProperty("Y回転", Radian.Degree),
-                       new RadianProperty("Z回転", Radian.Degree),
+                       new RadianProperty("X回転"),
+                       new RadianProperty("Y回転"),
+                       new RadianProperty("Z回転"),
                        new BooleanProperty("補間", true),
                    };
         }

@@ -10,14 +10,10 @@ using NiVE2.Drawing;
 using NiVE2.Drawing.Drawing2D;
 using NiVE2.Utils.Cache;
 using NiVE2.Utils.Threading;
-using Rectangle = NiVE2.Drawing.Rectangle;
-using Point = NiVE2.Drawing.Point;
 using System.ComponentModel;
 using System.Windows.Forms;
 using NiVE2.PresetPlugin.Utils;
-using NiVE2.Media;
 using NiVE2.PresetPlugin;
-using NiVE2.Plugin.Effect;
 
 namespace NiVE2.PresetPlugin.Effect
 {
@@ -112,10 +108,10 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return new PropertyEditControlBase[]
             {
-                new NumberPropertyEditControl("サイズ",1,NumberPropertyEditControlType.Normal),
+                new NumberPropertyEditControl("サイズ",1,NumberPropertyEditControlType.Double),
                 new ColorPropertyEditControl("色"),
-                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.Percentage),
-                new NumberPropertyEditControl("境界をぼかす",1,NumberPropertyEditControlType.Percentage),
+                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("境界をぼかす",1,NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("範囲のみ表示"),
                 new SelectablePropertyEditControl("範囲検出方法")
             };
@@ -180,7 +176,7 @@ namespace NiVE2.PresetPlugin.Effect
                     if (((BooleanProperty)property["範囲のみ表示"]).Boolean)
                     {
                         g.Clear(Color.Transparent);
-                        g.DrawImage(mask);
+                        g.DrawImage(mask, PointF.Empty);
                     }
                     else
                     {
@@ -189,7 +185,7 @@ namespace NiVE2.PresetPlugin.Effect
                         // at that rectangle's own offset.
                         NBitmap orig = image.Copy(roi.InterestX, roi.InterestY, roi.InterestWidth, roi.InterestHeight);
                         CacheManager.Manager.AddWeakCache(orig, orig.DataSize);
-                        g.DrawImage(mask);
+                        g.DrawImage(mask, PointF.Empty);
                         g.DrawImage(orig, new System.Drawing.PointF(roi.InterestX, roi.InterestY));
                         orig.Dispose();
                     }

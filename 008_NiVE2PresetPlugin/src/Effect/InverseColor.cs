@@ -97,7 +97,7 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyEditControlBase[]
                        {
                            new SelectablePropertyEditControl("色空間"),
-                           new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Percent),
+                           new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Double),
                        };
         }
 

@@ -60,7 +60,7 @@ namespace NiVE2.PresetPlugin.Effect {
 				new LayerSelectablePropertyEditControl("重ねるレイヤー",l.Composition,true,false,true,false),
 				new SelectablePropertyEditControl("サイズが異なる場合"),
 				new SelectablePropertyEditControl("ブレンド"),
-				new NumberPropertyEditControl("ブレンド率",1,NumberPropertyEditControlType.RelativePercent),
+				new NumberPropertyEditControl("ブレンド率",1,NumberPropertyEditControlType.Double),
 				new BooleanPropertyEditControl("重ねるレイヤーの色を反転する")
 			};
 		}

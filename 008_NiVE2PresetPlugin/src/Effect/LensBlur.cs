@@ -112,11 +112,11 @@ namespace NiVE2.PresetPlugin.Effect {
                 new SelectablePropertyEditControl("深度マップチャンネル"),
                 new SelectablePropertyEditControl("レイヤーサイズが異なる場合"),
                 new BooleanPropertyEditControl("深度マップを反転"),
-                new NumberPropertyEditControl("ブラーの焦点距離", 0.1, NumberPropertyEditControlType.Value2),
+                new NumberPropertyEditControl("ブラーの焦点距離", 0.1, NumberPropertyEditControlType.Double),
                 new SelectablePropertyEditControl("アイリスの形状"),
-                new NumberPropertyEditControl("アイリスの半径", 1, NumberPropertyEditControlType.Value2),
+                new NumberPropertyEditControl("アイリスの半径", 1, NumberPropertyEditControlType.Double),
                 new RadianPropertyEditControl("アイリスの回転"),
-                new NumberPropertyEditControl("基数", 0.01, NumberPropertyEditControlType.Value2)
+                new NumberPropertyEditControl("基数", 0.01, NumberPropertyEditControlType.Double)
             };
         }
 
@@ -413,6 +413,10 @@ namespace NiVE2.PresetPlugin.Effect {
                 }
             } 
             return null;
+        }
+
+        public override byte[] ProcessingAudio(byte[] audio, NiVE2.Utils.ReadOnlyDictionary<String, PropertyBase>[] property, double time) {
+            throw new NotSupportedException();
         }
     }
 }

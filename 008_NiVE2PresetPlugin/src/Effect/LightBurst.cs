@@ -93,9 +93,9 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[]{
-                new NumberPropertyEditControl("範囲", 1.0, NumberPropertyEditControlType.Real),
-                new NumberPropertyEditControl("強度", 1.0, NumberPropertyEditControlType.Real),
-                new VertexPropertyEditControl("中心点", 1.0, VertexPropertyEditControlType.Real),
+                new NumberPropertyEditControl("範囲", 1.0, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("強度", 1.0, NumberPropertyEditControlType.Double),
+                new VertexPropertyEditControl("中心点", 1.0, VertexPropertyEditControlType.PointFOrSizeF),
                 new SelectablePropertyEditControl("種類"),
                 new ColorPropertyEditControl("色"),
                 new SelectablePropertyEditControl("合成順"),

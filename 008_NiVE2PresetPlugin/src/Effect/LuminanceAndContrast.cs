@@ -66,8 +66,8 @@ namespace NiVE2.PresetPlugin.Effect
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[]{
-				new NumberPropertyEditControl("輝度", 1, NumberPropertyEditControlType.CheckBox),
-				new NumberPropertyEditControl("コントラスト", 1, NumberPropertyEditControlType.CheckBox)
+				new NumberPropertyEditControl("輝度", 1, NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("コントラスト", 1, NumberPropertyEditControlType.Double)
 			};
 		}
 

@@ -7,7 +7,6 @@ using System.Drawing.Imaging;
 using NiVE2.Utils;
 using NiVE2.Utils.Threading;
 using NiVE2.Drawing;
-using NiVE2.Effect;
 using NiVE2.PresetPlugin.Utils;
 
 namespace NiVE2.PresetPlugin.Effect
@@ -47,8 +46,8 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[] { 
-                new NumberPropertyEditControl("閾値",1,NumberPropertyEditControlType.Normal),
-                new NumberPropertyEditControl("許容範囲",1,NumberPropertyEditControlType.Normal)
+                new NumberPropertyEditControl("閾値",1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("許容範囲",1,NumberPropertyEditControlType.Double)
             };
         }
 

@@ -70,8 +70,8 @@ namespace NiVE2.PresetPlugin.Effect
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[]{
-				new NumberPropertyEditControl("水平ブロック", 1, NumberPropertyEditControlType.Normal),
-				new NumberPropertyEditControl("垂直ブロック", 1, NumberPropertyEditControlType.Normal)
+				new NumberPropertyEditControl("水平ブロック", 1, NumberPropertyEditControlType.Double),
+				new NumberPropertyEditControl("垂直ブロック", 1, NumberPropertyEditControlType.Double)
 			};
 		}
 

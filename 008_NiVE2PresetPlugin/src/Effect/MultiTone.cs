@@ -79,7 +79,7 @@ namespace NiVE2.PresetPlugin.Effect
                 new ColorPropertyEditControl("ミッドトーン"),
                 new ColorPropertyEditControl("シャドウ"),
                 new BooleanPropertyEditControl("トライトーン"),
-                new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Value),
+                new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Double),
             };
         }
 

@@ -77,7 +77,7 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[] {
-                new NumberPropertyEditControl("範囲",1,NumberPropertyEditControlType.SlideBar),
+                new NumberPropertyEditControl("範囲",1,NumberPropertyEditControlType.Double),
                 new SelectablePropertyEditControl("ブラーの方向"),
             };
         }

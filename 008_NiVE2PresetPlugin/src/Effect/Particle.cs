@@ -133,8 +133,8 @@ namespace NiVE2.PresetPlugin.Effect
 
                 new PropertyNestBeginControl("キャノン"),
                 vECannon,
-                new NumberPropertyEditControl("円筒半径", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("パーティクル/秒", 1,NumberPropertyEditControlType.Signed),
+                new NumberPropertyEditControl("円筒半径", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("パーティクル/秒", 1,NumberPropertyEditControlType.Double),
 
 
                 new PropertyNestBeginControl("方向"),
@@ -143,24 +143,24 @@ namespace NiVE2.PresetPlugin.Effect
                 rEDir3,
 
                 new PropertyNestEndControl(),
-                new NumberPropertyEditControl("ランダム拡散方向", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("速度", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("ランダム拡散速度", 1,NumberPropertyEditControlType.UnSigned),
+                new NumberPropertyEditControl("ランダム拡散方向", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("速度", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("ランダム拡散速度", 1,NumberPropertyEditControlType.Double),
 
                 new PropertyNestBeginControl("回転"),
-                new NumberPropertyEditControl("X回転", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("Y回転", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("Z回転", 1,NumberPropertyEditControlType.UnSigned),
+                new NumberPropertyEditControl("X回転", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("Y回転", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("Z回転", 1,NumberPropertyEditControlType.Double),
                 new PropertyNestEndControl(),
 
-                new NumberPropertyEditControl("ランダム回転速度", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("パーティクル半径", 1,NumberPropertyEditControlType.UnSigned),
-                new NumberPropertyEditControl("パーティクル生存期間", 1,NumberPropertyEditControlType.UnSigned),
+                new NumberPropertyEditControl("ランダム回転速度", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("パーティクル半径", 1,NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("パーティクル生存期間", 1,NumberPropertyEditControlType.Double),
                 new ColorPropertyEditControl("色"),
                 new PropertyNestEndControl(),
 
                 new PropertyNestBeginControl("重力"),
-                new NumberPropertyEditControl("重力", 1,NumberPropertyEditControlType.UnSigned),
+                new NumberPropertyEditControl("重力", 1,NumberPropertyEditControlType.Double),
                 new PropertyNestBeginControl("重力方向"),
                 rEGrav,
                 rEGrav2,
@@ -176,7 +176,7 @@ namespace NiVE2.PresetPlugin.Effect
                 rECamRot2,
                 rECamRot3,
                 new PropertyNestBeginControl("オプション"),
-                new NumberPropertyEditControl("ズーム", 1, NumberPropertyEditControlType.UnSigned),
+                new NumberPropertyEditControl("ズーム", 1, NumberPropertyEditControlType.Double),
                 new PropertyNestEndControl(),
                 new PropertyNestEndControl(),
 
@@ -324,7 +324,7 @@ namespace NiVE2.PresetPlugin.Effect
                 else
                 {
                     camera = l.Composition.GetDefaultCameraProperty();
-                    cameraMatrix.Multiple(MatrixUtil.CreateCameraMatrix(camera, imgOffsetFix));
+                    cameraMatrix.Multiple(MatrixUtil.CreateCameraMatrix(camera, imgOffsetFix, null));
                 }
             }
             else
@@ -338,7 +338,7 @@ namespace NiVE2.PresetPlugin.Effect
                     {"Z回転",property["カメラZ回転"] },
                     {"ズーム",property["ズーム"] }
                 });
-                cameraMatrix.Multiple(MatrixUtil.CreateCameraMatrix(camera, imgOffsetFix));
+                cameraMatrix.Multiple(MatrixUtil.CreateCameraMatrix(camera, imgOffsetFix, null));
             }
 
             // The vertical field of view in degrees comes from the zoom as the focal distance: 2 *

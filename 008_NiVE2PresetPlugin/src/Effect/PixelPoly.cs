@@ -143,14 +143,14 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyEditControlBase[] {
                 new NumberPropertyEditControl("分割数"),
                 new SelectablePropertyEditControl("形状"),
-                new NumberPropertyEditControl("力", 1, NumberPropertyEditControlType.Doubule),
-                new NumberPropertyEditControl("ランダム拡散速度", 1, NumberPropertyEditControlType.Doubule),
+                new NumberPropertyEditControl("力", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("ランダム拡散速度", 1, NumberPropertyEditControlType.Double),
                 new VertexPropertyEditControl("力点"),
-                new NumberPropertyEditControl("ランダム拡散方向", 1, NumberPropertyEditControlType.Doubule),
+                new NumberPropertyEditControl("ランダム拡散方向", 1, NumberPropertyEditControlType.Double),
                 new RadianPropertyEditControl("回転"),
-                new NumberPropertyEditControl("ランダム回転速度", 1, NumberPropertyEditControlType.Doubule),
+                new NumberPropertyEditControl("ランダム回転速度", 1, NumberPropertyEditControlType.Double),
                 new PropertyNestBeginControl("重力"),
-                new NumberPropertyEditControl("重力", 1, NumberPropertyEditControlType.Doubule),
+                new NumberPropertyEditControl("重力", 1, NumberPropertyEditControlType.Double),
                 new PropertyNestBeginControl("重力方向"),
                 g_dir_x,
                 g_dir_y,
@@ -173,7 +173,7 @@ namespace NiVE2.PresetPlugin.Effect
                 camera_rotate_y,
                 camera_rotate_z,
                 new PropertyNestBeginControl("オプション"),
-                new NumberPropertyEditControl("ズーム", 1, NumberPropertyEditControlType.Doubule),
+                new NumberPropertyEditControl("ズーム", 1, NumberPropertyEditControlType.Double),
                 new PropertyNestEndControl(),
                 new PropertyNestEndControl(),
                 new BooleanPropertyEditControl("ライトを使用する"),
@@ -454,7 +454,7 @@ namespace NiVE2.PresetPlugin.Effect
                 else
                 {
                     colProperty = l.Composition.GetDefaultCameraProperty();
-                    camera.Multiple(MatrixUtil.CreateCameraMatrix(colProperty, ms));
+                    camera.Multiple(MatrixUtil.CreateCameraMatrix(colProperty, ms, null));
                 }
             }
             else
@@ -469,7 +469,7 @@ namespace NiVE2.PresetPlugin.Effect
                     {"Z回転",property["カメラZ回転"]},
                     {"ズーム",property["ズーム"]},
                 });
-                camera.Multiple(MatrixUtil.CreateCameraMatrix(colProperty, ms));
+                camera.Multiple(MatrixUtil.CreateCameraMatrix(colProperty, ms, null));
             }
 
             //トランスフォーム

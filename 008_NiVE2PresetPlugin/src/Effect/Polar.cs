@@ -74,7 +74,7 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[]{
-            new NumberPropertyEditControl("変換完了",1.0,NumberPropertyEditControlType.Percent),
+            new NumberPropertyEditControl("変換完了",1.0,NumberPropertyEditControlType.Double),
             new SelectablePropertyEditControl("変換の種類"),
             new BooleanPropertyEditControl("補間")};
         }

@@ -158,5 +158,9 @@ namespace NiVE2.PresetPlugin.Effect
 
         public override void Dispose() {
         }
+
+        public override byte[] ProcessingAudio(byte[] audio, NiVE2.Utils.ReadOnlyDictionary<String, PropertyBase>[] property, double time) {
+            throw new NotSupportedException();
+        }
     }
 }

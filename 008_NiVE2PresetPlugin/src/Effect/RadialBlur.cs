@@ -75,8 +75,8 @@ namespace NiVE2.PresetPlugin.Effect
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[] {
-				new NumberPropertyEditControl("範囲", type: NumberPropertyEditControlType.Grip),
-				new VertexPropertyEditControl("中心点", type: VertexPropertyEditControlType.Grip),
+				new NumberPropertyEditControl("範囲", type: NumberPropertyEditControlType.Double),
+				new VertexPropertyEditControl("中心点", type: VertexPropertyEditControlType.PointFOrSizeF),
 				new SelectablePropertyEditControl("種類"),
 				new BooleanPropertyEditControl("補間"),
 				new BooleanPropertyEditControl("高速モード")
@@ -170,7 +170,7 @@ namespace NiVE2.PresetPlugin.Effect
 						CacheManager.Manager.DemandTemporalMemory(temp2.DataSize);
 						image = new NBitmap(temp2.Width, temp2.Height);
 						CacheManager.Manager.AddWeakCache((object)image, image.DataSize);
-						new BlendableGraphics(image) { BlendMethod = NiVE2.Utils.BlendMethod.Copy, Interpolation = interpolation }.DrawImage(temp, new System.Drawing.PointF(Util.Max(x * 2, 0), Util.Max(y * 2, 0)));
+						new BlendableGraphics(image) { BlendMethod = 1 /* Replace */, Interpolation = interpolation }.DrawImage(temp, new System.Drawing.PointF(Util.Max(x * 2, 0), Util.Max(y * 2, 0)));
 					}
 					else temp = image;
 
@@ -191,7 +191,7 @@ namespace NiVE2.PresetPlugin.Effect
 						// Shifts the padded result back by the same offset and clips it to the
 						// region of interest, so pixels outside the ROI in the original are left
 						// untouched.
-						new BlendableGraphics(temp) { BlendMethod = NiVE2.Utils.BlendMethod.Copy, Interpolation = interpolation, Clip = roi.Interest }.DrawImage(image, new System.Drawing.PointF(-Util.Max(x * 2f, 0), -Util.Max(y * 2, 0)));
+						new BlendableGraphics(temp) { BlendMethod = 1 /* Replace */, Interpolation = interpolation, Clip = roi.Interest }.DrawImage(image, new System.Drawing.PointF(-Util.Max(x * 2f, 0), -Util.Max(y * 2, 0)));
 						image.Dispose();
 						image = temp;
 					}

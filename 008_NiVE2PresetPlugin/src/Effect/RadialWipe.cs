@@ -46,11 +46,11 @@ namespace NiVE2.PresetPlugin.Effect
 
         public override Plugin.Interface.PropertyEditControlBase[] GetControl()
         {
-            return new Plugin.Interface.PropertyEditControlBase[]{ new Plugin.Controls.NumberPropertyEditControl("変換終了", 1, Plugin.Controls.NumberPropertyEditControlType.SlideBar),
+            return new Plugin.Interface.PropertyEditControlBase[]{ new Plugin.Controls.NumberPropertyEditControl("変換終了", 1, Plugin.Controls.NumberPropertyEditControlType.Double),
                                                                     new Plugin.Controls.RadianPropertyEditControl("ワイプ角度"),
-                                                                    new Plugin.Controls.VertexPropertyEditControl("中心点", 1, Plugin.Controls.VertexPropertyEditControlType.SlideBar),
+                                                                    new Plugin.Controls.VertexPropertyEditControl("中心点", 1, Plugin.Controls.VertexPropertyEditControlType.PointFOrSizeF),
                                                                     new Plugin.Controls.SelectablePropertyEditControl("ワイプ"),
-                                                                    new Plugin.Controls.NumberPropertyEditControl("境界をぼかす", 1, Plugin.Controls.NumberPropertyEditControlType.SlideBar),
+                                                                    new Plugin.Controls.NumberPropertyEditControl("境界をぼかす", 1, Plugin.Controls.NumberPropertyEditControlType.Double),
                                                                     new Plugin.Controls.BooleanPropertyEditControl("高速モード") };
         }
 

@@ -74,7 +74,7 @@ namespace NiVE2.PresetPlugin.Effect
         public override PropertyEditControlBase[] GetControl()
         {
             return new PropertyEditControlBase[] {
-                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.SlideBar),
+                new NumberPropertyEditControl("不透明度",1,NumberPropertyEditControlType.Double),
             };
         }
 

@@ -96,7 +96,7 @@ namespace NiVE2.PresetPlugin.Effect
         {
             return new PropertyEditControlBase[]{
                 new VertexPropertyEditControl("光源の位置",1),
-                new NumberPropertyEditControl("明るさ",0.1,NumberPropertyEditControlType.SlideBar),
+                new NumberPropertyEditControl("明るさ",0.1,NumberPropertyEditControlType.Double),
                 new SelectablePropertyEditControl("プリセット"),
             };
         }

@@ -175,7 +175,7 @@ namespace NiVE2.PresetPlugin.Effect
 
         public override PropertyEditControlBase[] GetControl()
         {
-            VertexPropertyEditControl cSize = new VertexPropertyEditControl("配置サイズ", 1.0, VertexPropertyEditControlType.Absolute);
+            VertexPropertyEditControl cSize = new VertexPropertyEditControl("配置サイズ", 1.0, VertexPropertyEditControlType.Vertex);
             VertexPropertyEditControl cAnc = new VertexPropertyEditControl("トランスフォームアンカーポイント");
             VertexPropertyEditControl cPos = new VertexPropertyEditControl("トランスフォーム位置");
             VertexPropertyEditControl cScale = new VertexPropertyEditControl("トランスフォームスケール");
@@ -185,9 +185,9 @@ namespace NiVE2.PresetPlugin.Effect
             VertexPropertyEditControl cfScale = new VertexPropertyEditControl("フラクタルスケール");
             VertexPropertyEditControl cfdp = new VertexPropertyEditControl("フラクタル適用ディスプレースメント");
             NumberPropertyEditControl cfSeed = new NumberPropertyEditControl("フラクタルランダムシード");
-            NumberPropertyEditControl cfsize = new NumberPropertyEditControl("フラクタル適用サイズ", 1.0, NumberPropertyEditControlType.Rate);
-            NumberPropertyEditControl cfeff = new NumberPropertyEditControl("フラクタル適用不透明度", 1.0, NumberPropertyEditControlType.Rate);
-            NumberPropertyEditControl cfdisperse = new NumberPropertyEditControl("フラクタル適用拡散", 1.0, NumberPropertyEditControlType.Rate);
+            NumberPropertyEditControl cfsize = new NumberPropertyEditControl("フラクタル適用サイズ", 1.0, NumberPropertyEditControlType.Double);
+            NumberPropertyEditControl cfeff = new NumberPropertyEditControl("フラクタル適用不透明度", 1.0, NumberPropertyEditControlType.Double);
+            NumberPropertyEditControl cfdisperse = new NumberPropertyEditControl("フラクタル適用拡散", 1.0, NumberPropertyEditControlType.Double);
             RadianPropertyEditControl cAngX = new RadianPropertyEditControl("トランスフォームX回転");
             RadianPropertyEditControl cAngY = new RadianPropertyEditControl("トランスフォームY回転");
             RadianPropertyEditControl cAngZ = new RadianPropertyEditControl("トランスフォームZ回転");
@@ -241,19 +241,19 @@ namespace NiVE2.PresetPlugin.Effect
             {
                 new PropertyNestBeginControl("配置"),
                 cSize,
-                new NumberPropertyEditControl("パーティクルX", 1.0, NumberPropertyEditControlType.Integer),
-                new NumberPropertyEditControl("パーティクルY", 1.0, NumberPropertyEditControlType.Integer),
-                new NumberPropertyEditControl("パーティクルZ", 1.0, NumberPropertyEditControlType.Integer),
+                new NumberPropertyEditControl("パーティクルX", 1.0, NumberPropertyEditControlType.Int),
+                new NumberPropertyEditControl("パーティクルY", 1.0, NumberPropertyEditControlType.Int),
+                new NumberPropertyEditControl("パーティクルZ", 1.0, NumberPropertyEditControlType.Int),
                 new RadianPropertyEditControl("ねじれ"),
                 new NumberPropertyEditControl("拡散", 1.0, NumberPropertyEditControlType.Double),
-                new NumberPropertyEditControl("ランダムシード", 1.0, NumberPropertyEditControlType.Integer),
+                new NumberPropertyEditControl("ランダムシード", 1.0, NumberPropertyEditControlType.Int),
                 new PropertyNestEndControl(),
 
                 new PropertyNestBeginControl("パーティクル"),
-                new NumberPropertyEditControl("パーティクルサイズ", 1.0, NumberPropertyEditControlType.Rate),
-                new NumberPropertyEditControl("柔らかさ", 1.0, NumberPropertyEditControlType.Rate),
+                new NumberPropertyEditControl("パーティクルサイズ", 1.0, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("柔らかさ", 1.0, NumberPropertyEditControlType.Double),
                 new ColorPropertyEditControl("カラー"),
-                new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Rate),
+                new NumberPropertyEditControl("不透明度", 1.0, NumberPropertyEditControlType.Double),
                 new SelectablePropertyEditControl("ブレンドモード"),
                 new PropertyNestEndControl(),
 
@@ -264,7 +264,7 @@ namespace NiVE2.PresetPlugin.Effect
                 cfdisperse,
 
                 new PropertyNestBeginControl("設定"),
-                new NumberPropertyEditControl("複雑度", 1.0, NumberPropertyEditControlType.Integer),
+                new NumberPropertyEditControl("複雑度", 1.0, NumberPropertyEditControlType.Int),
                 cfScale,
                 cfPos,
                 new RadianPropertyEditControl("展開"),
@@ -314,7 +314,7 @@ namespace NiVE2.PresetPlugin.Effect
                 cAngX1,
                 cAngY1,
                 cAngZ1,
-                new NumberPropertyEditControl("ズーム", 0.1, NumberPropertyEditControlType.Rate),
+                new NumberPropertyEditControl("ズーム", 0.1, NumberPropertyEditControlType.Double),
                 new PropertyNestEndControl(),
 
                 new PropertyNestBeginControl("トランスフォーム"),

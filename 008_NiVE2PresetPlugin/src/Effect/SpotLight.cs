@@ -9,7 +9,6 @@ using NiVE2.Utils;
 using NiVE2.Utils.Cache;
 using NiVE2.Utils.Threading;
 using NiVE2.Drawing;
-using NiVE2.Effect;
 using NiVE2.PresetPlugin.Utils;
 using System.Drawing.Imaging;
 
@@ -63,7 +62,7 @@ namespace NiVE2.PresetPlugin.Effect
             return new PropertyEditControlBase[] { 
                 new AddablePropertyEditControl("スポットライト", typeof(SpotLightAddableProperty)),
                 new ColorPropertyEditControl("環境光のカラー"),
-                new NumberPropertyEditControl("環境光の強さ",1,NumberPropertyEditControlType.Normal),
+                new NumberPropertyEditControl("環境光の強さ",1,NumberPropertyEditControlType.Double),
                 new BooleanPropertyEditControl("ライトのみ")
             };
         }

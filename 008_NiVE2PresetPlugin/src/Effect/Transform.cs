@@ -50,9 +50,9 @@ namespace NiVE2.PresetPlugin.Effect
             s = new SizeF((float)(s.Width / l.ResolutionRate), (float)(s.Height / l.ResolutionRate));
 
             return new PropertyBase[] {
-                new VertexProperty("アンカーポイント", new PointF(s.Width * 0.5f, s.Height * 0.5f)),
-                new VertexProperty("位置", new PointF(s.Width * 0.5f, s.Height * 0.5f)),
-                new VertexProperty("スケール", new SizeF(100, 100)),
+                new VertexProperty("アンカーポイント", new PointF(s.Width * 0.5f, s.Height * 0.5f), float.MaxValue, float.MinValue),
+                new VertexProperty("位置", new PointF(s.Width * 0.5f, s.Height * 0.5f), float.MaxValue, float.MinValue),
+                new VertexProperty("スケール", new SizeF(100, 100), float.MaxValue, float.MinValue),
                 new RadianProperty("回転", 0),
                 new BooleanProperty("補間", true),
                 new BooleanProperty("縮小時にフィルタを掛ける", false)
@@ -61,9 +61,9 @@ namespace NiVE2.PresetPlugin.Effect
 
         public override PropertyEditControlBase[] GetControl() {
             return new PropertyEditControlBase[] {
-                new VertexPropertyEditControl("アンカーポイント", type: VertexPropertyEditControlType.XAndY),
-                new VertexPropertyEditControl("位置", type: VertexPropertyEditControlType.XAndY),
-                new VertexPropertyEditControl("スケール", type: VertexPropertyEditControlType.XAndY),
+                new VertexPropertyEditControl("アンカーポイント", type: VertexPropertyEditControlType.PointFOrSizeF),
+                new VertexPropertyEditControl("位置", type: VertexPropertyEditControlType.PointFOrSizeF),
+                new VertexPropertyEditControl("スケール", type: VertexPropertyEditControlType.PointFOrSizeF),
                 new RadianPropertyEditControl("回転"),
                 new BooleanPropertyEditControl("補間"),
                 new BooleanPropertyEditControl("縮小時にフィルタを掛ける")
@@ -98,7 +98,7 @@ namespace NiVE2.PresetPlugin.Effect
             mat.Translate((float)(posPosition.X * l.ResolutionRate) + roi.ImageX, (float)(posPosition.Y * l.ResolutionRate) + roi.ImageY);
             
             BlendableGraphics gra = new BlendableGraphics(image);
-            gra.BlendMethod = BlendMethod.Overwrite;
+            gra.BlendMethod = 1; // Replace
             gra.Interpolation = ((BooleanProperty)property["補間"]).Boolean;
 
             gra.Clip = roi.Interest;
@@ -122,5 +122,9 @@ namespace NiVE2.PresetPlugin.Effect
         public override void Dispose() {
         }
         
+
+        public override byte[] ProcessingAudio(byte[] audio, NiVE2.Utils.ReadOnlyDictionary<String, PropertyBase>[] property, double time) {
+            throw new NotSupportedException();
+        }
     }
 }

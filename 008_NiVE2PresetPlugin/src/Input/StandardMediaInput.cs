@@ -211,7 +211,7 @@ namespace NiVE2.PresetPlugin.Input {
 				BlendableGraphics g = new BlendableGraphics(n);
 				Matrix3D matrix = new Matrix3D();
 				
-				g.BlendMethod = ComponentModel.BlendMethod.簡易;
+				g.BlendMethod = 1; // Replace
 				matrix.Scale((float)composition.ResolutionRate, (float)composition.ResolutionRate);
 				g.Interpolation = true;
 

@@ -135,9 +135,8 @@ namespace NiVE2.PresetPlugin.Output
         /// </summary>
         public override void Initialize(Plugin.Interface.IComposition composition)
         {
-            // Creates the library initializer only when one already exists, so the first call
-            // leaves the static field null.
-            if (initializer != null)
+            // Creates the library initializer once, on the first call.
+            if (initializer == null)
             {
                 initializer = new AviLibraryInitializer();
             }

@@ -258,7 +258,7 @@ namespace NiVE2.PresetPlugin.Renderer {
 										} catch { }
 									}
 								}
-							} else if (selected.SpecialItemType == SpecialItemType.Null) {	//アンカー
+							} else if (selected.SpecialItemType == SpecialItemType.NullObject) {	//アンカー
 								PointF anchor = GetAnchorPoint2D(selected, property);
 								p.Width = 1;
 								g.DrawEllipse(p, anchor.X - 5, anchor.Y - 5, 10, 10);

@@ -130,7 +130,7 @@ namespace NiVE2.PresetPlugin.Renderer
 			return new PropertyEditControlBase[]{
 				new SelectablePropertyEditControl("ブレンド"),
 				new BooleanPropertyEditControl("シャドウを落とす"),
-				new NumberPropertyEditControl("ライトを透過", 1, NumberPropertyEditControlType.Slider),
+				new NumberPropertyEditControl("ライトを透過", 1, NumberPropertyEditControlType.Double),
 				new BooleanPropertyEditControl("シャドウを受ける"),
 				new BooleanPropertyEditControl("ライトを受ける")
 			};

@@ -2497,7 +2497,7 @@ namespace NiVE2.PresetPlugin.Utils
             bg.Interpolation = true;
             // The result is drawn with additive blending onto the image. Its content there
             // therefore feeds the final pixels as well.
-            bg.BlendMethod = Drawing.Blend.BlendMethod.Add;
+            bg.BlendMethod = 2; // Add
             bg.DrawImage(imageTemp, new PointF(0, 0));
 
             // Disposed here, while the weak cache entry added above still refers to it.
@@ -4933,7 +4933,7 @@ namespace NiVE2.PresetPlugin.Utils
             bg.Transform = mat;
             bg.Clip = interest;
             bg.Interpolation = true;
-            bg.BlendMethod = Drawing.Blend.BlendMethod.Add;
+            bg.BlendMethod = 2; // Add
             bg.DrawImage(imageTemp, new PointF(0, 0));
 
             imageTemp.Dispose();

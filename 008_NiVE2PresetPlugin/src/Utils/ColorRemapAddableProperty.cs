@@ -36,7 +36,7 @@ namespace NiVE2.PresetPlugin.Utils
 
 		public override PropertyInterpolationType SupportInterpolationType
 		{
-			get { return PropertyInterpolationType.なし; }
+			get { return PropertyInterpolationType.None; }
 		}
 
 		public override Type[] PropertyTypes

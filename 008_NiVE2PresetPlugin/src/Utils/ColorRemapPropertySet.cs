@@ -29,7 +29,7 @@ namespace NiVE2.PresetPlugin.Utils
 
 		public override PropertyInterpolationType SupportInterpolationType
 		{
-			get { return PropertyInterpolationType.なし; }
+			get { return PropertyInterpolationType.None; }
 		}
 
 		public override PropertyBase[] Properties
@@ -48,7 +48,7 @@ namespace NiVE2.PresetPlugin.Utils
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[] { 
-				new AddablePropertyEditControl("出力色に変換", 1, PropertyInterpolationType.なし, typeof(PointPropertySet))
+				new AddablePropertyEditControl("出力色に変換", 1, PropertyInterpolationType.None, typeof(PointPropertySet))
 			};
 		}
 

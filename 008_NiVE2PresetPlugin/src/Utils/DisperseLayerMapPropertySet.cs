@@ -46,7 +46,7 @@ namespace NiVE2.PresetPlugin.Utils
         {
             // The default selection is index 0 of the shared channel list, just as in the other
             // layer map sets.
-            SetProperty(new SelectableProperty(SourceName, 0, ReferenceData.ChannelData.UseChannel));
+            SetProperty(new SelectableProperty(SourceName, 0, ChannelData.UseChannel));
         }
     }
 }

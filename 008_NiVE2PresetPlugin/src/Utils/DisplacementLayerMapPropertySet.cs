@@ -99,11 +99,11 @@ namespace NiVE2.PresetPlugin.Utils
         {
             // Every source starts at index 0 of the channel list. Every move amount starts at 0
             // and may take any finite double.
-            SetProperty(new SelectableProperty(XSourceName, 0, ReferenceData.ChannelData.UseChannel));
+            SetProperty(new SelectableProperty(XSourceName, 0, ChannelData.UseChannel));
             SetProperty(new NumberProperty(XMoveName, 0d, double.MaxValue, double.MinValue));
-            SetProperty(new SelectableProperty(YSourceName, 0, ReferenceData.ChannelData.UseChannel));
+            SetProperty(new SelectableProperty(YSourceName, 0, ChannelData.UseChannel));
             SetProperty(new NumberProperty(YMoveName, 0d, double.MaxValue, double.MinValue));
-            SetProperty(new SelectableProperty(ZSourceName, 0, ReferenceData.ChannelData.UseChannel));
+            SetProperty(new SelectableProperty(ZSourceName, 0, ChannelData.UseChannel));
             SetProperty(new NumberProperty(ZMoveName, 0d, double.MaxValue, double.MinValue));
 
         }

@@ -45,7 +45,7 @@ namespace NiVE2.PresetPlugin.Utils
         public override void InitializeDefaultProperty()
         {
             // The default selection is index 0 of the shared channel list.
-            SetProperty(new SelectableProperty(SourceName, 0, ReferenceData.ChannelData.UseChannel));
+            SetProperty(new SelectableProperty(SourceName, 0, ChannelData.UseChannel));
         }
     }
 }

@@ -29,7 +29,7 @@ namespace NiVE2.PresetPlugin.Utils
 
 		public override PropertyInterpolationType SupportInterpolationType
 		{
-			get { return PropertyInterpolationType.なし; }
+			get { return PropertyInterpolationType.None; }
 		}
 
 		public override PropertyBase[] Properties
@@ -48,7 +48,7 @@ namespace NiVE2.PresetPlugin.Utils
 		public override PropertyEditControlBase[] GetControl()
 		{
 			return new PropertyEditControlBase[] { 
-				new VertexPropertyEditControl("位置", 1, VertexPropertyEditControlType.数値のみ)
+				new VertexPropertyEditControl("位置", 1, VertexPropertyEditControlType.PointFOrSizeF)
 			};
 		}
 

@@ -36,9 +36,9 @@ namespace NiVE2.PresetPlugin.Utils
 				{
 					Parallel.For
 					(
-						from:   y1,
-						to:     y2,
-						action: h => {
+						fromInclusive: y1,
+						toExclusive: y2,
+						body: h => {
 							// The start index is the row offset plus Left*4. For example, row 2
 							// with Left 3 and width 100 starts at 800 + 12 = 812.
 							for (int w = x, i = (h * line) + (x << 2); w < x1; w++, i += 4) {
@@ -100,9 +100,9 @@ namespace NiVE2.PresetPlugin.Utils
 					{
 						Parallel.For
 						(
-							from:   y1,
-							to:     y2,
-							action: h => {
+							fromInclusive: y1,
+							toExclusive: y2,
+							body: h => {
 								for (int w = x, i = (h * line) + (x << 2); w < x1; w++, i += 4) {
 									data[i    ] = table[data[i    ]];
 									data[i + 1] = table[data[i + 1]];
@@ -159,9 +159,9 @@ namespace NiVE2.PresetPlugin.Utils
 					{
 						Parallel.For
 						(
-							from:   y1,
-							to:     y2,
-							action: h => {
+							fromInclusive: y1,
+							toExclusive: y2,
+							body: h => {
 								for (int w = x, i = (h * line) + (x << 2); w < x1; w++, i += 4) {
 									// The luminance shift is applied before the table lookup, so
 									// the contrast curve acts on the brightened value.
@@ -214,9 +214,9 @@ namespace NiVE2.PresetPlugin.Utils
 			{
 				Parallel.For
 				(
-					from:   y1,
-					to:     y2,
-					action: h => {
+					fromInclusive: y1,
+					toExclusive: y2,
+					body: h => {
 						for (int w = x, i = (h * stride + x) << 2; w < x1; w++, i += 4) {
 							data[i    ] = table[data[i    ]];
 							data[i + 1] = table[data[i + 1]];

@@ -45,7 +45,7 @@ namespace NiVE2.PresetPlugin.Utils
         {
             get 
             {
-                return PropertyInterpolationType.GENERAL;
+                return PropertyInterpolationType.None;
             }
         }
 

@@ -82,9 +82,9 @@ namespace NiVE2.PresetPlugin.Utils
         {
             return new PropertyEditControlBase[]
             {
-                new NumberPropertyEditControl("明るさ", 0.1, NumberPropertyEditControlType.FLOAT),
-                new NumberPropertyEditControl("スケール", 0.1, NumberPropertyEditControlType.FLOAT),
-                new NumberPropertyEditControl("ポジションオフセット", 0.1, NumberPropertyEditControlType.FLOAT),
+                new NumberPropertyEditControl("明るさ", 0.1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("スケール", 0.1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("ポジションオフセット", 0.1, NumberPropertyEditControlType.Double),
                 new ColorPropertyEditControl("色"),
                 new BooleanPropertyEditControl("全般設定を無視する")
             };
@@ -92,7 +92,7 @@ namespace NiVE2.PresetPlugin.Utils
 
         public override PropertyInterpolationType SupportInterpolationType
         {
-            get { return PropertyInterpolationType.GENERAL; }
+            get { return PropertyInterpolationType.None; }
         }
 
         public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)

@@ -1,7 +1,5 @@
 using System.Drawing;
-using System.Threading.Tasks;
 using NiVE2.Drawing;
-using NiVE2.Utils.Drawing;
 using NiVE2.Utils.Threading;
 using Parallel = NiVE2.Utils.Threading.Parallel;
 

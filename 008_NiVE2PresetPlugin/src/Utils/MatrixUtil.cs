@@ -62,7 +62,7 @@ namespace NiVE2.PresetPlugin.Utils {
                     // property.
                     LayerPropertyContainer p = property[nowLayer.ItemCode];
                     // 特殊アイテムの調整 (カメラコントローラー)
-                    if (nowLayer.SpecialItemType == SpecialItemType.カメラコントローラー || nowLayer.SpecialItemType == SpecialItemType.カメラコントローラー_レイキャスト式) {
+                    if (nowLayer.SpecialItemType == SpecialItemType.Camera || nowLayer.SpecialItemType == SpecialItemType.Light) {
                         // A camera controller adds its inverted camera matrix in place of the
                         // usual position, rotation and scale.
                         Matrix4D camera = CreateCameraMatrix(p.LayerProperty, width, null, nowLayer.GetParentMatrix3D());
@@ -115,7 +115,7 @@ namespace NiVE2.PresetPlugin.Utils {
                 }
                 // This flag is read on the next pass, for the layer one level up. Only the plain
                 // camera controller sets it, not the ray-cast type.
-                isParentIsCamara = nowLayer.SpecialItemType == SpecialItemType.カメラコントローラー;
+                isParentIsCamara = nowLayer.SpecialItemType == SpecialItemType.Camera;
                 nowLayer = nowLayer.ParentLayer;
             }
         }
@@ -132,7 +132,7 @@ namespace NiVE2.PresetPlugin.Utils {
                 if (nowLayer.HaveVideo || nowLayer.IsImage || nowLayer.IsSpecialItem) {
                     ReadOnlyDictionary<string, PropertyBase> p = nowLayer.GetLayerProperty(time);
                     // 特殊アイテムの調整 (カメラコントローラー)
-                    if (nowLayer.SpecialItemType == SpecialItemType.カメラコントローラー || nowLayer.SpecialItemType == SpecialItemType.カメラコントローラー_レイキャスト式) {
+                    if (nowLayer.SpecialItemType == SpecialItemType.Camera || nowLayer.SpecialItemType == SpecialItemType.Light) {
                         Matrix4D camera = CreateCameraMatrix(p, width, null, nowLayer.GetParentMatrix3D());
                         camera.Invert();
                         matrix.Multiple(camera);
@@ -174,7 +174,7 @@ namespace NiVE2.PresetPlugin.Utils {
                         }
                     }
                 }
-                isParentIsCamara = nowLayer.SpecialItemType == SpecialItemType.カメラコントローラー;
+                isParentIsCamara = nowLayer.SpecialItemType == SpecialItemType.Camera;
                 nowLayer = nowLayer.ParentLayer;
             }
         }
@@ -197,7 +197,7 @@ namespace NiVE2.PresetPlugin.Utils {
                     float rotate = (float)((RadianProperty)p.LayerProperty["Z回転"]).Angle;
                     PointF anchor = new PointF();
                     SizeF scale = new SizeF(100, 100);
-                    if (nowLayer.SpecialItemType != SpecialItemType.カメラコントローラー && nowLayer.SpecialItemType != SpecialItemType.カメラコントローラー_レイキャスト式) {
+                    if (nowLayer.SpecialItemType != SpecialItemType.Camera && nowLayer.SpecialItemType != SpecialItemType.Light) {
                         anchor = ((VertexProperty)p.LayerProperty["アンカーポイント"]).PointFValue;
                         scale = ((VertexProperty)p.LayerProperty["スケール"]).SizeFValue;
                     } else {

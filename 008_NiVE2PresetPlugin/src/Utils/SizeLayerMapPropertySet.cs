@@ -46,7 +46,7 @@ namespace NiVE2.PresetPlugin.Utils
         public override void InitializeDefaultProperty()
         {
             // The source starts at index 0 of the shared channel list.
-            SetProperty(new SelectableProperty(SourceName, 0, ReferenceData.ChannelData.UseChannel));
+            SetProperty(new SelectableProperty(SourceName, 0, ChannelData.UseChannel));
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using NiVE2.Utils;
-using NiVE2.Plugin.Resources;
-using NiVE2.Plugin.Data;
 
 namespace NiVE2.PresetPlugin.Utils
 {

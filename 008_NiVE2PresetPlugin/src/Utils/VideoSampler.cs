@@ -45,7 +45,7 @@ namespace NiVE2.PresetPlugin.Utils {
 		/// <param name="SampleTime">(実装していません)</param>
 		/// <param name="pSample">(実装していません)</param>
 		/// <returns>(実装していません)</returns>
-		public uint SampleCB(double SampleTime, Filter.IMediaSample pSample) {
+		public uint SampleCB(double SampleTime, IMediaSample pSample) {
 			return 0;
 		}
 

@@ -42,39 +42,29 @@ namespace NiVE2.Tests.CodeDom
 		{
 			string source = "using System; [assembly: NiVE2.Utils.TrackingMethodPermission] namespace NiVE2.T { public class E { public object Expression() { " + body + " } } }";
 			string path = Path.Combine(AssemblyGenerator.GetAssemblyPath(), AssemblyGenerator.GenerateName() + ".dll");
-			var result = AssemblyGenerator.Compile(source, path, new[] { Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "NiVE2.Utils.dll") }, true);
+			var result = AssemblyGenerator.Compile(source, path, new[] { typeof(ReferenceData).Assembly.Location }, true);
 			Assert.False(AssemblyGenerator.ErrorCheck(result), AssemblyGenerator.GetError(result));
 			return result;
 		}
 
+		/// <summary>
+		/// The assembly check trusts the program's own assembly, so it runs as in the program.
+		/// </summary>
 		[Fact]
 		public void ExpressionsCompileAndReflectionIsRefused()
+		{
+			InProgram.Run(GetType(), nameof(Expressions));
+		}
+
+		public static void Expressions()
 		{
 			var plain = Compile("return Math.Sqrt(16.0);");
 			object e = AssemblyGenerator.GetObject(plain, "NiVE2.T.E");
 			Assert.Equal(4.0, e.GetType().GetMethod("Expression").Invoke(e, null));
-			Assert.Equal(0, CheckRefuse(plain));
-			Assert.Equal(1 + (int)RefuseCause.AppliedRefuseAttribute, CheckRefuse(Compile("return typeof(string).GetMethods().Length;")));
-		}
+			Assert.Null(ExpressionAssembly.CheckRefuse(plain, "NiVE2.T.E", "NiVE2.T"));
 
-		/// <summary>
-		/// The check trusts the program's own assembly, so it runs as in the program: in an
-		/// application whose entry assembly calls it. Returns 0 when accepted, else 1 + the cause.
-		/// </summary>
-		private static int CheckRefuse(GeneratedAssembly expression)
-		{
-			string dir = System.AppDomain.CurrentDomain.BaseDirectory;
-			var param = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", Path.Combine(dir, "NiVE2.CodeDom.dll") }, Path.Combine(dir, "check.exe")) { GenerateExecutable = true };
-			new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(param, "class P { static int Main(string[] a) { var r = NiVE2.CodeDom.Expression.ExpressionAssembly.CheckRefuse(new NiVE2.CodeDom.GeneratedAssembly(null, null, a[0]), \"NiVE2.T.E\", \"NiVE2.T\"); return r == null ? 0 : 1 + (int)r.Cause; } }");
-			System.AppDomain domain = System.AppDomain.CreateDomain("check", null, new System.AppDomainSetup() { ApplicationBase = dir });
-			try
-			{
-				return domain.ExecuteAssembly(param.OutputAssembly, new[] { expression.AssemblyPath });
-			}
-			finally
-			{
-				System.AppDomain.Unload(domain);
-			}
+			var reflection = Compile("return typeof(string).GetMethods().Length;");
+			Assert.Equal(RefuseCause.AppliedRefuseAttribute, ExpressionAssembly.CheckRefuse(reflection, "NiVE2.T.E", "NiVE2.T").Cause);
 		}
 	}
 }

@@ -1,0 +1,641 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using NiVE2.Plugin.Interface;
+using NiVE2.Plugin.Controls;
+using NiVE2.Plugin.Utils;
+using NiVE2.Plugin.Property;
+
+namespace NiVE2.Core.Text
+{
+    /// <summary>
+    /// 文字の範囲を選ぶセレクタ
+    /// 開始・終了・オフセットは文字列全体に対する百分率で、その範囲の文字にアニメータを掛けます。
+    /// </summary>
+    [Serializable]
+    public class TextSelectorProperty : PropertySetBase
+    {
+        private NumberProperty start;
+        private NumberProperty end;
+        private NumberProperty offset;
+        private TextAnimatorAddableProperty animator;
+
+        public TextSelectorProperty(string name)
+            : base(name)
+        {
+        }
+
+        #region プロパティ
+
+        public override object Value
+        {
+            get { return Properties; }
+            set { Properties = (PropertyBase[])value; }
+        }
+
+        public override PropertyInterpolationType SupportInterpolationType
+        {
+            get { return PropertyInterpolationType.None; }
+        }
+
+        public NumberProperty Start
+        {
+            get { return start; }
+            set { start = value; }
+        }
+
+        public NumberProperty End
+        {
+            get { return end; }
+            set { end = value; }
+        }
+
+        public NumberProperty Offset
+        {
+            get { return offset; }
+            set { offset = value; }
+        }
+
+        public TextAnimatorAddableProperty Animator
+        {
+            get { return animator; }
+            set { animator = value; }
+        }
+
+        /// <summary>
+        /// The getter gives start, end, offset, animator in that order; the setter matches the
+        /// children by name and leaves a field whose name is missing as it is.
+        /// </summary>
+        public override PropertyBase[] Properties
+        {
+            get
+            {
+                return new PropertyBase[] { start, end, offset, animator };
+            }
+            set
+            {
+                var buf = Array.Find(value, x => "開始".Equals(x.PropertyName));
+                if (buf != null) start = (NumberProperty)buf;
+
+                buf = Array.Find(value, x => "終了".Equals(x.PropertyName));
+                if (buf != null) end = (NumberProperty)buf;
+
+                buf = Array.Find(value, x => "オフセット".Equals(x.PropertyName));
+                if (buf != null) offset = (NumberProperty)buf;
+
+                buf = Array.Find(value, x => "アニメータ".Equals(x.PropertyName));
+                if (buf != null) animator = (TextAnimatorAddableProperty)buf;
+            }
+        }
+
+        #endregion
+
+        #region メソッド
+
+        public override PropertyEditControlBase[] GetControl()
+        {
+            return new PropertyEditControlBase[] {
+                new NumberPropertyEditControl("開始", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("終了", 1, NumberPropertyEditControlType.Double),
+                new NumberPropertyEditControl("オフセット", 1, NumberPropertyEditControlType.Double),
+                new AddablePropertyEditControl("アニメータ", typeof(TextAnimatorAddableProperty))
+            };
+        }
+
+        public override void InitializeDefaultProperty()
+        {
+            start = new NumberProperty("開始", 0, 100, 0);
+            end = new NumberProperty("終了", 100, 100, 0);
+            offset = new NumberProperty("オフセット", 0, 100, -100);
+            animator = new TextAnimatorAddableProperty("アニメータ");
+        }
+
+        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
+        {
+            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
+            if (buf != null) return buf.Property.Copy();
+            else return keyFrame[0].Property.Copy();
+        }
+
+        public override PropertyBase Copy()
+        {
+            return new TextSelectorProperty(PropertyName)
+            {
+                PropertyLabelName = PropertyLabelName,
+                Properties = new PropertyBase[] { start.Copy(), end.Copy(), offset.Copy(), animator.Copy() }
+            };
+        }
+
+        public override PropertyBase PasteProperty(PropertyBase property)
+        {
+            if (property is TextSelectorProperty) return property;
+            else return null;
+        }
+
+        public override PropertyBase[] PasteProperty(PropertyBase[] property)
+        {
+            List<PropertyBase> output = new List<PropertyBase>();
+
+            for (int i = 0; i < property.Length; i++)
+            {
+                if (property[i] is TextSelectorProperty) output.Add(property[i]);
+            }
+
+            return output.ToArray();
+        }
+
+        /// <summary>
+        /// Compares the four children only.
+        /// </summary>
+        public override bool Equals(PropertyBase obj)
+        {
+            TextSelectorProperty p = obj as TextSelectorProperty;
+
+            return p != null && start.Equals(p.Start) && end.Equals(p.End) && offset.Equals(p.Offset) && animator.Equals(p.Animator);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is PropertyBase && Equals((PropertyBase)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+        /// <summary>
+        /// 文字に掛かる割合を返します。
+        /// 文字iは全n文字のうち[i/n, (i+1)/n]×100の区間を占め、[開始+オフセット, 終了+オフセット]と
+        /// 重なる長さの割合が0～1で返ります。
+        /// </summary>
+        /// <param name="index">何文字目か</param>
+        /// <param name="count">全文字数</param>
+        internal double GetWeight(int index, int count)
+        {
+            // For example, with 5 characters, start 20 and end 60 cover the 2nd and 3rd fully
+            // and no others; start 30 covers half of the 2nd.
+            double s = start.DoubleValue + offset.DoubleValue;
+            double e = end.DoubleValue + offset.DoubleValue;
+            double a = index * 100.0 / count;
+            double b = (index + 1) * 100.0 / count;
+
+            double covered = Math.Min(Math.Max(s, e), b) - Math.Max(Math.Min(s, e), a);
+            return covered > 0 ? covered / (b - a) : 0;
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// セレクタに追加できるアニメータの一覧
+    /// </summary>
+    [Serializable]
+    public class TextAnimatorAddableProperty : AddablePropertyBase
+    {
+        private static readonly Type[] propertyTypes;
+
+        private PropertySetBase[] properties;
+
+        static TextAnimatorAddableProperty()
+        {
+            propertyTypes = new Type[] {
+                typeof(AnchorPointAnimatorPropertySet),
+                typeof(ScaleAnimatorPropertySet),
+                typeof(RadianAnimatorPropertySet),
+                typeof(PositionAnimatorPropertySet),
+                typeof(TextColorAnimatorPropertySet),
+            };
+        }
+
+        public TextAnimatorAddableProperty(string name)
+            : base(name)
+        {
+        }
+
+        #region プロパティ
+
+        public override object Value
+        {
+            get { return properties; }
+            set { properties = (PropertySetBase[])value; }
+        }
+
+        public override PropertyInterpolationType SupportInterpolationType
+        {
+            get { return PropertyInterpolationType.None; }
+        }
+
+        public override Type[] PropertyTypes
+        {
+            get { return propertyTypes; }
+        }
+
+        public override PropertySetBase[] Properties
+        {
+            get { return properties; }
+            set { properties = value; }
+        }
+
+        #endregion
+
+        #region メソッド
+
+        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
+        {
+            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
+            if (buf != null) return buf.Property.Copy();
+            else return keyFrame[0].Property.Copy();
+        }
+
+        /// <summary>
+        /// Each animator is copied; a null list stays null.
+        /// </summary>
+        public override PropertyBase Copy()
+        {
+            TextAnimatorAddableProperty output = new TextAnimatorAddableProperty(PropertyName);
+
+            if (properties != null)
+            {
+                PropertySetBase[] buf = new PropertySetBase[properties.Length];
+
+                for (int i = 0; i < buf.Length; i++)
+                {
+                    buf[i] = (PropertySetBase)properties[i].Copy();
+                }
+
+                output.Properties = buf;
+            }
+
+            return output;
+        }
+
+        public override PropertyBase PasteProperty(PropertyBase property)
+        {
+            if (property is TextAnimatorAddableProperty) return property;
+            else return null;
+        }
+
+        public override PropertyBase[] PasteProperty(PropertyBase[] property)
+        {
+            List<PropertyBase> output = new List<PropertyBase>();
+
+            for (int i = 0; i < property.Length; i++)
+            {
+                if (property[i] is TextAnimatorAddableProperty) output.Add(property[i]);
+            }
+
+            return output.ToArray();
+        }
+
+        /// <summary>
+        /// Each animator is created under its fixed display name; an unlisted type gives null.
+        /// </summary>
+        public override PropertySetBase CreateProperty(Type propertyType)
+        {
+            if (propertyType == typeof(AnchorPointAnimatorPropertySet))
+            {
+                return new AnchorPointAnimatorPropertySet("アンカーポイント");
+            }
+            else if (propertyType == typeof(ScaleAnimatorPropertySet))
+            {
+                return new ScaleAnimatorPropertySet("スケール");
+            }
+            else if (propertyType == typeof(RadianAnimatorPropertySet))
+            {
+                return new RadianAnimatorPropertySet("回転");
+            }
+            else if (propertyType == typeof(PositionAnimatorPropertySet))
+            {
+                return new PositionAnimatorPropertySet("位置");
+            }
+            else if (propertyType == typeof(TextColorAnimatorPropertySet))
+            {
+                return new TextColorAnimatorPropertySet("文字色");
+            }
+            else
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Equal when the names match and both lists are null, or have the same length and equal
+        /// animators in the same order.
+        /// </summary>
+        public override bool Equals(PropertyBase obj)
+        {
+            TextAnimatorAddableProperty ap = obj as TextAnimatorAddableProperty;
+
+            if (ap == null || !PropertyName.Equals(ap.PropertyName)) return false;
+            if (properties == null || ap.Properties == null) return properties == null && ap.Properties == null;
+            if (properties.Length != ap.Properties.Length) return false;
+
+            for (int i = 0; i < properties.Length; i++)
+            {
+                if (!properties[i].Equals(ap.Properties[i])) return false;
+            }
+
+            return true;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is PropertyBase && Equals((PropertyBase)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+        #endregion
+    }
+
+    #region TextAnimatorのセットプロパティ
+
+    /// <summary>
+    /// 選ばれた文字のアンカーポイントをずらすアニメータ
+    /// </summary>
+    [Serializable]
+    public class AnchorPointAnimatorPropertySet : PropertySetBase
+    {
+        private VertexProperty p;
+
+        public AnchorPointAnimatorPropertySet(string name)
+            : base(name)
+        {
+        }
+
+        public override object Value
+        {
+            get { return new PropertyBase[] { p }; }
+            set { p = (VertexProperty)((PropertyBase[])value)[0]; }
+        }
+
+        public override PropertyInterpolationType SupportInterpolationType
+        {
+            get { return PropertyInterpolationType.None; }
+        }
+
+        public override PropertyBase[] Properties
+        {
+            get { return new PropertyBase[] { p }; }
+            set { p = (VertexProperty)value[0]; }
+        }
+
+        public VertexProperty AnchorPoint
+        {
+            get { return p; }
+            set { p = value; }
+        }
+
+        public override PropertyEditControlBase[] GetControl()
+        {
+            return new PropertyEditControlBase[] {
+                new VertexPropertyEditControl("アンカーポイント", 1, VertexPropertyEditControlType.PointFOrSizeF)
+            };
+        }
+
+        public override void InitializeDefaultProperty()
+        {
+            p = new VertexProperty("アンカーポイント", new PointF(0f, 0f), float.MaxValue, -float.MaxValue);
+        }
+
+        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
+        {
+            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
+            if (buf != null) return buf.Property.Copy();
+            else return keyFrame[0].Property.Copy();
+        }
+
+        public override PropertyBase Copy()
+        {
+            return new AnchorPointAnimatorPropertySet(PropertyName)
+            {
+                AnchorPoint = (VertexProperty)p.Copy()
+            };
+        }
+
+        public override PropertyBase PasteProperty(PropertyBase property)
+        {
+            if (property is AnchorPointAnimatorPropertySet) return property;
+            else return null;
+        }
+
+        public override PropertyBase[] PasteProperty(PropertyBase[] property)
+        {
+            return Array.FindAll(property, x => x is AnchorPointAnimatorPropertySet);
+        }
+
+        public override bool Equals(PropertyBase obj)
+        {
+            return obj is AnchorPointAnimatorPropertySet && p.Equals(((AnchorPointAnimatorPropertySet)obj).AnchorPoint);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is AnchorPointAnimatorPropertySet && Equals((PropertyBase)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return p.ToString();
+        }
+    }
+
+    /// <summary>
+    /// 選ばれた文字を拡大縮小するアニメータ（百分率）
+    /// </summary>
+    [Serializable]
+    public class ScaleAnimatorPropertySet : PropertySetBase
+    {
+        private VertexProperty p;
+
+        public ScaleAnimatorPropertySet(string name)
+            : base(name)
+        {
+        }
+
+        public override object Value
+        {
+            get { return new PropertyBase[] { p }; }
+            set { p = (VertexProperty)((PropertyBase[])value)[0]; }
+        }
+
+        public override PropertyInterpolationType SupportInterpolationType
+        {
+            get { return PropertyInterpolationType.None; }
+        }
+
+        public override PropertyBase[] Properties
+        {
+            get { return new PropertyBase[] { p }; }
+            set { p = (VertexProperty)value[0]; }
+        }
+
+        public VertexProperty Scale
+        {
+            get { return p; }
+            set { p = value; }
+        }
+
+        public override PropertyEditControlBase[] GetControl()
+        {
+            return new PropertyEditControlBase[] {
+                new VertexPropertyEditControl("スケール", 1, VertexPropertyEditControlType.PointFOrSizeF)
+            };
+        }
+
+        public override void InitializeDefaultProperty()
+        {
+            p = new VertexProperty("スケール", new PointF(100, 100), float.MaxValue, -float.MaxValue);
+        }
+
+        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
+        {
+            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
+            if (buf != null) return buf.Property.Copy();
+            else return keyFrame[0].Property.Copy();
+        }
+
+        public override PropertyBase Copy()
+        {
+            return new ScaleAnimatorPropertySet(PropertyName)
+            {
+                Scale = (VertexProperty)p.Copy()
+            };
+        }
+
+        public override PropertyBase PasteProperty(PropertyBase property)
+        {
+            if (property is ScaleAnimatorPropertySet) return property;
+            else return null;
+        }
+
+        public override PropertyBase[] PasteProperty(PropertyBase[] property)
+        {
+            return Array.FindAll(property, x => x is ScaleAnimatorPropertySet);
+        }
+
+        public override bool Equals(PropertyBase obj)
+        {
+            return obj is ScaleAnimatorPropertySet && p.Equals(((ScaleAnimatorPropertySet)obj).Scale);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is ScaleAnimatorPropertySet && Equals((PropertyBase)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return p.ToString();
+        }
+    }
+
+    /// <summary>
+    /// 選ばれた文字を回転するアニメータ
+    /// </summary>
+    [Serializable]
+    public class RadianAnimatorPropertySet : PropertySetBase
+    {
+        private RadianProperty p;
+
+        public RadianAnimatorPropertySet(string name)
+            : base(name)
+        {
+        }
+
+        public override object Value
+        {
+            get { return new PropertyBase[] { p }; }
+            set { p = (RadianProperty)((PropertyBase[])value)[0]; }
+        }
+
+        public override PropertyInterpolationType SupportInterpolationType
+        {
+            get { return PropertyInterpolationType.None; }
+        }
+
+        public override PropertyBase[] Properties
+        {
+            get { return new PropertyBase[] { p }; }
+            set { p = (RadianProperty)value[0]; }
+        }
+
+        public RadianProperty Radian
+        {
+            get { return p; }
+            set { p = value; }
+        }
+
+        public override PropertyEditControlBase[] GetControl()
+        {
+            return new PropertyEditControlBase[] { new RadianPropertyEditControl("回転") };
+        }
+
+        public override void InitializeDefaultProperty()
+        {
+            p = new RadianProperty("回転", 0, 0);
+        }
+
+        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
+        {
+            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
+            if (buf != null) return buf.Property.Copy();
+            else return keyFrame[0].Property.Copy();
+        }
+
+        public override PropertyBase Copy()
+        {
+            return new RadianAnimatorPropertySet(PropertyName)
+            {
+                Radian = (RadianProperty)p.Copy()
+            };
+        }
+
+        public override PropertyBase PasteProperty(PropertyBase property)
+        {
+            if (property is RadianAnimatorPropertySet) return property;
+            else return null;
+        }
+
+        public override PropertyBase[] PasteProperty(PropertyBase[] property)
+        {
+            return Array.FindAll(property, x => x is RadianAnimatorPropertySet);
+        }
+
+        public override bool Equals(PropertyBase obj)
+        {
+            return obj is RadianAnimatorPropertySet && p.Equals(((RadianAnimatorPropertySet)obj).Radian);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is RadianAnimatorPropertySet && Equals((PropertyBase)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return p.ToString();
+        }
+    }
+
+    #endregion
+}
