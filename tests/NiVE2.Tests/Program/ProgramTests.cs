@@ -1,0 +1,132 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using NiVE2.Core;
+using NiVE2.Core.Input;
+using NiVE2.Data;
+using NiVE2.Plugin.Interface;
+using NiVE2.Plugin.Property;
+using NiVE2.Tests.Core;
+using Xunit;
+
+namespace NiVE2.Tests.Program
+{
+	/// <summary>
+	/// The program's commands, run through its Main on a project made through Core.
+	/// </summary>
+	public class ProgramTests
+	{
+		private static string Folder()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		/// <summary>
+		/// Saves a project with a composition "comp" holding a red solid "solid".
+		/// </summary>
+		private static string MakeProject(string dir)
+		{
+			var project = new Project();
+			ICompositionProperty comp = CoreTests.NewComposition(project);
+			comp.AddLayer(project.Input.AddInput(new ColorImageInput(Color.Red, new Size(16, 16)))[0], "solid");
+			string file = Path.Combine(dir, "p.nvp2");
+			DataController.SaveData(project.SaveData(dir), file);
+			return file;
+		}
+
+		private static int Main(out string output, params string[] args)
+		{
+			var writer = new StringWriter();
+			Console.SetOut(writer);
+			int code = NiVE2.Program.Main(args);
+			output = writer.ToString();
+			return code;
+		}
+
+		[Fact]
+		public void ListsThePlugins()
+		{
+			InProgram.Run(GetType(), nameof(List));
+		}
+
+		public static void List()
+		{
+			string output;
+			Assert.Equal(0, Main(out output));
+			Assert.Contains("(NiVE2.PresetPlugin.Effect.GaussianBlur)", output);
+			Assert.Contains("(NiVE2.PresetPlugin.Renderer.StandardRenderer)", output);
+			Assert.Contains("(NiVE2.PresetPlugin.Output.SequentialImageOutput)", output);
+		}
+
+		[Fact]
+		public void OpensSavesAndExports()
+		{
+			InProgram.Run(GetType(), nameof(SaveAndExport));
+		}
+
+		public static void SaveAndExport()
+		{
+			string dir = Folder(), output;
+			string saved = Path.Combine(dir, "saved.nvp2");
+			Assert.Equal(0, Main(out output, MakeProject(dir), "-save", saved));
+			Assert.Equal(0, Main(out output, saved, "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "frame.png"), "0", "0.05"));
+			string[] frames = Directory.GetFiles(dir, "frame*.png");
+			Assert.Equal(2, frames.Length);
+			using (var image = new Bitmap(frames[0]))
+				Assert.Equal(Color.Red.ToArgb(), image.GetPixel(32, 24).ToArgb());
+		}
+
+		[Fact]
+		public void AWrongNameStopsWithCode1()
+		{
+			InProgram.Run(GetType(), nameof(WrongName));
+		}
+
+		public static void WrongName()
+		{
+			string dir = Folder(), output;
+			string project = MakeProject(dir);
+			Assert.Equal(1, Main(out output, project, "-export", "nothing", "SequentialImageOutput", Path.Combine(dir, "f.png")));
+			Assert.Contains("nothing", output);
+			Assert.Equal(1, Main(out output, project, "-edit", "comp", "nothing"));
+			Assert.Equal(1, Main(out output, Path.Combine(dir, "missing.nvp2")));
+		}
+
+		[Fact]
+		public void TheEditWindowSetsAPropertyAndTheSettingWindowsOpen()
+		{
+			InProgram.Run(GetType(), nameof(EditAndSetting));
+		}
+
+		public static void EditAndSetting()
+		{
+			string dir = Folder(), output;
+			string saved = Path.Combine(dir, "edited.nvp2");
+			bool edited = false, setting = false;
+			Application.Idle += (s, e) =>
+			{
+				foreach (Form form in Application.OpenForms)
+				{
+					var window = form as NiVE2.PropertyWindow;
+					if (window != null && !edited)
+					{
+						edited = true;
+						var panel = (NiVE2.PropertyWindow.PropertyPanel)window.Controls[0].Controls[1];
+						panel.SetProperty(new NumberProperty("不透明度", 40, 100, 0), false);
+					}
+					else if (window == null)
+						setting = true;
+					form.Close();
+					return;
+				}
+			};
+			Assert.Equal(0, Main(out output, MakeProject(dir), "-edit", "comp", "solid", "-setting", "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "f.png"), "0", "0", "-save", saved));
+			Assert.True(edited && setting);
+			var layer = DataController.LoadData(saved).Composition[0].Layer[0];
+			Assert.Equal(40, ((NumberProperty)layer.LayerMaterial.DefaultProperty["不透明度"]).DoubleValue);
+		}
+	}
+}
