@@ -13,40 +13,6 @@ namespace NiVE2.Tests.Shape
 {
 	public class ShapeTests
 	{
-		/// <summary>
-		/// Only the size and preview rate are read by ShapeInput.
-		/// </summary>
-		private class Comp : IComposition
-		{
-			public Size Size => new Size(200, 200);
-			public double ResolutionRate => 1;
-			public int ItemCode => throw new NotSupportedException();
-			public int Count => throw new NotSupportedException();
-			public int MotionBlurSampling => throw new NotSupportedException();
-			public double Length => throw new NotSupportedException();
-			public double FrameRate => throw new NotSupportedException();
-			public double ShutterAngle => throw new NotSupportedException();
-			public double ShutterPhase => throw new NotSupportedException();
-			public bool KeepFrameRate => throw new NotSupportedException();
-			public bool EnableMotionBlur => throw new NotSupportedException();
-			public bool EnableFrameBlend => throw new NotSupportedException();
-			public CompositionSetting Setting => throw new NotSupportedException();
-			public CompositionState State => throw new NotSupportedException();
-			public event EventHandler CompositionStateChanged { add { } remove { } }
-			public event EventHandler LayerCountChanged { add { } remove { } }
-			public ILayer[] GetLayer() => throw new NotSupportedException();
-			public ILayer GetActiveCamera() => throw new NotSupportedException();
-			public ILayer GetActiveCamera(double time) => throw new NotSupportedException();
-			public ReadOnlyDictionary<string, PropertyBase> GetDefaultCameraProperty() => throw new NotSupportedException();
-			public double GetFieldOfView(double zoom) => throw new NotSupportedException();
-			public double GetFieldOfView(double zoom, bool vertical) => throw new NotSupportedException();
-			public double GetSampleTime(double time, int sample) => throw new NotSupportedException();
-			public Roi GetRoi(ILayer layer, double time, LayerPropertyContainer property) => throw new NotSupportedException();
-			public EffectedNBitmap GetEffectedImage(ILayer layer, double time, LayerPropertyContainer property) => throw new NotSupportedException();
-			public NBitmap RenderingImage(double time) => throw new NotSupportedException();
-			public byte[] RenderingAudio(double time, double length) => throw new NotSupportedException();
-			public bool CheckAudio() => throw new NotSupportedException();
-		}
 
 		/// <summary>
 		/// Adds a set the way the addable row does: CreateProperty, then InitializeDefaultProperty.
@@ -130,7 +96,7 @@ namespace NiVE2.Tests.Shape
 			var property = new System.Collections.Generic.Dictionary<string, PropertyBase>();
 			property.Add("コンテンツ", Contents());
 
-			using (NBitmap image = child.GetImage(0, new Comp(), new ReadOnlyDictionary<string, PropertyBase>(property)))
+			using (NBitmap image = child.GetImage(0, new FixedComposition(new Size(200, 200)), new ReadOnlyDictionary<string, PropertyBase>(property)))
 			{
 				Assert.Equal(new Size(200, 200), image.Size);
 				Assert.Equal(Color.Red.ToArgb(), Pixel(image, 50, 50).ToArgb());

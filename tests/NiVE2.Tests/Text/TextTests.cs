@@ -40,7 +40,7 @@ namespace NiVE2.Tests.Text
 				selector.Animator.Properties = new PropertySetBase[] { move };
 				selectors.Properties = new PropertySetBase[] { selector };
 			}
-			return child.GetImage(0, new Composition(), new ReadOnlyDictionary<string, PropertyBase>(props));
+			return child.GetImage(0, new FixedComposition(new Size(640, 480)), new ReadOnlyDictionary<string, PropertyBase>(props));
 		}
 
 		/// <summary>
@@ -86,38 +86,6 @@ namespace NiVE2.Tests.Text
 		{
 			Assert.Equal(Render(20, 60, 0).GetData(), Render(0, 40, 20).GetData());
 			Assert.NotEqual(Render(20, 60, 0).GetData(), Render(0, 40, 0).GetData());
-		}
-
-		private class Composition : IComposition
-		{
-			public double ResolutionRate => 1.0;
-			public int ItemCode => throw new NotSupportedException();
-			public int Count => throw new NotSupportedException();
-			public int MotionBlurSampling => throw new NotSupportedException();
-			public double Length => throw new NotSupportedException();
-			public double FrameRate => throw new NotSupportedException();
-			public double ShutterAngle => throw new NotSupportedException();
-			public double ShutterPhase => throw new NotSupportedException();
-			public bool KeepFrameRate => throw new NotSupportedException();
-			public bool EnableMotionBlur => throw new NotSupportedException();
-			public bool EnableFrameBlend => throw new NotSupportedException();
-			public Size Size => throw new NotSupportedException();
-			public CompositionSetting Setting => throw new NotSupportedException();
-			public CompositionState State => throw new NotSupportedException();
-			public event EventHandler CompositionStateChanged { add { } remove { } }
-			public event EventHandler LayerCountChanged { add { } remove { } }
-			public ILayer[] GetLayer() => throw new NotSupportedException();
-			public ILayer GetActiveCamera() => throw new NotSupportedException();
-			public ILayer GetActiveCamera(double time) => throw new NotSupportedException();
-			public ReadOnlyDictionary<string, PropertyBase> GetDefaultCameraProperty() => throw new NotSupportedException();
-			public double GetFieldOfView(double zoom) => throw new NotSupportedException();
-			public double GetFieldOfView(double zoom, bool vertical) => throw new NotSupportedException();
-			public double GetSampleTime(double time, int sample) => throw new NotSupportedException();
-			public Roi GetRoi(ILayer layer, double time, LayerPropertyContainer property) => throw new NotSupportedException();
-			public EffectedNBitmap GetEffectedImage(ILayer layer, double time, LayerPropertyContainer property) => throw new NotSupportedException();
-			public NBitmap RenderingImage(double time) => throw new NotSupportedException();
-			public byte[] RenderingAudio(double time, double length) => throw new NotSupportedException();
-			public bool CheckAudio() => throw new NotSupportedException();
 		}
 	}
 }
