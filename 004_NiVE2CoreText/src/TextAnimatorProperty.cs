@@ -13,84 +13,41 @@ namespace NiVE2.Core.Text
     /// 開始・終了・オフセットは文字列全体に対する百分率で、その範囲の文字にアニメータを掛けます。
     /// </summary>
     [Serializable]
-    public class TextSelectorProperty : PropertySetBase
+    public class TextSelectorProperty : PluginPropertySetBase
     {
-        private NumberProperty start;
-        private NumberProperty end;
-        private NumberProperty offset;
-        private TextAnimatorAddableProperty animator;
-
         public TextSelectorProperty(string name)
-            : base(name)
+            : base(name, new string[] { "開始", "終了", "オフセット", "アニメータ" }, typeof(TextSelectorProperty))
         {
-        }
-
-        #region プロパティ
-
-        public override object Value
-        {
-            get { return Properties; }
-            set { Properties = (PropertyBase[])value; }
-        }
-
-        public override PropertyInterpolationType SupportInterpolationType
-        {
-            get { return PropertyInterpolationType.None; }
         }
 
         public NumberProperty Start
         {
-            get { return start; }
-            set { start = value; }
+            get { return (NumberProperty)GetProperty("開始"); }
+            set { SetProperty(value); }
         }
 
         public NumberProperty End
         {
-            get { return end; }
-            set { end = value; }
+            get { return (NumberProperty)GetProperty("終了"); }
+            set { SetProperty(value); }
         }
 
         public NumberProperty Offset
         {
-            get { return offset; }
-            set { offset = value; }
+            get { return (NumberProperty)GetProperty("オフセット"); }
+            set { SetProperty(value); }
         }
 
         public TextAnimatorAddableProperty Animator
         {
-            get { return animator; }
-            set { animator = value; }
+            get { return (TextAnimatorAddableProperty)GetProperty("アニメータ"); }
+            set { SetProperty(value); }
         }
 
-        /// <summary>
-        /// The getter gives start, end, offset, animator in that order; the setter matches the
-        /// children by name and leaves a field whose name is missing as it is.
-        /// </summary>
-        public override PropertyBase[] Properties
+        protected override PluginPropertySetBase CreateCopyProperty()
         {
-            get
-            {
-                return new PropertyBase[] { start, end, offset, animator };
-            }
-            set
-            {
-                var buf = Array.Find(value, x => "開始".Equals(x.PropertyName));
-                if (buf != null) start = (NumberProperty)buf;
-
-                buf = Array.Find(value, x => "終了".Equals(x.PropertyName));
-                if (buf != null) end = (NumberProperty)buf;
-
-                buf = Array.Find(value, x => "オフセット".Equals(x.PropertyName));
-                if (buf != null) offset = (NumberProperty)buf;
-
-                buf = Array.Find(value, x => "アニメータ".Equals(x.PropertyName));
-                if (buf != null) animator = (TextAnimatorAddableProperty)buf;
-            }
+            return new TextSelectorProperty(PropertyName);
         }
-
-        #endregion
-
-        #region メソッド
 
         public override PropertyEditControlBase[] GetControl()
         {
@@ -104,64 +61,10 @@ namespace NiVE2.Core.Text
 
         public override void InitializeDefaultProperty()
         {
-            start = new NumberProperty("開始", 0, 100, 0);
-            end = new NumberProperty("終了", 100, 100, 0);
-            offset = new NumberProperty("オフセット", 0, 100, -100);
-            animator = new TextAnimatorAddableProperty("アニメータ");
-        }
-
-        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
-        {
-            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
-            if (buf != null) return buf.Property.Copy();
-            else return keyFrame[0].Property.Copy();
-        }
-
-        public override PropertyBase Copy()
-        {
-            return new TextSelectorProperty(PropertyName)
-            {
-                PropertyLabelName = PropertyLabelName,
-                Properties = new PropertyBase[] { start.Copy(), end.Copy(), offset.Copy(), animator.Copy() }
-            };
-        }
-
-        public override PropertyBase PasteProperty(PropertyBase property)
-        {
-            if (property is TextSelectorProperty) return property;
-            else return null;
-        }
-
-        public override PropertyBase[] PasteProperty(PropertyBase[] property)
-        {
-            List<PropertyBase> output = new List<PropertyBase>();
-
-            for (int i = 0; i < property.Length; i++)
-            {
-                if (property[i] is TextSelectorProperty) output.Add(property[i]);
-            }
-
-            return output.ToArray();
-        }
-
-        /// <summary>
-        /// Compares the four children only.
-        /// </summary>
-        public override bool Equals(PropertyBase obj)
-        {
-            TextSelectorProperty p = obj as TextSelectorProperty;
-
-            return p != null && start.Equals(p.Start) && end.Equals(p.End) && offset.Equals(p.Offset) && animator.Equals(p.Animator);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is PropertyBase && Equals((PropertyBase)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return base.GetHashCode();
+            SetProperty(new NumberProperty("開始", 0, 100, 0));
+            SetProperty(new NumberProperty("終了", 100, 100, 0));
+            SetProperty(new NumberProperty("オフセット", 0, 100, -100));
+            SetProperty(new TextAnimatorAddableProperty("アニメータ"));
         }
 
         /// <summary>
@@ -175,8 +78,8 @@ namespace NiVE2.Core.Text
         {
             // For example, with 5 characters, start 20 and end 60 cover the 2nd and 3rd fully
             // and no others; start 30 covers half of the 2nd.
-            double s = start.DoubleValue + offset.DoubleValue;
-            double e = end.DoubleValue + offset.DoubleValue;
+            double s = Start.DoubleValue + Offset.DoubleValue;
+            double e = End.DoubleValue + Offset.DoubleValue;
             double a = index * 100.0 / count;
             double b = (index + 1) * 100.0 / count;
 
@@ -184,7 +87,6 @@ namespace NiVE2.Core.Text
             return covered > 0 ? covered / (b - a) : 0;
         }
 
-        #endregion
     }
 
     /// <summary>
@@ -358,94 +260,32 @@ namespace NiVE2.Core.Text
     /// 選ばれた文字のアンカーポイントをずらすアニメータ
     /// </summary>
     [Serializable]
-    public class AnchorPointAnimatorPropertySet : PropertySetBase
+    public class AnchorPointAnimatorPropertySet : PluginPropertySetBase
     {
-        private VertexProperty p;
-
         public AnchorPointAnimatorPropertySet(string name)
-            : base(name)
+            : base(name, new string[] { "アンカーポイント" }, typeof(AnchorPointAnimatorPropertySet))
         {
-        }
-
-        public override object Value
-        {
-            get { return new PropertyBase[] { p }; }
-            set { p = (VertexProperty)((PropertyBase[])value)[0]; }
-        }
-
-        public override PropertyInterpolationType SupportInterpolationType
-        {
-            get { return PropertyInterpolationType.None; }
-        }
-
-        public override PropertyBase[] Properties
-        {
-            get { return new PropertyBase[] { p }; }
-            set { p = (VertexProperty)value[0]; }
         }
 
         public VertexProperty AnchorPoint
         {
-            get { return p; }
-            set { p = value; }
+            get { return (VertexProperty)GetProperty("アンカーポイント"); }
+            set { SetProperty(value); }
+        }
+
+        protected override PluginPropertySetBase CreateCopyProperty()
+        {
+            return new AnchorPointAnimatorPropertySet(PropertyName);
         }
 
         public override PropertyEditControlBase[] GetControl()
         {
-            return new PropertyEditControlBase[] {
-                new VertexPropertyEditControl("アンカーポイント", 1, VertexPropertyEditControlType.PointFOrSizeF)
-            };
+            return new PropertyEditControlBase[] { new VertexPropertyEditControl("アンカーポイント", 1, VertexPropertyEditControlType.PointFOrSizeF) };
         }
 
         public override void InitializeDefaultProperty()
         {
-            p = new VertexProperty("アンカーポイント", new PointF(0f, 0f), float.MaxValue, -float.MaxValue);
-        }
-
-        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
-        {
-            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
-            if (buf != null) return buf.Property.Copy();
-            else return keyFrame[0].Property.Copy();
-        }
-
-        public override PropertyBase Copy()
-        {
-            return new AnchorPointAnimatorPropertySet(PropertyName)
-            {
-                AnchorPoint = (VertexProperty)p.Copy()
-            };
-        }
-
-        public override PropertyBase PasteProperty(PropertyBase property)
-        {
-            if (property is AnchorPointAnimatorPropertySet) return property;
-            else return null;
-        }
-
-        public override PropertyBase[] PasteProperty(PropertyBase[] property)
-        {
-            return Array.FindAll(property, x => x is AnchorPointAnimatorPropertySet);
-        }
-
-        public override bool Equals(PropertyBase obj)
-        {
-            return obj is AnchorPointAnimatorPropertySet && p.Equals(((AnchorPointAnimatorPropertySet)obj).AnchorPoint);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is AnchorPointAnimatorPropertySet && Equals((PropertyBase)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return base.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return p.ToString();
+            SetProperty(new VertexProperty("アンカーポイント", new PointF(0f, 0f), float.MaxValue, -float.MaxValue));
         }
     }
 
@@ -453,94 +293,32 @@ namespace NiVE2.Core.Text
     /// 選ばれた文字を拡大縮小するアニメータ（百分率）
     /// </summary>
     [Serializable]
-    public class ScaleAnimatorPropertySet : PropertySetBase
+    public class ScaleAnimatorPropertySet : PluginPropertySetBase
     {
-        private VertexProperty p;
-
         public ScaleAnimatorPropertySet(string name)
-            : base(name)
+            : base(name, new string[] { "スケール" }, typeof(ScaleAnimatorPropertySet))
         {
-        }
-
-        public override object Value
-        {
-            get { return new PropertyBase[] { p }; }
-            set { p = (VertexProperty)((PropertyBase[])value)[0]; }
-        }
-
-        public override PropertyInterpolationType SupportInterpolationType
-        {
-            get { return PropertyInterpolationType.None; }
-        }
-
-        public override PropertyBase[] Properties
-        {
-            get { return new PropertyBase[] { p }; }
-            set { p = (VertexProperty)value[0]; }
         }
 
         public VertexProperty Scale
         {
-            get { return p; }
-            set { p = value; }
+            get { return (VertexProperty)GetProperty("スケール"); }
+            set { SetProperty(value); }
+        }
+
+        protected override PluginPropertySetBase CreateCopyProperty()
+        {
+            return new ScaleAnimatorPropertySet(PropertyName);
         }
 
         public override PropertyEditControlBase[] GetControl()
         {
-            return new PropertyEditControlBase[] {
-                new VertexPropertyEditControl("スケール", 1, VertexPropertyEditControlType.PointFOrSizeF)
-            };
+            return new PropertyEditControlBase[] { new VertexPropertyEditControl("スケール", 1, VertexPropertyEditControlType.PointFOrSizeF) };
         }
 
         public override void InitializeDefaultProperty()
         {
-            p = new VertexProperty("スケール", new PointF(100, 100), float.MaxValue, -float.MaxValue);
-        }
-
-        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
-        {
-            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
-            if (buf != null) return buf.Property.Copy();
-            else return keyFrame[0].Property.Copy();
-        }
-
-        public override PropertyBase Copy()
-        {
-            return new ScaleAnimatorPropertySet(PropertyName)
-            {
-                Scale = (VertexProperty)p.Copy()
-            };
-        }
-
-        public override PropertyBase PasteProperty(PropertyBase property)
-        {
-            if (property is ScaleAnimatorPropertySet) return property;
-            else return null;
-        }
-
-        public override PropertyBase[] PasteProperty(PropertyBase[] property)
-        {
-            return Array.FindAll(property, x => x is ScaleAnimatorPropertySet);
-        }
-
-        public override bool Equals(PropertyBase obj)
-        {
-            return obj is ScaleAnimatorPropertySet && p.Equals(((ScaleAnimatorPropertySet)obj).Scale);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is ScaleAnimatorPropertySet && Equals((PropertyBase)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return base.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return p.ToString();
+            SetProperty(new VertexProperty("スケール", new PointF(100, 100), float.MaxValue, -float.MaxValue));
         }
     }
 
@@ -548,36 +326,22 @@ namespace NiVE2.Core.Text
     /// 選ばれた文字を回転するアニメータ
     /// </summary>
     [Serializable]
-    public class RadianAnimatorPropertySet : PropertySetBase
+    public class RadianAnimatorPropertySet : PluginPropertySetBase
     {
-        private RadianProperty p;
-
         public RadianAnimatorPropertySet(string name)
-            : base(name)
+            : base(name, new string[] { "回転" }, typeof(RadianAnimatorPropertySet))
         {
-        }
-
-        public override object Value
-        {
-            get { return new PropertyBase[] { p }; }
-            set { p = (RadianProperty)((PropertyBase[])value)[0]; }
-        }
-
-        public override PropertyInterpolationType SupportInterpolationType
-        {
-            get { return PropertyInterpolationType.None; }
-        }
-
-        public override PropertyBase[] Properties
-        {
-            get { return new PropertyBase[] { p }; }
-            set { p = (RadianProperty)value[0]; }
         }
 
         public RadianProperty Radian
         {
-            get { return p; }
-            set { p = value; }
+            get { return (RadianProperty)GetProperty("回転"); }
+            set { SetProperty(value); }
+        }
+
+        protected override PluginPropertySetBase CreateCopyProperty()
+        {
+            return new RadianAnimatorPropertySet(PropertyName);
         }
 
         public override PropertyEditControlBase[] GetControl()
@@ -587,53 +351,7 @@ namespace NiVE2.Core.Text
 
         public override void InitializeDefaultProperty()
         {
-            p = new RadianProperty("回転", 0, 0);
-        }
-
-        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
-        {
-            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
-            if (buf != null) return buf.Property.Copy();
-            else return keyFrame[0].Property.Copy();
-        }
-
-        public override PropertyBase Copy()
-        {
-            return new RadianAnimatorPropertySet(PropertyName)
-            {
-                Radian = (RadianProperty)p.Copy()
-            };
-        }
-
-        public override PropertyBase PasteProperty(PropertyBase property)
-        {
-            if (property is RadianAnimatorPropertySet) return property;
-            else return null;
-        }
-
-        public override PropertyBase[] PasteProperty(PropertyBase[] property)
-        {
-            return Array.FindAll(property, x => x is RadianAnimatorPropertySet);
-        }
-
-        public override bool Equals(PropertyBase obj)
-        {
-            return obj is RadianAnimatorPropertySet && p.Equals(((RadianAnimatorPropertySet)obj).Radian);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is RadianAnimatorPropertySet && Equals((PropertyBase)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return base.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return p.ToString();
+            SetProperty(new RadianProperty("回転", 0, 0));
         }
     }
 

@@ -26,6 +26,9 @@ namespace NiVE2.Tests.Utils
 
 		public CacheTests()
 		{
+			// Temporary buffers of earlier tests count against the budget until they are collected.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 			CacheManager.Manager.Setting = new CacheSetting() { MaxCacheSize = 1000, SwapPath = swap };
 		}
 
