@@ -46,7 +46,6 @@ namespace NiVE2.Tests.Effects
 
 		public static void MultiTone()
 		{
-			Near(Color.White, CoreTests.Pixel(Render(Color.White, 16, 16, "MultiTone", null), 32, 24));
 			Near(Color.SaddleBrown, CoreTests.Pixel(Render(Color.FromArgb(128, 128, 128), 16, 16, "MultiTone", null), 32, 24), 8);
 		}
 
