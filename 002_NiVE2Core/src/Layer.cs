@@ -2769,7 +2769,8 @@ namespace NiVE2.Core
 					if (this.inputChild.HaveVideo || this.inputChild.IsImage)
 					{
 						PropertyBase[] vp = this.rendererBase.GetDefaultProperty();
-						var size = this.inputChild.GetMedaiInfo().Size;
+						// A source without a size of its own (a shape) draws at the composition's size.
+						var size = this.inputChild.GetMedaiInfo().Size.IsEmpty ? cs : this.inputChild.GetMedaiInfo().Size;
 						// The 7 fixed transform and opacity properties come first, followed by the
 						// renderer's own defaults.
 						prop = new PropertyBase[7 + vp.Length];
