@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using NiVE2.CodeDom;
+using NiVE2.CodeDom.Automation;
 using NiVE2.Core;
 using NiVE2.Data;
 using NiVE2.Data.Project;
+using NiVE2.Data.UI;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Utils;
 using NiVE2.Utils;
@@ -17,8 +21,9 @@ namespace NiVE2
 	/// The program's start: loads the plug-ins, opens or makes a project and runs the commands of its
 	/// command line in order.
 	///   NiVE2.exe                      lists the plug-ins
-	///   NiVE2.exe [PROJECT] COMMAND... -edit COMPOSITION LAYER [TIME], -setting,
+	///   NiVE2.exe [PROJECT] COMMAND... -run SCRIPT.cs, -edit COMPOSITION LAYER [TIME], -setting,
 	///                                  -export COMPOSITION OUTPUT FILE [START END], -save FILE
+	/// The project's item tree (its UI data) is read on open and saved with it.
 	/// </summary>
 	public static class Program
 	{
@@ -47,6 +52,7 @@ namespace NiVE2
 			}
 
 			Project project = new Project();
+			UIData ui = new UIData() { Composition = new CompositionUIData[0], Item = new ItemUIData() { Items = new ItemElementUIData[0], Removed = new ItemElementUIData[0], Directories = new ItemDirectoryUIData[0] } };
 			project.RequestFindFile += (s, e) => Console.WriteLine("Not found: " + e.FileName);
 			try
 			{
@@ -57,6 +63,8 @@ namespace NiVE2
 					if (data == null)
 						throw new NotFoundException("Project not read: " + args[0]);
 					project.LoadData(data, Path.GetDirectoryName(Path.GetFullPath(args[0])));
+					if (data.UIData != null)
+						ui = (UIData)DataController.Deserialize(data.UIData.SerializedData);
 					i = 1;
 				}
 				bool setting = false;
@@ -64,6 +72,10 @@ namespace NiVE2
 				{
 					switch (args[i])
 					{
+						case "-run":
+							if (!Run(project, ui, args[++i]))
+								return 1;
+							break;
 						case "-edit":
 							{
 								ICompositionProperty comp = FindComposition(project, args[++i]);
@@ -101,7 +113,9 @@ namespace NiVE2
 						case "-save":
 							{
 								string file = Path.GetFullPath(args[++i]);
-								DataController.SaveData(project.SaveData(Path.GetDirectoryName(file)), file);
+								ProjectData data = project.SaveData(Path.GetDirectoryName(file));
+								data.UIData = new DataBox() { DataVersion = DataController.NewestUIDataVersion, SerializedData = DataController.Serialize(ui, DataController.NewestUIDataVersion) };
+								DataController.SaveData(data, file);
 							}
 							break;
 						default:
@@ -119,6 +133,31 @@ namespace NiVE2
 				project.Dispose();
 			}
 			return 0;
+		}
+
+		/// <summary>
+		/// Compiles the C# file against the program's own assemblies and calls Execute of its
+		/// IAutomation class with a manager over the project; false, with the compiler's errors
+		/// printed, when it does not compile.
+		/// </summary>
+		private static bool Run(Project project, UIData ui, string file)
+		{
+			if (!File.Exists(file))
+				throw new NotFoundException("Script not found: " + file);
+			List<string> reference = new List<string>() { "System.dll", "System.Drawing.dll" };
+			reference.AddRange(Directory.GetFiles(Application.StartupPath, "NiVE2.*.dll"));
+			GeneratedAssembly asm = AssemblyGenerator.Compile(File.ReadAllText(file), Path.Combine(AssemblyGenerator.GetAssemblyPath(), "NiVE2." + AssemblyGenerator.GenerateName() + ".dll"), reference.ToArray(), false);
+			if (AssemblyGenerator.ErrorCheck(asm))
+			{
+				Console.WriteLine(file + ":");
+				Console.WriteLine(AssemblyGenerator.GetError(asm));
+				return false;
+			}
+			Type type = Array.Find(Assembly.LoadFile(asm.AssemblyPath).GetTypes(), x => typeof(IAutomation).IsAssignableFrom(x));
+			if (type == null)
+				throw new NotFoundException("No IAutomation class: " + file);
+			((IAutomation)AssemblyGenerator.GetObject(asm, type.FullName)).Execute(new AutomationManager(project, ui));
+			return true;
 		}
 
 		private static void ListPlugins()

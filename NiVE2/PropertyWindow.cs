@@ -16,7 +16,7 @@ namespace NiVE2
 	{
 		/// <summary>
 		/// A group of rows that takes their edits: a keyframe at the window's time where the
-		/// property has keyframes, else the property's default.
+		/// property has keyframes or its make-keyframe switch is on, else the property's default.
 		/// </summary>
 		public class PropertyPanel : FlowLayoutPanel, IPropertyControlContainer
 		{
@@ -46,7 +46,7 @@ namespace NiVE2
 					PropertyEditControlBase row = c as PropertyEditControlBase;
 					if (row != null && row.Manager != null && row.PropertyName == property.PropertyName)
 					{
-						if (makeKeyFrame)
+						if (makeKeyFrame || row.Manager.MakeKeyFrame)
 							row.Manager.Add(new KeyFrame(this.time, property, PropertyInterpolationType.Liner));
 						else
 							row.Manager.DefaultProperty = property;

@@ -26,6 +26,8 @@ namespace NiVE2.Core
 
 		private bool loading;
 
+		private bool makeKeyFrame;
+
 		/// <summary>
 		/// Raised when the default, a keyframe or the script changes, once at EndLoad after a load.
 		/// </summary>
@@ -134,6 +136,21 @@ namespace NiVE2.Core
 			{
 				this.defaultProperty = value;
 				OnPropertyChanged();
+			}
+		}
+
+		/// <summary>
+		/// On once switched on or while the property has keyframes; switched off, the keyframes go
+		/// and the property is its default again.
+		/// </summary>
+		public bool MakeKeyFrame
+		{
+			get { return this.makeKeyFrame || this.keyFrames.Count > 0; }
+			set
+			{
+				this.makeKeyFrame = value;
+				if (!value)
+					ClearKeyFrame();
 			}
 		}
 

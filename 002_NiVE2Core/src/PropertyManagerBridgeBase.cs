@@ -113,6 +113,22 @@ namespace NiVE2.Core
 			}
 		}
 
+		public bool MakeKeyFrame
+		{
+			get
+			{
+				IPropertyManager pm = m.FindManager(code , name);
+				return pm != null && pm.MakeKeyFrame;
+			}
+			set
+			{
+				IPropertyManager pm = m.FindManager(code , name);
+				if(pm != null){
+					pm.MakeKeyFrame = value;
+				}
+			}
+		}
+
 		public IPropertyScriptManager ScriptManager
 		{
 			get{

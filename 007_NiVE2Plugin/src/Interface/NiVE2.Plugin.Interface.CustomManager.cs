@@ -43,6 +43,11 @@ namespace NiVE2.Plugin.Interface
         PropertyBase DefaultProperty { get; set; }
 
         /// <summary>
+        /// キーフレーム作成フラグを取得・設定します。有効な間、プロパティの編集はキーフレームになります
+        /// </summary>
+        bool MakeKeyFrame { get; set; }
+
+        /// <summary>
         /// プロパティスクリプトプログラムを取得します
         /// </summary>
         IPropertyScriptManager ScriptManager { get; }

@@ -17,7 +17,7 @@ namespace NiVE2.Tests.Program
 	/// </summary>
 	public class ProgramTests
 	{
-		private static string Folder()
+		internal static string Folder()
 		{
 			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 			Directory.CreateDirectory(dir);
@@ -37,7 +37,7 @@ namespace NiVE2.Tests.Program
 			return file;
 		}
 
-		private static int Main(out string output, params string[] args)
+		internal static int Main(out string output, params string[] args)
 		{
 			var writer = new StringWriter();
 			Console.SetOut(writer);
