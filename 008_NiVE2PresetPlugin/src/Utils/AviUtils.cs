@@ -259,11 +259,12 @@ namespace NiVE2.PresetPlugin.Utils
 			for(int i = 0; i < cardinal; i++)
 			{
 				coefficient *= 10;
-				// This stops scaling before the coefficient exceeds the int range. The later cast
-				// to int would otherwise overflow.
-				if(coefficient > int.MaxValue)
+				// This stops scaling before the scaled number exceeds the int range, and keeps the
+				// digits scaled so far. The later cast to int would otherwise overflow.
+				if(double.Parse(snum) * coefficient > int.MaxValue)
 				{
 					coefficient /= 10;
+					cardinal = i;
 					break;
 				}
 			}

@@ -12,9 +12,9 @@ namespace NiVE2.Tests.Core
 	{
 		private const string Renderer = "NiVE2.PresetPlugin.Renderer.StandardRenderer";
 
-		internal static ICompositionProperty NewComposition(Project project)
+		internal static ICompositionProperty NewComposition(Project project, double frameRate = 30)
 		{
-			InputBase item = project.AddComposition(Project.RendererPlugin[Renderer], new CompositionSetting("comp", Renderer, new Size(64, 48), 30, 2, 180, 0, 4));
+			InputBase item = project.AddComposition(Project.RendererPlugin[Renderer], new CompositionSetting("comp", Renderer, new Size(64, 48), frameRate, 2, 180, 0, 4));
 			project.Input.AddInput(item);
 			return project.GetComposition()[0];
 		}
