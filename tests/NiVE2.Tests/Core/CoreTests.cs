@@ -16,18 +16,18 @@ namespace NiVE2.Tests.Core
 	{
 		private const string Renderer = "NiVE2.PresetPlugin.Renderer.StandardRenderer";
 
-		internal static ICompositionProperty NewComposition(Project project)
+		internal static ICompositionProperty NewComposition(Project project, double frameRate = 30)
 		{
 			InputChild item;
-			return NewComposition(project, out item);
+			return NewComposition(project, out item, frameRate);
 		}
 
 		/// <summary>
 		/// The composition added last, and its item, from which a layer of another composition nests it.
 		/// </summary>
-		internal static ICompositionProperty NewComposition(Project project, out InputChild item)
+		internal static ICompositionProperty NewComposition(Project project, out InputChild item, double frameRate = 30)
 		{
-			item = project.Input.AddInput(project.AddComposition(Project.RendererPlugin[Renderer], new CompositionSetting("comp", Renderer, new Size(64, 48), 30, 2, 180, 0, 4)))[0];
+			item = project.Input.AddInput(project.AddComposition(Project.RendererPlugin[Renderer], new CompositionSetting("comp", Renderer, new Size(64, 48), frameRate, 2, 180, 0, 4)))[0];
 			ICompositionProperty[] all = project.GetComposition();
 			return all[all.Length - 1];
 		}
