@@ -199,13 +199,12 @@ namespace NiVE2.PresetPlugin.Input {
 				using(Bitmap i = new Bitmap(files[n])) {
 					if(composition.ResolutionRate != 1) {
 						using(Bitmap tmp = new Bitmap((int)Math.Ceiling(s.Width * composition.ResolutionRate), (int)Math.Ceiling(s.Height * composition.ResolutionRate), PixelFormat.Format32bppArgb)) {
-							// Matching DPI makes DrawImage draw at pixel size instead of rescaling
-							// by the file's DPI.
-							i.SetResolution(tmp.HorizontalResolution, tmp.VerticalResolution);
+							// Drawing into the pixel rectangle draws at pixel size instead of
+							// rescaling by the file's DPI.
 							using(Graphics g = Graphics.FromImage(tmp)) {
 								g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
 								g.ScaleTransform((float)composition.ResolutionRate, (float)composition.ResolutionRate, System.Drawing.Drawing2D.MatrixOrder.Append);
-								g.DrawImage(i, new Point());
+								g.DrawImage(i, new Rectangle(0, 0, i.Width, i.Height));
 							}
 							nb = new NBitmap(tmp);
 						}
@@ -215,10 +214,9 @@ namespace NiVE2.PresetPlugin.Input {
 						// clipped and smaller ones padded with transparency.
 						if(i.PixelFormat != PixelFormat.Format32bppArgb || s.Width != i.Width || s.Height != i.Height) {
 							using(Bitmap tmp = new Bitmap(s.Width, s.Height, PixelFormat.Format32bppArgb)) {
-								i.SetResolution(tmp.HorizontalResolution, tmp.VerticalResolution);
 								using(Graphics g = Graphics.FromImage(tmp)) {
 									g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
-									g.DrawImage(i, new Point());
+									g.DrawImage(i, new Rectangle(0, 0, i.Width, i.Height));
 								}
 								nb = new NBitmap(tmp);
 							}

@@ -357,11 +357,10 @@ namespace NiVE2.PresetPlugin.Input {
 
 				if (tar.PixelFormat != System.Drawing.Imaging.PixelFormat.Format32bppArgb) {
 					Bitmap t = new Bitmap(tar.Width, tar.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-					// Matching the DPI makes DrawImageUnscaled copy pixels one-to-one instead of
-					// rescaling them by resolution.
-					tar.SetResolution(t.HorizontalResolution, t.VerticalResolution);
+					// Drawing into the pixel rectangle copies pixels one-to-one whatever the two
+					// resolutions are (a new bitmap has none under libgdiplus, so they cannot be matched).
 					using (Graphics g = Graphics.FromImage(t)) {
-						g.DrawImageUnscaled(tar, new Point(0, 0));
+						g.DrawImage(tar, new Rectangle(0, 0, tar.Width, tar.Height));
 					}
 					tar.Dispose();
 					tar = t;

@@ -62,15 +62,14 @@ namespace NiVE2.PresetPlugin.Utils {
 			if (t > -1 && t < count) {
 				img.SelectActiveFrame(dim, t);
 				if (canvas != null) {
-					// Matching the resolution keeps the unscaled draw pixel-for-pixel; a DPI
-					// difference would make GDI+ scale the frame.
-					img.SetResolution(canvas.HorizontalResolution, canvas.VerticalResolution);
+					// Drawing into the pixel rectangle keeps the frame pixel-for-pixel; a DPI
+					// difference would make GDI+ scale an unscaled draw.
 					using (Graphics g = Graphics.FromImage(canvas)) {
 						g.InterpolationMode = InterpolationMode.NearestNeighbor;
 						// Clearing first stops transparent areas of the current frame from showing
 						// the previous frame.
 						g.Clear(Color.Transparent);
-						g.DrawImageUnscaled(img, 0, 0);
+						g.DrawImage(img, new Rectangle(0, 0, img.Width, img.Height));
 					}
 					ret = new NBitmap(canvas);
 				} else {

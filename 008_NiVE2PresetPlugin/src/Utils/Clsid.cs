@@ -33,9 +33,22 @@ namespace NiVE2.PresetPlugin.Utils
 			}
 			catch (Exception)
 			{
-				// The class is not registered, or COM is not available (as under Mono); the
-				// callers test the result for null.
-				return null;
+				// COM is not available (as under Mono): the DirectShow stand-in beside the program
+				// (DirectShow.Stub) creates the class. A class neither has gives null, which the
+				// callers test for.
+				try
+				{
+					IntPtr unknown = (IntPtr)System.Reflection.Assembly.Load("DirectShow.Stub").GetType("DirectShow.Stub.ClassFactory").GetMethod("CreateInstance").Invoke(null, new object[] { clsid });
+					if (unknown == IntPtr.Zero)
+						return null;
+					object o = Marshal.GetObjectForIUnknown(unknown);
+					Marshal.Release(unknown);
+					return o;
+				}
+				catch (Exception)
+				{
+					return null;
+				}
 			}
 		}
 	}
