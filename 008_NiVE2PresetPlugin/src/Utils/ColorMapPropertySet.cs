@@ -8,31 +8,16 @@ namespace NiVE2.PresetPlugin.Utils
 
     /// <summary>
     /// Graph map entry that blends a colour into the spheres along one grid axis, the curve giving
-    /// the blend amount (1.0 is the full colour). MapDirection picks the axis: 0 none, 1 X, 2 Y,
-    /// 3 Z.
+    /// the blend amount (1.0 is the full colour).
     /// </summary>
     [Serializable]
-    public class ColorMapPropertySet : PluginPropertySetBase
+    public class ColorMapPropertySet : GraphMapPropertySetBase
     {
-        private static readonly string MapDirectionName = "マップ方向";
-        private static readonly string GraphValueName = "グラフ";
         private static readonly string ColorName = "カラー";
 
         public ColorMapPropertySet(string name)
-            : base(name, new string[] { MapDirectionName, GraphValueName, ColorName }, typeof(ColorMapPropertySet))
+            : base(name, typeof(ColorMapPropertySet), ColorName)
         {
-        }
-
-        public SelectableProperty MapDirection
-        {
-            get { return (SelectableProperty)GetProperty(MapDirectionName); }
-            set { SetProperty(value); }
-        }
-
-        public GraphValueProperty GraphValue
-        {
-            get { return (GraphValueProperty)GetProperty(GraphValueName); }
-            set { SetProperty(value); }
         }
 
         /// <summary>
@@ -63,8 +48,7 @@ namespace NiVE2.PresetPlugin.Utils
         /// </summary>
         public override void InitializeDefaultProperty()
         {
-            SetProperty(new SelectableProperty(MapDirectionName, 0, "なし", "X", "Y", "Z"));
-            SetProperty(new GraphValueProperty(GraphValueName));
+            base.InitializeDefaultProperty();
             SetProperty(new ColorProperty(ColorName, Color.White));
         }
     }
