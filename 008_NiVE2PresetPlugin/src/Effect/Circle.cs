@@ -115,9 +115,8 @@ namespace NiVE2.PresetPlugin.Effect {
 		}
 
 		public override NBitmap ProcessingImage(NBitmap image, ReadOnlyDictionary<string, PropertyBase> property, Roi roi, double time) {
-			// Opacity runs from 0 to 100 and becomes a byte, so 100 gives 255 and 50 gives about
-			// 127.
-			var p = ((NumberProperty)property["\u4E0D\u900f\u660e\u5EA6"]).DoubleValue * 2.55;
+			// Opacity runs from 0 to 100 and becomes a byte, so 100 gives 255 and 50 gives 127.
+			var p = ((NumberProperty)property["\u4E0D\u900f\u660e\u5EA6"]).DoubleValue * 255 / 100;
 			byte ta = Util.CastToByte(p);
 			// When the opacity is zero the frame is returned untouched.
 			if (ta <= 0) {
