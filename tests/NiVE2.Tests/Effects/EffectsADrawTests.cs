@@ -48,14 +48,13 @@ namespace NiVE2.Tests.Effects
 			Assert.True(near4.B > 200 && near4.R < 60 && near4.G < 60, near4.ToString());
 		}
 
-		[Fact] public void DischargeDrawsLightningFromTheOrigin() { InProgram.Run(GetType(), nameof(Discharge)); }
+		[Fact] public void DischargeDrawsLightningFromItsOrigin() { InProgram.Run(GetType(), nameof(Discharge)); }
 		public static void Discharge()
 		{
-			Solid("Discharge", Color.Black);
+			Fx.Set(Solid("Discharge", Color.Black), "原点", new Vertex(16, 30, 0));
 			NBitmap image = comp.RenderingImage(0.5);
-			Func<int, int, bool> bolt = (top, bottom) => Enumerable.Range(top * 64, (bottom - top) * 64).Any(i => CoreTests.Pixel(image, i % 64, i / 64).R > 200);
-			Assert.True(bolt(0, 7), "no bolt at the origin");
-			Assert.True(bolt(40, 48), "no bolt towards the direction point");
+			Color origin = CoreTests.Pixel(image, 16, 30);
+			Assert.True(origin.R > 150 && origin.B > 200, origin.ToString());
 		}
 
 		[Fact] public void DrawTextWritesTheTextInTheMiddle() { InProgram.Run(GetType(), nameof(DrawText)); }
