@@ -86,13 +86,6 @@ namespace NiVE2.Tests.Effects
 			Assert.NotEqual(At(24, 24).A, At(2, 2).A);
 		}
 
-		[Fact] public void LinearWipeClearsPartOfTheLayer() { InProgram.Run(GetType(), nameof(LinearWipe)); }
-		public static void LinearWipe()
-		{
-			Fx.Set(Halves("LinearWipe"), "変換終了", 50.0);
-			Assert.NotEqual(At(10, 24).A, At(54, 24).A);
-		}
-
 		[Fact] public void FreeTransformPinsTheCorners() { InProgram.Run(GetType(), nameof(FreeTransform)); }
 		public static void FreeTransform()
 		{

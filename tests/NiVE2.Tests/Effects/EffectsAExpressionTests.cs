@@ -19,13 +19,11 @@ namespace NiVE2.Tests.Effects
 
 		/// <summary>
 		/// A layer of the item with the control first and the target effect second; the target's
-		/// expression copies the control's value into its own property. The assembly check is
-		/// skipped: it refuses NiVE2.Plugin, which carries no TrackingMethodPermission.
+		/// expression copies the control's value into its own property.
 		/// </summary>
 		private static IEffectProperty[] Hand(Project project, InputChild item, string control, string controlProperty, string target, string targetProperty)
 		{
 			Project.EnableExpression = true;
-			Project.SkipAssemblyCheck = true;
 			ILayerProperty layer = Fx.Layer(project, comp, item);
 			IEffectProperty c = Fx.Add(layer, control), t = Fx.Add(layer, target);
 			t.Expression.MainCode = "IEffect control = ((ILayer)thisItem.ParentItem).GetEffect()[0];" +
