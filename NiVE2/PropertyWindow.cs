@@ -15,8 +15,8 @@ namespace NiVE2
 	public class PropertyWindow : Form
 	{
 		/// <summary>
-		/// A group of rows that takes their edits: a keyframe at the window's time where the
-		/// property has keyframes or its make-keyframe switch is on, else the property's default.
+		/// A group of rows that takes their edits: a keyframe at the window's time where the row
+		/// asks for one (the property's make-keyframe switch), else the property's default.
 		/// </summary>
 		public class PropertyPanel : FlowLayoutPanel, IPropertyControlContainer
 		{
@@ -46,7 +46,7 @@ namespace NiVE2
 					PropertyEditControlBase row = c as PropertyEditControlBase;
 					if (row != null && row.Manager != null && row.PropertyName == property.PropertyName)
 					{
-						if (makeKeyFrame || row.Manager.MakeKeyFrame)
+						if (makeKeyFrame)
 							row.Manager.Add(new KeyFrame(this.time, property, PropertyInterpolationType.Liner));
 						else
 							row.Manager.DefaultProperty = property;

@@ -76,8 +76,8 @@ namespace NiVE2.Plugin.Interface
 		public abstract void SetDefaultProperty(PropertyBase property);
 
 		/// <summary>
-		/// Hands an edited value on. The panel makes a keyframe when the property already has
-		/// keyframes; without a panel the value becomes the manager's default property.
+		/// Hands an edited value on. The panel makes a keyframe when the manager's make-keyframe
+		/// switch is on; without a panel the value becomes the manager's default property.
 		/// </summary>
 		protected void SetProperty(PropertyBase property)
 		{
@@ -86,7 +86,7 @@ namespace NiVE2.Plugin.Interface
 				IPropertyControlContainer container = c as IPropertyControlContainer;
 				if (container != null)
 				{
-					container.SetProperty(property, manager != null && manager.Count > 0);
+					container.SetProperty(property, manager != null && manager.MakeKeyFrame);
 					return;
 				}
 			}
