@@ -105,7 +105,8 @@ namespace NiVE2.Tests.Program
 		{
 			string dir = Folder(), output;
 			string saved = Path.Combine(dir, "edited.nvp2");
-			bool edited = false, setting = false;
+			bool edited = false;
+			var settings = new System.Collections.Generic.List<string>();
 			Application.Idle += (s, e) =>
 			{
 				foreach (Form form in Application.OpenForms)
@@ -118,13 +119,14 @@ namespace NiVE2.Tests.Program
 						panel.SetProperty(new NumberProperty("不透明度", 40, 100, 0), false);
 					}
 					else if (window == null)
-						setting = true;
+						settings.Add(form.GetType().Name);
 					form.Close();
 					return;
 				}
 			};
-			Assert.Equal(0, Main(out output, MakeProject(dir), "-edit", "comp", "solid", "-setting", "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "f.png"), "0", "0", "-save", saved));
-			Assert.True(edited && setting);
+			Assert.Equal(0, Main(out output, MakeProject(dir), "-edit", "comp", "solid", "-setting", "-export", "comp", "VfwOutput", Path.Combine(dir, "f.avi"), "0", "0", "-save", saved));
+			Assert.True(edited);
+			Assert.Equal(new[] { "StandardRendererSettingWindow", "AviSettingWindow" }, settings);
 			var layer = DataController.LoadData(saved).Composition[0].Layer[0];
 			Assert.Equal(40, ((NumberProperty)layer.LayerMaterial.DefaultProperty["不透明度"]).DoubleValue);
 		}
