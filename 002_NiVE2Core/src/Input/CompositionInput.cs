@@ -236,8 +236,8 @@ namespace NiVE2.Core.Input
       }
 
       // Silence is a zero-filled buffer sized in sample blocks.
-      CacheManager.Manager.DemandTemporalMemory(ReferenceData.GetSampleSize(length) * ReferenceData.WaveFormat.nBlockAlign);
-      var audio = new byte[ReferenceData.GetSampleSize(length) * ReferenceData.WaveFormat.nBlockAlign];
+      CacheManager.Manager.DemandTemporalMemory(length * ReferenceData.WaveFormat.nBlockAlign);
+      var audio = new byte[length * ReferenceData.WaveFormat.nBlockAlign];
       CacheManager.Manager.AddWeakCache(audio, audio.Length);
 
       return audio;

@@ -203,9 +203,9 @@ namespace NiVE2.Core.Input
                 // With no composition, silence is returned as a zeroed buffer sized to length
                 // samples times the block alignment. The memory is requested first, and the buffer
                 // is then registered as a weak cache entry.
-                CacheManager.Manager.DemandTemporalMemory(ReferenceData.GetSampleSize(length) * ReferenceData.WaveFormat.nBlockAlign);
+                CacheManager.Manager.DemandTemporalMemory(length * ReferenceData.WaveFormat.nBlockAlign);
 
-                byte[] byt = new byte[ReferenceData.GetSampleSize(length) * ReferenceData.WaveFormat.nBlockAlign];
+                byte[] byt = new byte[length * ReferenceData.WaveFormat.nBlockAlign];
                 CacheManager.Manager.AddWeakCache(byt, byt.Length);
                 return byt;
             }

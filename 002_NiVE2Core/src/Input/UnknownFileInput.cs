@@ -251,11 +251,11 @@ namespace NiVE2.Core.Input {
 		/// <returns>音声のバイト配列</returns>
 		public override byte[] GetAudio(double time, int length, IComposition composition) {
 			//0を埋めておく
-			CacheManager.Manager.DemandTemporalMemory(ReferenceData.GetSampleSize(length) * ReferenceData.WaveFormat.nBlockAlign);
+			CacheManager.Manager.DemandTemporalMemory(length * ReferenceData.WaveFormat.nBlockAlign);
 
 			// A new byte array is all zeros, which is silence for the reference wave format; size
 			// is sample count times block align.
-			byte[]	data	= new byte[ReferenceData.GetSampleSize(length) * ReferenceData.WaveFormat.nBlockAlign];
+			byte[]	data	= new byte[length * ReferenceData.WaveFormat.nBlockAlign];
 
 			CacheManager.Manager.AddWeakCache(data, data.Length);
 

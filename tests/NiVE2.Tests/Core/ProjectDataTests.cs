@@ -110,7 +110,9 @@ namespace NiVE2.Tests.Core
 			var lost = new Project();
 			lost.RequestFindFile += (s, e) => e.FindFile = null;
 			lost.LoadData(DataController.LoadData(data), dir);
-			Assert.IsType<UnknownFileInput>(lost.GetComposition()[0].GetLayerProperty()[0].Input);
+			var unknown = Assert.IsType<UnknownFileInput>(lost.GetComposition()[0].GetLayerProperty()[0].Input);
+			// The placeholder's sound is silence of the asked number of samples.
+			Assert.Equal(480 * NiVE2.Utils.ReferenceData.WaveFormat.nBlockAlign, unknown.GetAudio(0, 480, (IComposition)lost.GetComposition()[0]).Length);
 		}
 
 		/// <summary>
