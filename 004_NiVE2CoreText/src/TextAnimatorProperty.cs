@@ -93,11 +93,9 @@ namespace NiVE2.Core.Text
     /// セレクタに追加できるアニメータの一覧
     /// </summary>
     [Serializable]
-    public class TextAnimatorAddableProperty : AddablePropertyBase
+    public class TextAnimatorAddableProperty : TextListPropertyBase
     {
         private static readonly Type[] propertyTypes;
-
-        private PropertySetBase[] properties;
 
         static TextAnimatorAddableProperty()
         {
@@ -115,79 +113,14 @@ namespace NiVE2.Core.Text
         {
         }
 
-        #region プロパティ
-
-        public override object Value
-        {
-            get { return properties; }
-            set { properties = (PropertySetBase[])value; }
-        }
-
-        public override PropertyInterpolationType SupportInterpolationType
-        {
-            get { return PropertyInterpolationType.None; }
-        }
-
         public override Type[] PropertyTypes
         {
             get { return propertyTypes; }
         }
 
-        public override PropertySetBase[] Properties
+        protected override TextListPropertyBase CreateCopyProperty()
         {
-            get { return properties; }
-            set { properties = value; }
-        }
-
-        #endregion
-
-        #region メソッド
-
-        public override PropertyBase Interpolation(KeyFrame[] keyFrame, double time)
-        {
-            KeyFrame buf = Array.FindLast(keyFrame, x => x.Time <= time);
-            if (buf != null) return buf.Property.Copy();
-            else return keyFrame[0].Property.Copy();
-        }
-
-        /// <summary>
-        /// Each animator is copied; a null list stays null.
-        /// </summary>
-        public override PropertyBase Copy()
-        {
-            TextAnimatorAddableProperty output = new TextAnimatorAddableProperty(PropertyName);
-
-            if (properties != null)
-            {
-                PropertySetBase[] buf = new PropertySetBase[properties.Length];
-
-                for (int i = 0; i < buf.Length; i++)
-                {
-                    buf[i] = (PropertySetBase)properties[i].Copy();
-                }
-
-                output.Properties = buf;
-            }
-
-            return output;
-        }
-
-        public override PropertyBase PasteProperty(PropertyBase property)
-        {
-            if (property is TextAnimatorAddableProperty) return property;
-            else return null;
-        }
-
-        public override PropertyBase[] PasteProperty(PropertyBase[] property)
-        {
-            List<PropertyBase> output = new List<PropertyBase>();
-
-            for (int i = 0; i < property.Length; i++)
-            {
-                if (property[i] is TextAnimatorAddableProperty) output.Add(property[i]);
-            }
-
-            return output.ToArray();
+            return new TextAnimatorAddableProperty(PropertyName);
         }
 
         /// <summary>
@@ -221,37 +154,6 @@ namespace NiVE2.Core.Text
             }
         }
 
-        /// <summary>
-        /// Equal when the names match and both lists are null, or have the same length and equal
-        /// animators in the same order.
-        /// </summary>
-        public override bool Equals(PropertyBase obj)
-        {
-            TextAnimatorAddableProperty ap = obj as TextAnimatorAddableProperty;
-
-            if (ap == null || !PropertyName.Equals(ap.PropertyName)) return false;
-            if (properties == null || ap.Properties == null) return properties == null && ap.Properties == null;
-            if (properties.Length != ap.Properties.Length) return false;
-
-            for (int i = 0; i < properties.Length; i++)
-            {
-                if (!properties[i].Equals(ap.Properties[i])) return false;
-            }
-
-            return true;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is PropertyBase && Equals((PropertyBase)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return base.GetHashCode();
-        }
-
-        #endregion
     }
 
     #region TextAnimatorのセットプロパティ
