@@ -152,11 +152,20 @@ namespace NiVE2
 
 		public void ChangeCompositionSetting(IComposition composition, CompositionSetting setting) { C(composition).Setting = setting; }
 
-		public void ChangeParent(ILayer layer, ILayer newParent) { L(layer).Parent = L(newParent); }
+		/// <summary>
+		/// A parent that is the layer itself or one of its descendants is refused: the layer keeps its parent.
+		/// </summary>
+		public void ChangeParent(ILayer layer, ILayer newParent)
+		{
+			if (newParent == null || L(newParent).CheckParent(L(layer)))
+				L(layer).Parent = L(newParent);
+		}
 		public void ChangeParent(ILayer[] layer, ILayer newParent) { Each(layer, x => ChangeParent(x, newParent)); }
 
 		public void ChangeParent(ILayer layer, ILayer newParent, double setTime)
 		{
+			if (newParent != null && !L(newParent).CheckParent(L(layer)))
+				return;
 			L(layer).Parent = L(newParent);
 			L(layer).SetParentSetTime(setTime);
 		}
@@ -200,7 +209,12 @@ namespace NiVE2
 		{
 			List<InputChild> items = new List<InputChild>();
 			foreach (string f in file)
-				items.AddRange(this.project.Input.AddInput(Path.GetFullPath(f), plugin));
+			{
+				// A file the plug-in refuses gives no item.
+				InputChild[] loaded = this.project.Input.AddInput(Path.GetFullPath(f), plugin);
+				if (loaded != null)
+					items.AddRange(loaded);
+			}
 			return AddItems(itemDirectory, items.ToArray());
 		}
 

@@ -22,7 +22,7 @@ namespace NiVE2
 	/// command line in order.
 	///   NiVE2.exe                      lists the plug-ins
 	///   NiVE2.exe [PROJECT] COMMAND... -run SCRIPT.cs, -edit COMPOSITION LAYER [TIME], -setting,
-	///                                  -export COMPOSITION OUTPUT FILE [START END], -save FILE
+	///                                  -expression, -export COMPOSITION OUTPUT FILE [START END], -save FILE
 	/// The project's item tree (its UI data) is read on open and saved with it.
 	/// </summary>
 	public static class Program
@@ -43,7 +43,8 @@ namespace NiVE2
 			// Saved projects name plug-in types, whose assemblies were loaded from Plugins/.
 			AppDomain.CurrentDomain.AssemblyResolve += (s, e) => Project.FindAssembly(new AssemblyName(e.Name));
 			Project.Initialize();
-			Directory.CreateDirectory(ReferenceData.SettingPath);
+			// Expressions compiled by an earlier run are cleared before anything is compiled.
+			AssemblyGenerator.DirectoryClear(Directory.CreateDirectory(AssemblyGenerator.GetAssemblyPath()).FullName);
 
 			if (args.Length == 0)
 			{
@@ -91,6 +92,9 @@ namespace NiVE2
 							break;
 						case "-setting":
 							setting = true;
+							break;
+						case "-expression":
+							Project.EnableExpression = true;
 							break;
 						case "-export":
 							{
@@ -220,7 +224,7 @@ namespace NiVE2
 			output.RenderingComplete += (s, e) =>
 			{
 				completed = !e.Abort && !e.Error;
-				Console.WriteLine(completed ? "Done: " + output.FileName : e.Abort ? "Aborted" : "Failed");
+				Console.WriteLine(completed ? "Done: " + output.FileName : e.Error ? "Failed" : "Aborted");
 			};
 			comp.State = CompositionState.Rendering;
 			try

@@ -306,7 +306,7 @@ namespace NiVE2./*Area:Namespace*/
 
                 asm = AssemblyGenerator.Compile(
                         expressionCode,
-                        AssemblyGenerator.GetAssemblyPath() + "\\NiVE2." + namespaceName + ".dll",
+                        System.IO.Path.Combine(AssemblyGenerator.GetAssemblyPath(), "NiVE2." + namespaceName + ".dll"),
                         refList.ToArray(),
                         true);
 

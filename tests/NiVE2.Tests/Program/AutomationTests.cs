@@ -67,6 +67,35 @@ namespace NiVE2.Tests.Program
 		}
 
 		[Fact]
+		public void AScriptGoesOnPastARefusedFileAndARefusedParent()
+		{
+			InProgram.Run(GetType(), nameof(RefusedFileAndParent));
+		}
+
+		/// <summary>
+		/// Of a missing and a good image the good one is loaded; x takes y as its parent, then y
+		/// may not take x, nor x itself.
+		/// </summary>
+		public static void RefusedFileAndParent()
+		{
+			string dir = ProgramTests.Folder(), output;
+			string image = Path.Combine(dir, "red.png"), script = Path.Combine(dir, "s.cs"), saved = Path.Combine(dir, "s.nvp2");
+			using (var red = new Bitmap(4, 4))
+				red.Save(image);
+			File.WriteAllText(script, "using System.Drawing; using NiVE2.CodeDom.Automation; using NiVE2.Plugin.Interface; using NiVE2.Utils;" +
+				" public class S : IAutomation { public void Execute(IAutomationManager m) {" +
+				" m.NewComposition(\"\", new CompositionSetting(\"c\", \"NiVE2.PresetPlugin.Renderer.StandardRenderer\", new Size(32, 24), 10, 1, 180, 0, 4));" +
+				" InputChild[] items = m.LoadFile(\"\", m.GetInputPlugin(\"NiVE2.PresetPlugin.Input.StandardMediaInput\"), new[] { \"missing.png\", @\"" + image + "\" });" +
+				" ILayer x = m.AddLayer(m.GetComposition()[0], items[0], \"x\"), y = m.AddLayer(m.GetComposition()[0], items[0], \"y\");" +
+				" m.ChangeParent(x, y, 0); m.ChangeParent(y, x, 0); m.ChangeParent(x, x); } }");
+			Assert.Equal(0, ProgramTests.Main(out output, "-run", script, "-save", saved));
+			LayerData[] layers = DataController.LoadData(saved).Composition[0].Layer;
+			LayerData lx = Array.Find(layers, l => l.LayerName == "x"), ly = Array.Find(layers, l => l.LayerName == "y");
+			Assert.Equal(ly.ItemCode, lx.ParentItem);
+			Assert.NotEqual(lx.ItemCode, ly.ParentItem);
+		}
+
+		[Fact]
 		public void AScriptThatDoesNotCompileIsReportedWithCode1()
 		{
 			InProgram.Run(GetType(), nameof(CompileError));

@@ -25,13 +25,19 @@ namespace NiVE2.Tests.Program
 		}
 
 		/// <summary>
-		/// Saves a project with a composition "comp" holding a red solid "solid".
+		/// Saves a project with a composition "comp" holding a red solid "solid", with the enabled
+		/// layer expression when one is given.
 		/// </summary>
-		private static string MakeProject(string dir)
+		private static string MakeProject(string dir, string expression = null)
 		{
 			var project = new Project();
 			ICompositionProperty comp = CoreTests.NewComposition(project);
-			comp.AddLayer(project.Input.AddInput(new ColorImageInput(Color.Red, new Size(16, 16)))[0], "solid");
+			ILayerProperty solid = comp.AddLayer(project.Input.AddInput(new ColorImageInput(Color.Red, new Size(16, 16)))[0], "solid");
+			if (expression != null)
+			{
+				solid.LayerMaterialExpression.MainCode = expression;
+				solid.EnableLayerExpression = true;
+			}
 			string file = Path.Combine(dir, "p.nvp2");
 			DataController.SaveData(project.SaveData(dir), file);
 			return file;
@@ -77,6 +83,31 @@ namespace NiVE2.Tests.Program
 			Assert.Equal(2, frames.Length);
 			using (var image = new Bitmap(frames[0]))
 				Assert.Equal(Color.Red.ToArgb(), image.GetPixel(32, 24).ToArgb());
+		}
+
+		[Fact]
+		public void ASavedExpressionRunsOnlyAfterTheExpressionSwitch()
+		{
+			InProgram.Run(GetType(), nameof(ExpressionSwitch));
+		}
+
+		/// <summary>
+		/// The expression moves the solid from the middle to x = 8.
+		/// </summary>
+		public static void ExpressionSwitch()
+		{
+			string dir = Folder(), output;
+			string project = MakeProject(dir, "property.SetProperty(thisItem, new VertexProperty(\"位置\", new Vertex(8, 24, 0), double.MaxValue, double.MinValue));");
+			Assert.Equal(0, Main(out output, project, "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "off.png"), "0", "0"));
+			Assert.Equal(0, Main(out output, project, "-expression", "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "on.png"), "0", "0"));
+			using (var off = new Bitmap(Directory.GetFiles(dir, "off*.png")[0]))
+			using (var on = new Bitmap(Directory.GetFiles(dir, "on*.png")[0]))
+			{
+				Assert.Equal(Color.Red.ToArgb(), off.GetPixel(32, 24).ToArgb());
+				Assert.Equal(0, off.GetPixel(4, 24).A);
+				Assert.Equal(Color.Red.ToArgb(), on.GetPixel(4, 24).ToArgb());
+				Assert.Equal(0, on.GetPixel(32, 24).A);
+			}
 		}
 
 		[Fact]
