@@ -122,11 +122,11 @@ namespace NiVE2.PresetPlugin.Effect
 				ILayer[] layers = l.Composition.GetLayer();
 				for(int i = 0;i < layers.Length;i++){
 					// The match with the latest index wins, and only once the layer has started at
-					// or before the current time.
-					if (layeritemcode == layers[i].ItemCode && layers[i].Position <= time){
+					// or before the current composition time.
+					if (layeritemcode == layers[i].ItemCode && layers[i].Position <= l.ToWorldTime(time)){
 						// Offset and duration are entered in milliseconds and converted to
 						// seconds.
-						a = layers[i].GetSourceAudio(time + (((NumberProperty)property["オーディオのオフセット"]).DoubleValue * 0.001),((NumberProperty)property["オーディオのデュレーション"]).DoubleValue * 0.001);
+						a = layers[i].GetSourceAudio(layers[i].ToLocalTime(l.ToWorldTime(time)) + (((NumberProperty)property["オーディオのオフセット"]).DoubleValue * 0.001),((NumberProperty)property["オーディオのデュレーション"]).DoubleValue * 0.001);
 					}
 				}
 			}

@@ -85,7 +85,7 @@ namespace NiVE2.PresetPlugin.Effect {
 			if (mx == 0 && my == 0) return image;
 			if (roi.InterestWidth <= 0 || roi.InterestHeight <= 0) return image;
 
-			NBitmap src = Util.GetSourceImage(l.Composition, ((LayerSelectableProperty)property["マップレイヤー"]).ItemCode, time);
+			NBitmap src = Util.GetSourceImage(l.Composition, ((LayerSelectableProperty)property["マップレイヤー"]).ItemCode, l.ToWorldTime(time));
 			// With no map image available the layer passes through unchanged.
 			if (src == null) {
 				return image;

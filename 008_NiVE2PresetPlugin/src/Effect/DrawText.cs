@@ -102,9 +102,9 @@ namespace NiVE2.PresetPlugin.Effect
 
         public override NBitmap ProcessingImage(NBitmap image, ReadOnlyDictionary<string, PropertyBase> property, Roi roi, double time)
         {
-            // Opacity runs 0 to 100, and scaling by 2.55 maps it onto a byte alpha: 100 gives 255,
-            // 50 gives 127 after truncation.
-            byte alpha = (byte)(((NumberProperty)property["不透明度"]).DoubleValue * 2.55);
+            // Opacity runs 0 to 100, and scaling by 2.55 maps it onto a byte alpha, rounded to even:
+            // 100 gives 255, 50 gives 127.
+            byte alpha = Utils.Util.RoundToEvenByte(((NumberProperty)property["不透明度"]).DoubleValue * 2.55);
             // Zero opacity or an empty region of interest leaves the frame unchanged and skips
             // building the path.
             if ((alpha == 0) || (roi.InterestWidth <= 0) || (roi.InterestHeight <= 0)) return image;

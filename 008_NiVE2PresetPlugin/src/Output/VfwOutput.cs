@@ -227,10 +227,9 @@ namespace NiVE2.PresetPlugin.Output
             if (vfwSetting.ConvertRgb)
             {
                 bitmapinfo.biBitCount = 24;
-                // The image size is width*height*bytes per pixel with no row padding. For 24-bit
-                // this is exact only when width*3 is a multiple of 4, as DIB rows are
-                // DWORD-aligned.
-                bitmapinfo.biSizeImage = (uint)(size.Width * size.Height * 3);
+                // DIB rows are DWORD-aligned, so each 24-bit row of width*3 bytes is padded up to
+                // a multiple of 4.
+                bitmapinfo.biSizeImage = (uint)(((size.Width * 3 + 3) & ~3) * size.Height);
             }
             else
             {
@@ -369,9 +368,10 @@ namespace NiVE2.PresetPlugin.Output
                                 {
                                     Action<int> forAction = null;
 
-                                    // Each frame is 4 bytes per pixel, so DataSize/4*3 bytes hold
-                                    // the 24-bit copy.
-                                    var rgbBuffer = new Byte[(img.DataSize >> 2) * 3];
+                                    // Each 24-bit row is padded to a multiple of 4 bytes; the
+                                    // padding bytes stay zero.
+                                    var rgbLineChip = (width * 3 + 3) & ~3;
+                                    var rgbBuffer = new Byte[rgbLineChip * height];
                                     if (Parallel.CanMultiThreading)
                                     {
                                         var start = 0;
@@ -385,17 +385,16 @@ namespace NiVE2.PresetPlugin.Output
                                             {
                                                 var w2 = 0;
                                                 var index1 = h * lineChip;
-                                                var index2 = (height - h - 1) * width * 3;
+                                                var index2 = (height - h - 1) * rgbLineChip;
                                                 while (w2 < width)
                                                 {
-                                                    // Colour is premultiplied by alpha, using >>8 as an
-                                                    // approximate divide by 255. For example, 255*128>>8
-                                                    // = 127, and 255*255>>8 = 254, so full alpha still
-                                                    // darkens by one step.
+                                                    // Colour is premultiplied by alpha, c*alpha/255. For
+                                                    // example, 255*128/255 = 128, and full alpha keeps the
+                                                    // colour.
                                                     var alpha = imgData[index1 + 3];
-                                                    rgbBuffer[index2] = (byte)((imgData[index1] * alpha) >> 8);
-                                                    rgbBuffer[index2 + 1] = (byte)((imgData[index1 + 1] * alpha) >> 8);
-                                                    rgbBuffer[index2 + 2] = (byte)((imgData[index1 + 2] * alpha) >> 8);
+                                                    rgbBuffer[index2] = (byte)(imgData[index1] * alpha / 255);
+                                                    rgbBuffer[index2 + 1] = (byte)(imgData[index1 + 1] * alpha / 255);
+                                                    rgbBuffer[index2 + 2] = (byte)(imgData[index1 + 2] * alpha / 255);
                                                     w2++;
                                                     index1 += 4;
                                                     index2 += 3;
@@ -410,12 +409,12 @@ namespace NiVE2.PresetPlugin.Output
                                         // contiguous at width*4 bytes each.
                                         for (int h2 = 0, index1 = 0; h2 < height; h2++)
                                         {
-                                            for (int w2 = 0, index2 = (height - h2 - 1) * width * 3; w2 < width; w2++)
+                                            for (int w2 = 0, index2 = (height - h2 - 1) * rgbLineChip; w2 < width; w2++)
                                             {
                                                 var alpha = imgData[index1 + 3];
-                                                rgbBuffer[index2] = (byte)((imgData[index1] * alpha) >> 8);
-                                                rgbBuffer[index2 + 1] = (byte)((imgData[index1 + 1] * alpha) >> 8);
-                                                rgbBuffer[index2 + 2] = (byte)((imgData[index1 + 2] * alpha) >> 8);
+                                                rgbBuffer[index2] = (byte)(imgData[index1] * alpha / 255);
+                                                rgbBuffer[index2 + 1] = (byte)(imgData[index1 + 1] * alpha / 255);
+                                                rgbBuffer[index2 + 2] = (byte)(imgData[index1 + 2] * alpha / 255);
                                                 index1 += 4;
                                                 index2 += 3;
                                             }

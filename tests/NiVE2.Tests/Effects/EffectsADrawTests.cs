@@ -60,10 +60,16 @@ namespace NiVE2.Tests.Effects
 		[Fact] public void DrawTextWritesTheTextInTheMiddle() { InProgram.Run(GetType(), nameof(DrawText)); }
 		public static void DrawText()
 		{
-			Fx.Set(Solid("DrawText", Color.Black), "文字色", Color.White);
+			IEffectProperty fx = Solid("DrawText", Color.Black);
+			Fx.Set(fx, "文字色", Color.White);
 			NBitmap image = comp.RenderingImage(0.5);
 			Assert.Contains(Enumerable.Range(0, 64), x => CoreTests.Pixel(image, x, 24).R == 255);
 			Assert.DoesNotContain(Enumerable.Range(0, 64), x => CoreTests.Pixel(image, x, 2).R != 0);
+			// Opacity 100 is alpha 255: above the text, where only a 40 wide white edge covers, it is pure white.
+			Fx.Set(fx, "縁取り", true);
+			Fx.Set(fx, "縁の色", Color.White);
+			Fx.Set(fx, "縁の太さ", 40.0);
+			Assert.Equal(255, At(32, 10).R);
 		}
 
 		[Fact] public void FractalNoiseVariesWithItsSeed() { InProgram.Run(GetType(), nameof(FractalNoise)); }

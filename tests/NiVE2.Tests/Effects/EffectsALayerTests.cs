@@ -70,9 +70,9 @@ namespace NiVE2.Tests.Effects
 			return new DrawnInput(new Size(64, 48), draw);
 		}
 
-		private static int WhiteInRow(int y)
+		private static int WhiteInRow(int y, double time = 0.5)
 		{
-			NBitmap image = comp.RenderingImage(0.5);
+			NBitmap image = comp.RenderingImage(time);
 			return Enumerable.Range(0, 64).Count(x => CoreTests.Pixel(image, x, y).R > 128);
 		}
 
@@ -89,7 +89,13 @@ namespace NiVE2.Tests.Effects
 		public static void DisplacementMap()
 		{
 			Fx.Set(WithSource("DisplacementMap", "マップレイヤー", new ColorImageInput(Color.White, new Size(64, 48))), "垂直置き換えに使用", 9);
-			Assert.NotEqual(32, WhiteInRow(24));
+			int moved = WhiteInRow(24);
+			Assert.NotEqual(32, moved);
+			// The map trimmed to start at 1 s, the effect's layer starting at 1 s: at 1.5 s the map is read at 1.5 s, white.
+			ILayerProperty[] layers = comp.GetLayerProperty();
+			layers[0].InPoint = 1;
+			layers[1].Position = 1;
+			Assert.Equal(moved, WhiteInRow(24, 1.5));
 		}
 
 		[Fact] public void CardDanceMovesCardsByTheGradientLayer() { InProgram.Run(GetType(), nameof(CardDance)); }
@@ -107,12 +113,19 @@ namespace NiVE2.Tests.Effects
 			var project = new Project();
 			comp = CoreTests.NewComposition(project);
 			ILayerProperty tone = Fx.Layer(project, comp, new ToneInput());
-			IEffectProperty fx = Fx.Add(Fx.Layer(project, comp, new ColorImageInput(Color.Black, new Size(64, 48))), "AudioWaveForm");
+			ILayerProperty layer = Fx.Layer(project, comp, new ColorImageInput(Color.Black, new Size(64, 48)));
+			IEffectProperty fx = Fx.Add(layer, "AudioWaveForm");
 			Fx.Set(fx, "オーディオレイヤー", tone.ItemCode);
 			Fx.Set(fx, "最大高さ", 10.0);
 			NBitmap image = comp.RenderingImage(0.5);
 			Assert.Contains(Enumerable.Range(0, 64 * 48), i => Math.Abs(i / 64 - 24) > 4 && CoreTests.Pixel(image, i % 64, i / 64).G > 200);
 			Assert.DoesNotContain(Enumerable.Range(0, 64 * 12), i => CoreTests.Pixel(image, i % 64, i / 64).G > 0);
+			// The sound ends at 1 s; the effect's layer starting at 1 s draws at 1.5 s the silence of 1.5 s, a flat line.
+			tone.OutPoint = 1;
+			layer.Position = 1;
+			image = comp.RenderingImage(1.5);
+			Assert.Contains(Enumerable.Range(0, 64), x => CoreTests.Pixel(image, x, 24).G > 200);
+			Assert.DoesNotContain(Enumerable.Range(0, 64 * 48), i => Math.Abs(i / 64 - 24) > 4 && CoreTests.Pixel(image, i % 64, i / 64).G > 200);
 		}
 	}
 }

@@ -200,14 +200,22 @@ namespace NiVE2.Tests.Outputs
 			Assert.Equal(ReferenceData.GetSampleSize(4 / 30.0) * 4, chunks[14].Item3);
 			Assert.Equal(new ArraySegment<byte>(tone, 0, 400), new ArraySegment<byte>(d, chunks[14].Item2, 400));
 
-			// A frame is a bottom-up 24-bit DIB: (32, 24) from the top is row 23 from the bottom; blue, premultiplied.
+			// A frame is a bottom-up 24-bit DIB: (32, 24) from the top is row 23 from the bottom; blue, premultiplied, opaque so 255.
 			int pixel = chunks[12].Item2 + (23 * 64 + 32) * 3;
 			Assert.Equal(64 * 48 * 3, chunks[12].Item3);
-			Assert.Equal(new byte[] { 254, 0, 0 }, new[] { d[pixel], d[pixel + 1], d[pixel + 2] });
+			Assert.Equal(new byte[] { 255, 0, 0 }, new[] { d[pixel], d[pixel + 1], d[pixel + 2] });
 			// idx1: an entry a chunk, each offset from the movi list's type.
 			int idx1 = chunks[15].Item2, movi = chunks[9].Item2;
 			Assert.Equal(5 * 16, chunks[15].Item3);
 			Assert.Equal(chunks[12].Item2 - 8, movi + BitConverter.ToInt32(d, idx1 + 2 * 16 + 8));
+
+			// At an odd width each row is padded to a multiple of 4 bytes, so the frame reads back unsheared.
+			CompositionSetting setting = comp.Setting;
+			setting.Size = new Size(61, 48);
+			comp.Setting = setting;
+			Export(comp, Avi, Path.Combine(dir, "odd.avi"), 0.1);
+			NBitmap odd = project.Input.AddInput(Path.Combine(dir, "odd.avi"), Project.InputPlugin[Media])[0].GetImage(0, (IComposition)comp, null);
+			Assert.Equal(Color.Blue.ToArgb(), CoreTests.Pixel(odd, 30, 24).ToArgb());
 		}
 
 		[Fact]
