@@ -283,12 +283,13 @@ namespace DirectShow.Stub
 		#region IMediaSeeking
 
 		/// <summary>
-		/// 100 ns units to the time format: frames of the video stream, or the units themselves.
+		/// 100 ns units to the time format: frames of the video stream, to the nearest since frame
+		/// times are truncated to 100 ns, or the units themselves.
 		/// </summary>
 		private long FromTicks(long ticks)
 		{
 			MediaStream v = FileSource.Video;
-			return timeFormat == TimeFormatFrame ? ticks * v.Rate / (10000000L * v.Scale) : ticks;
+			return timeFormat == TimeFormatFrame ? (ticks * v.Rate + 5000000L * v.Scale) / (10000000L * v.Scale) : ticks;
 		}
 
 		private long ToTicks(long value)

@@ -213,7 +213,7 @@ namespace NiVE2.Tests.Outputs
 			CompositionSetting setting = comp.Setting;
 			setting.Size = new Size(61, 48);
 			comp.Setting = setting;
-			Export(comp, Avi, Path.Combine(dir, "odd.avi"), 0.1);
+			Export(comp, Avi, Path.Combine(dir, "odd.avi"), 0);
 			NBitmap odd = project.Input.AddInput(Path.Combine(dir, "odd.avi"), Project.InputPlugin[Media])[0].GetImage(0, (IComposition)comp, null);
 			Assert.Equal(Color.Blue.ToArgb(), CoreTests.Pixel(odd, 30, 24).ToArgb());
 		}
