@@ -8,30 +8,39 @@ namespace NiVE2.Plugin.Controls
 {
 	/// <summary>
 	/// Adds a property set to an addable property, or removes the last one, through the row's
-	/// manager. The set is of the given type when that is a set type, else of the first of the
-	/// property's PropertyTypes.
+	/// manager. The set is of the given type when that is a set type, else of the kind chosen in
+	/// the drop-down, which names the property's PropertyTypes by their sets' labels. The buttons
+	/// take the size their captions need (Mono draws no caption that does not fit).
 	/// </summary>
 	public class AddablePropertyEditControl : PropertyEditControlBase
 	{
 		private Type type;
 		private AddablePropertyBase addable;
+		private ComboBox kindBox;
 		private Button addButton;
 		private Button removeButton;
 
 		public AddablePropertyEditControl(string name, Type propertyType)
 		{
 			this.type = propertyType;
+			this.kindBox = new ComboBox();
+			this.kindBox.DropDownStyle = ComboBoxStyle.DropDownList;
+			this.kindBox.Width = 76;
+			this.kindBox.DropDownWidth = 120;
 			this.addButton = new Button();
 			this.addButton.Text = "追加";
 			this.addButton.Size = new Size(48, 20);
+			this.addButton.AutoSize = true;
 			this.addButton.Click += new EventHandler(this.addButton_Click);
 			this.removeButton = new Button();
 			this.removeButton.Text = "削除";
 			this.removeButton.Size = new Size(48, 20);
+			this.removeButton.AutoSize = true;
 			this.removeButton.Click += new EventHandler(this.removeButton_Click);
+			this.Controls.Add(this.kindBox);
 			this.Controls.Add(this.addButton);
 			this.Controls.Add(this.removeButton);
-			this.Height = 22;
+			this.Height = this.addButton.Height + 2;
 			PropertyName = name;
 			SpliterDistance = SpliterDistance;
 		}
@@ -49,8 +58,9 @@ namespace NiVE2.Plugin.Controls
 			set
 			{
 				base.SpliterDistance = value;
-				this.addButton.Left = value + 6;
-				this.removeButton.Left = value + 60;
+				this.kindBox.Left = value + 6;
+				this.addButton.Left = this.kindBox.Right + 4;
+				this.removeButton.Left = this.addButton.Right + 4;
 			}
 		}
 
@@ -67,13 +77,16 @@ namespace NiVE2.Plugin.Controls
 		public override void SetDefaultProperty(PropertyBase property)
 		{
 			ChangeProperty(property);
+			foreach (Type t in this.addable.PropertyTypes)
+				this.kindBox.Items.Add(this.addable.CreateProperty(t).PropertyLabelName);
+			this.kindBox.SelectedIndex = 0;
 		}
 
 		private void addButton_Click(object sender, EventArgs e)
 		{
 			IAddablePropertyManager m = Manager as IAddablePropertyManager;
 			if (m != null && this.addable != null)
-				m.AddProperty(this.addable.CreateProperty(typeof(PropertySetBase).IsAssignableFrom(this.type) ? this.type : this.addable.PropertyTypes[0]), true);
+				m.AddProperty(this.addable.CreateProperty(typeof(PropertySetBase).IsAssignableFrom(this.type) ? this.type : this.addable.PropertyTypes[this.kindBox.SelectedIndex]), true);
 		}
 
 		private void removeButton_Click(object sender, EventArgs e)

@@ -1,10 +1,13 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using NiVE2.Core;
 using NiVE2.Core.Input;
+using NiVE2.Core.Shape;
 using NiVE2.Data;
+using NiVE2.Plugin.Controls;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Property;
 using NiVE2.Tests.Core;
@@ -129,6 +132,52 @@ namespace NiVE2.Tests.Program
 			Assert.Equal(new[] { "StandardRendererSettingWindow", "AviSettingWindow" }, settings);
 			var layer = DataController.LoadData(saved).Composition[0].Layer[0];
 			Assert.Equal(40, ((NumberProperty)layer.LayerMaterial.DefaultProperty["不透明度"]).DoubleValue);
+		}
+
+		[Fact]
+		public void TheEditWindowAddsTheChosenKindToAListAndShowsItsRows()
+		{
+			InProgram.Run(GetType(), nameof(EditShape));
+		}
+
+		/// <summary>
+		/// A shape layer holding a square path gets a fill through its list row; the fill's colour
+		/// row is set, and the exported frame shows the square in that colour.
+		/// </summary>
+		public static void EditShape()
+		{
+			string dir = Folder(), output;
+			var project = new Project();
+			ICompositionProperty comp = CoreTests.NewComposition(project);
+			IPropertyManager[] path = CoreTests.AddSet(comp.AddShape().GetInputMaterialManager()[0], typeof(ShapePointPropertySet));
+			CoreTests.Manager(path, "開始点").DefaultProperty = new VertexProperty("開始点", new PointF(4, 4), double.MaxValue, double.MinValue);
+			foreach (PointF p in new[] { new PointF(20, 4), new PointF(20, 20), new PointF(4, 20) })
+				CoreTests.Manager(CoreTests.AddSet(CoreTests.Manager(path, "ポイント"), typeof(LinearPointPropertySet)), "点").DefaultProperty = new VertexProperty("点", p, double.MaxValue, double.MinValue);
+			string file = Path.Combine(dir, "shape.nvp2");
+			DataController.SaveData(project.SaveData(dir), file);
+			bool edited = false;
+			Application.Idle += (s, e) =>
+			{
+				foreach (Form window in Application.OpenForms)
+				{
+					if (!edited)
+					{
+						edited = true;
+						Control panel = window.Controls[0].Controls[0];
+						var list = panel.Controls.OfType<AddablePropertyEditControl>().Single();
+						list.Controls.OfType<ComboBox>().Single().SelectedItem = "塗り";
+						list.Controls.OfType<Button>().Single(b => b.Text == "追加").PerformClick();
+						var fill = (NiVE2.PropertyWindow.PropertyPanel)panel.Controls[panel.Controls.GetChildIndex(list) + 1].Controls[1];
+						Assert.Equal("色", ((ColorPropertyEditControl)fill.Controls[1]).PropertyName);
+						fill.SetProperty(new ColorProperty("色", Color.Blue), false);
+					}
+					window.Close();
+					return;
+				}
+			};
+			Assert.Equal(0, Main(out output, file, "-edit", "comp", "シェイプ", "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "frame.png"), "0", "0"));
+			using (var image = new Bitmap(Directory.GetFiles(dir, "frame*.png").Single()))
+				Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(12, 12).ToArgb());
 		}
 	}
 }
