@@ -2,14 +2,15 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using NiVE2.Plugin.Interface;
+using NiVE2.Plugin.Property;
 using NiVE2.Plugin.Utils;
 
 namespace NiVE2.Plugin.Controls
 {
 	/// <summary>
 	/// Adds a property set to an addable property, or removes the last one, through the row's
-	/// manager. The set is of the given type when that is a set type, else of the kind chosen in
-	/// the drop-down, which names the property's PropertyTypes by their sets' labels. The buttons
+	/// manager. Given a set type, the row edits an AddableProperty of such sets; given a list type,
+	/// that list. The drop-down names the list's PropertyTypes by their sets' labels. The buttons
 	/// take the size their captions need (Mono draws no caption that does not fit).
 	/// </summary>
 	public class AddablePropertyEditControl : PropertyEditControlBase
@@ -66,7 +67,7 @@ namespace NiVE2.Plugin.Controls
 
 		public override Type UseProperetyType()
 		{
-			return this.type;
+			return typeof(PropertySetBase).IsAssignableFrom(this.type) ? typeof(AddableProperty) : this.type;
 		}
 
 		public override void ChangeProperty(PropertyBase property)
@@ -86,7 +87,7 @@ namespace NiVE2.Plugin.Controls
 		{
 			IAddablePropertyManager m = Manager as IAddablePropertyManager;
 			if (m != null && this.addable != null)
-				m.AddProperty(this.addable.CreateProperty(typeof(PropertySetBase).IsAssignableFrom(this.type) ? this.type : this.addable.PropertyTypes[this.kindBox.SelectedIndex]), true);
+				m.AddProperty(this.addable.CreateProperty(this.addable.PropertyTypes[this.kindBox.SelectedIndex]), true);
 		}
 
 		private void removeButton_Click(object sender, EventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using NiVE2.Plugin.Property;
 
 namespace NiVE2.PresetPlugin.Utils
 {

@@ -28,12 +28,9 @@ namespace NiVE2.PresetPlugin.Utils
             return new PointPropertySet(PropertyName);
         }
 
-        /// <summary>
-        /// No property row edits a PointProperty, so the set shows no rows of its own.
-        /// </summary>
         public override PropertyEditControlBase[] GetControl()
         {
-            return new PropertyEditControlBase[0];
+            return new PropertyEditControlBase[] { new PointPropertyEditControl(PositionName, 1) };
         }
 
         /// <summary>

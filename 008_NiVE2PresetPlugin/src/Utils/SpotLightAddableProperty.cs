@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using NiVE2.Plugin.Interface;
+using NiVE2.Plugin.Property;
 
 namespace NiVE2.PresetPlugin.Utils
 {

@@ -55,6 +55,27 @@ namespace NiVE2.Tests.Program
 			return code;
 		}
 
+		/// <summary>
+		/// Runs edit on the first window the program opens, and closes each window it opens.
+		/// </summary>
+		private static void OnFirstWindow(Action<Form> edit)
+		{
+			bool edited = false;
+			Application.Idle += (s, e) =>
+			{
+				foreach (Form window in Application.OpenForms)
+				{
+					if (!edited)
+					{
+						edited = true;
+						edit(window);
+					}
+					window.Close();
+					return;
+				}
+			};
+		}
+
 		[Fact]
 		public void ListsThePlugins()
 		{
@@ -186,29 +207,56 @@ namespace NiVE2.Tests.Program
 				CoreTests.Manager(CoreTests.AddSet(CoreTests.Manager(path, "ポイント"), typeof(LinearPointPropertySet)), "点").DefaultProperty = new VertexProperty("点", p, double.MaxValue, double.MinValue);
 			string file = Path.Combine(dir, "shape.nvp2");
 			DataController.SaveData(project.SaveData(dir), file);
-			bool edited = false;
-			Application.Idle += (s, e) =>
+			OnFirstWindow(window =>
 			{
-				foreach (Form window in Application.OpenForms)
-				{
-					if (!edited)
-					{
-						edited = true;
-						Control panel = window.Controls[0].Controls[0];
-						var list = panel.Controls.OfType<AddablePropertyEditControl>().Single();
-						list.Controls.OfType<ComboBox>().Single().SelectedItem = "塗り";
-						list.Controls.OfType<Button>().Single(b => b.Text == "追加").PerformClick();
-						var fill = (NiVE2.PropertyWindow.PropertyPanel)panel.Controls[panel.Controls.GetChildIndex(list) + 1].Controls[1];
-						Assert.Equal("色", ((ColorPropertyEditControl)fill.Controls[1]).PropertyName);
-						fill.SetProperty(new ColorProperty("色", Color.Blue), false);
-					}
-					window.Close();
-					return;
-				}
-			};
+				Control panel = window.Controls[0].Controls[0];
+				var list = panel.Controls.OfType<AddablePropertyEditControl>().Single();
+				list.Controls.OfType<ComboBox>().Single().SelectedItem = "塗り";
+				list.Controls.OfType<Button>().Single(b => b.Text == "追加").PerformClick();
+				var fill = (NiVE2.PropertyWindow.PropertyPanel)panel.Controls[panel.Controls.GetChildIndex(list) + 1].Controls[1];
+				Assert.Equal("色", ((ColorPropertyEditControl)fill.Controls[1]).PropertyName);
+				fill.SetProperty(new ColorProperty("色", Color.Blue), false);
+			});
 			Assert.Equal(0, Main(out output, file, "-edit", "comp", "シェイプ", "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "frame.png"), "0", "0"));
 			using (var image = new Bitmap(Directory.GetFiles(dir, "frame*.png").Single()))
 				Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(12, 12).ToArgb());
+		}
+
+		[Fact]
+		public void TheEditWindowAddsAColorRemapEntryAndSetsTheColourOfItsStop()
+		{
+			InProgram.Run(GetType(), nameof(EditColorRemap));
+		}
+
+		/// <summary>
+		/// A grey solid with ColorRemap gets an entry through the 出力 row; the entry's white stop
+		/// is made red in its row, so the grey maps toward red.
+		/// </summary>
+		public static void EditColorRemap()
+		{
+			string dir = Folder(), output;
+			var project = new Project();
+			ICompositionProperty comp = CoreTests.NewComposition(project);
+			comp.AddLayer(project.Input.AddInput(new ColorImageInput(Color.Gray, new Size(16, 16)))[0], "solid").AddEffect(Project.EffectPlugin["NiVE2.PresetPlugin.Effect.ColorRemap"]);
+			string file = Path.Combine(dir, "remap.nvp2");
+			DataController.SaveData(project.SaveData(dir), file);
+			OnFirstWindow(window =>
+			{
+				Control panel = window.Controls[0].Controls[2];
+				var list = panel.Controls.OfType<AddablePropertyEditControl>().Single();
+				list.Controls.OfType<Button>().Single(b => b.Text == "追加").PerformClick();
+				Control entry = panel.Controls[panel.Controls.GetChildIndex(list) + 1].Controls[0];
+				var stops = (AddablePropertyEditControl)entry.Controls[1];
+				Assert.Equal("出力色", stops.Controls.OfType<ComboBox>().Single().Items[0]);
+				var white = (IPropertyControlContainer)entry.Controls[2].Controls[1].Controls[1];
+				white.SetProperty(new ColorProperty("", Color.Red), false);
+			});
+			Assert.Equal(0, Main(out output, file, "-edit", "comp", "solid", "-export", "comp", "SequentialImageOutput", Path.Combine(dir, "frame.png"), "0", "0"));
+			using (var image = new Bitmap(Directory.GetFiles(dir, "frame*.png").Single()))
+			{
+				Color c = image.GetPixel(32, 24);
+				Assert.True(c.R > 100 && c.G < 30 && c.B < 30, c.ToString());
+			}
 		}
 	}
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using NiVE2.Plugin.Interface;
 using NiVE2.Plugin.Utils;
 
-namespace NiVE2.PresetPlugin.Utils
+namespace NiVE2.Plugin.Property
 {
     /// <summary>
     /// A list of property sets that can be added to. The kinds it offers, and the name a new set
