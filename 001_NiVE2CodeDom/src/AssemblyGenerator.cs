@@ -161,11 +161,11 @@ namespace NiVE2.CodeDom
         {
             System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
 
-            Random rnd = new Random();
+            System.Security.Cryptography.RandomNumberGenerator rnd = new System.Security.Cryptography.RNGCryptoServiceProvider();
             // A random buffer is hashed with MD5 to produce the name; the leading underscore keeps
             // it a valid identifier.
             byte[] bufp = new byte[32767];
-            rnd.NextBytes(bufp);
+            rnd.GetBytes(bufp);
 
             byte[] bufm = md5.ComputeHash(bufp);
 
