@@ -45,6 +45,7 @@ namespace NiVE2.CodeDom.Expression
     /// <summary>
     /// 式に不正な型が指定されたことを通知します。
     /// </summary>
+    [Serializable]
     public class TypeRefuseException : Exception
     {
         private RefuseType t;
