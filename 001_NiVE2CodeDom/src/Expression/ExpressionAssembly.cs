@@ -231,7 +231,9 @@ namespace NiVE2.CodeDom.Expression
                                 ptype[p] = pinfo[p].ParameterType;
                             }
 
-                            RefuseType res = ScanMethod(type.GetMethod(m.Name, ptype), asmName);
+                            MethodInfo typeMethod = type.GetMethod(m.Name, ptype);
+                            if (typeMethod == null) continue;
+                            RefuseType res = ScanMethod(typeMethod, asmName);
                             if (res != null) return res;
                         }
                     }
@@ -266,7 +268,7 @@ namespace NiVE2.CodeDom.Expression
                     if (tm.Count >= 1)
                     {
                         List<MethodBase> tm2 = tm;
-                        registered = tm2.TrueForAll(delegate(MethodBase b)
+                        registered = tm2.Exists(delegate(MethodBase b)
                         {
                             if (b.Name == method.Name)
                             {
@@ -300,7 +302,8 @@ namespace NiVE2.CodeDom.Expression
                         {
                             if (typelist.Contains(t) == false)
                             {
-                                methodlist.Add((MethodBase)t.GetMethod(method.Name, ptype));
+                                MethodInfo typeMethod = t.GetMethod(method.Name, ptype);
+                                if (typeMethod != null) methodlist.Add((MethodBase)typeMethod);
                                 consinfo = t.GetConstructors(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.CreateInstance);
                                 for (int p = 0; p < consinfo.Length; p++)
                                 {
@@ -314,8 +317,8 @@ namespace NiVE2.CodeDom.Expression
                         }
                     }
 
-                    methodlist.Add((MethodBase)deriverMethod);
-                    if (deriverMethod.DeclaringType.IsInterface == false)
+                    if (registered == false) methodlist.Add((MethodBase)deriverMethod);
+                    if (registered == false && deriverMethod.DeclaringType.IsInterface == false)
                     {
                         consinfo = deriverMethod.DeclaringType.GetConstructors(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.CreateInstance);
                         for (int p = 0; p < consinfo.Length; p++)
@@ -331,8 +334,9 @@ namespace NiVE2.CodeDom.Expression
                 }
             }
 
-            if (typelist.Contains(method.DeclaringType) == false)
+            if (typelist.Contains(method.DeclaringType) == false && deriverTypes[method.DeclaringType].Key.Contains(method) == false)
             {
+                deriverTypes[method.DeclaringType].Key.Add(method);
                 methodlist.Add(method);
                 if (method.DeclaringType.IsInterface == false)
                 {
