@@ -696,15 +696,21 @@ namespace NiVE2.CodeDom.PropertyScript
 		public override object Execute(Executer executer)
 		{
 			executer.EnterBlock();
-			foreach (var item in treeList)
+			try
 			{
-				item.Execute(executer);
-				if (executer.Returned)
+				foreach (var item in treeList)
 				{
-					break;
+					item.Execute(executer);
+					if (executer.Returned)
+					{
+						break;
+					}
 				}
 			}
-			executer.ExitBlock();
+			finally
+			{
+				executer.ExitBlock();
+			}
 			return null;
 		}
 	}
