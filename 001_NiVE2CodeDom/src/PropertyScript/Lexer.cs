@@ -317,9 +317,10 @@ namespace NiVE2.CodeDom.PropertyScript
 						var bposs = pos;
 						while (pos < this.state.Length && this.state[pos] != '\n')
 						{
-							// A quote directly after a backslash does not end the string. A string
-							// also stops at a line break.
-							if (this.state[pos] == '"' && this.state[pos - 1] != '\\') break;
+							// A backslash escapes the next character, so an escaped quote does not
+							// end the string. A string also stops at a line break.
+							if (this.state[pos] == '"') break;
+							if (this.state[pos] == '\\' && pos + 1 < this.state.Length && this.state[pos + 1] != '\n') pos += 1;
 							pos += 1;
 						}
 						var str = this.state.Substring(bposs, pos - bposs);
@@ -346,7 +347,7 @@ namespace NiVE2.CodeDom.PropertyScript
 					default:
 						// A number is digits, then at most one '.', then digits. It may start with
 						// '.', and a second '.' begins a new token.
-						if (char.IsNumber(this.state[pos]) || '.' == this.state[pos])
+						if (char.IsNumber(this.state[pos]) || ('.' == this.state[pos] && pos + 1 < this.state.Length && char.IsNumber(this.state[pos + 1])))
 						{
 							var bpos = pos;
 							while (pos < this.state.Length && (char.IsNumber(this.state[pos]))) pos += 1;
@@ -452,7 +453,7 @@ namespace NiVE2.CodeDom.PropertyScript
 		/// there.
 		/// </summary>
 		static Regex escape = new Regex(@"\\[0abfnrtv'""\\]", RegexOptions.Compiled);
-		static Regex nonescape = new Regex(@"\\[^0abfnrtv'""\\]", RegexOptions.Compiled);
+		static Regex nonescape = new Regex(@"(?<!\\)(?:\\\\)*\\[^0abfnrtv'""\\]", RegexOptions.Compiled);
 		private static Dictionary<string, string> escapeDictionary = new Dictionary<string, string>()
 		{
 			{ @"\0", "\0" },
