@@ -89,6 +89,7 @@ namespace NiVE2.CodeDom.PropertyScript
 						DelegateTree ret = method.CreateTree(lex);
 						Moved = method.Moved;
 						if(lex.Current.Type != TokenType.StatementEnd)throw new SyntaxException("式の終わりが必要です",lex.Current);
+						Moved = lex.MoveNext();
 						return ret;//代入式では無く、返り値を捨てている
 					}
 
@@ -385,13 +386,28 @@ namespace NiVE2.CodeDom.PropertyScript
 									return null;
 								}
 							);
-						// Plain "=" replaces the whole variable even when an index was given; the
-						// index expression is never evaluated.
+						// Plain "=" replaces the whole variable, or only the indexed vector
+						// component when an index was given.
 						default:
 							return new ActionDelegateTree(
 								delegate (Executer exe)
 								{
-									exe.SetLocal(identifier,tree.Execute(exe));
+									if(accessor == null)exe.SetLocal(identifier,tree.Execute(exe));
+									else
+									{
+										object tv = tree.Execute(exe);
+										exe.SetLocal(identifier,
+										             Setter(
+										             	exe.GetLocal(identifier),tv,
+										             	(a,b)=>b,
+										             	(a,b)=>b,
+										             	(x)=>new Vertex(x,x,x),
+										             	accessor.Execute(exe),
+										             	substitutionToken,
+										             	accessorToken
+										             )
+										            );
+									}
 									return null;
 								}
 							);
