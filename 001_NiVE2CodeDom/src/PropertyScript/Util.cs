@@ -683,12 +683,12 @@ namespace NiVE2.CodeDom.PropertyScript
 		}
 
 		/// <summary>
-		/// Returns 1 when edge is greater than x, otherwise 0. For example, Step(2, 1) is 1 and
-		/// Step(1, 1) is 0.
+		/// Returns 0 when x is less than edge, otherwise 1. For example, Step(2, 1) is 0 and
+		/// Step(1, 1) is 1.
 		/// </summary>
 		public static double Step(double edge, double x)
 		{
-			return edge > x ? 1 : 0.0;
+			return x < edge ? 0.0 : 1;
 		}
 
 		public static Vertex Step(Vertex edge, double x)
