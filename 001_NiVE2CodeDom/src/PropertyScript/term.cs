@@ -61,6 +61,7 @@ namespace NiVE2.CodeDom.PropertyScript
 
                     VertexAccessor tempRightFactor = new VertexAccessor(Manager);
                     DelegateTree temprRight = tempRightFactor.CreateTree(lex);
+                    moved = tempRightFactor.Moved;
 
                     if (op == null)
                         throw new SyntaxException("無効な式です", lex.Current);
