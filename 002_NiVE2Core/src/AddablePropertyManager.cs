@@ -56,14 +56,14 @@ namespace NiVE2.Core
 		public event EventHandler PropertySetLayoutChanged
 		{
 			add{
-				// Keyed by delegate target, so a static handler (null target) would throw inside
-				// Dictionary.Add.
-				if(!events.ContainsKey(value.Target)){
-					events.Add(value.Target , value);
+				// Keyed by delegate target, or by the method for a static handler (null target).
+				object key = value.Target ?? (object)value.Method;
+				if(!events.ContainsKey(key)){
+					events.Add(key , value);
 				}
 			}
 			remove{
-				events.Remove(value.Target);
+				events.Remove(value.Target ?? (object)value.Method);
 			}
 		}
 
