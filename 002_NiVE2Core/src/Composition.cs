@@ -722,6 +722,7 @@ namespace NiVE2.Core
             this.resolution = data.ResolutionRatio;
             // Layers whose input cannot be resolved are skipped, so layered can end up shorter
             // than data.Layer.
+            var loaded = new List<LayerData>();
             for (int i = 0; i < data.Layer.Length; i++)
             {
                 var input = this.proj.GetInput(data.Layer[i].Input, data.Layer[i].InputChildCode, data.Layer[i].HaveVideo, data.Layer[i].HaveAudio, data.Layer[i].IsImage);
@@ -731,15 +732,16 @@ namespace NiVE2.Core
                     temp.LoadData(data.Layer[i]);
                     temp.CacheResetRequest += this.layer_CacheResetRequest;
                     this.layered.Add(temp);
+                    loaded.Add(data.Layer[i]);
                 }
             }
             // Parents are linked in a second pass so that a parent saved after its child can still
-            // be found. Indexing layered by data.Layer's index assumes no layer was skipped above.
-            for (int i = 0; i < data.Layer.Length; i++)
+            // be found. loaded holds the data of each layer in the order it was added to layered.
+            for (int i = 0; i < loaded.Count; i++)
             {
-                this.layered[i].Parent = this.GetParent(data.Layer[i].ParentItem);
-                this.layered[i].ParentMatrixSetTime = data.Layer[i].ParentSetTime;
-                this.layered[i].ParentProperty = data.Layer[i].ParentSetTimeProperty;
+                this.layered[i].Parent = this.GetParent(loaded[i].ParentItem);
+                this.layered[i].ParentMatrixSetTime = loaded[i].ParentSetTime;
+                this.layered[i].ParentProperty = loaded[i].ParentSetTimeProperty;
             }
 
             for (int i = 0; i < this.layered.Count; i++)
@@ -956,8 +958,7 @@ namespace NiVE2.Core
             Layer temp = (Layer)layer;
             temp.SetComposition(this);
             // A Turn past the end appends and renumbers the layer to Count. Otherwise it is
-            // inserted at its Turn and every layer from there on, including itself, calls
-            // TurnDown.
+            // inserted at its Turn and every layer after it calls TurnDown.
             if (this.layered.Count - 1 < temp.Turn)
             {
                 temp.Turn = this.layered.Count;
@@ -966,7 +967,7 @@ namespace NiVE2.Core
             else
             {
                 this.layered.Insert(temp.Turn, temp);
-                for (int i = temp.Turn; i < this.layered.Count; i++)
+                for (int i = temp.Turn + 1; i < this.layered.Count; i++)
                 {
                     this.layered[i].TurnDown();
                 }
@@ -1578,10 +1579,10 @@ namespace NiVE2.Core
                             lVol = ((NumberProperty)cpro[n].LayerProperty["ボリューム:左"]).SingleValue * 0.01f;
                             n++;
                         }
-                        // The product is cast to short before it is summed, so a single layer with
-                        // volume above 100 can wrap before it reaches the int accumulator.
-                        l[j] += (short)(buf[k + 0] * lVol);
-                        r[j] += (short)(buf[k + 1] * rVol);
+                        // The product is cast to int before it is summed, so a single layer with
+                        // volume above 100 reaches the int accumulator without wrapping.
+                        l[j] += (int)(buf[k + 0] * lVol);
+                        r[j] += (int)(buf[k + 1] * rVol);
                         k += 2;
                         ctime += waveOneSec;
                     }
@@ -1601,10 +1602,10 @@ namespace NiVE2.Core
                 double rval = 1;
                 double lval = 1;
                 // Peak scaling: if the summed channel leaves the short range, it is divided by
-                // (|max|+|min|)/65535. For example, max 40000 and min -30000 give 70000/65535 ≈
-                // 1.068. Each channel is scaled on its own.
-                if (maxv > 32767 || minv < -32768) rval = ((Math.Abs(maxv) + Math.Abs(minv)) / 65535d);
-                if (maxl > 32767 || minl < -32768) lval = ((Math.Abs(maxl) + Math.Abs(minl)) / 65535d);
+                // the larger of max/32767 and min/-32768. For example, max 40000 and min -30000
+                // give 40000/32767 ≈ 1.221. Each channel is scaled on its own.
+                if (maxv > 32767 || minv < -32768) rval = Math.Max(maxv / 32767d, minv / -32768d);
+                if (maxl > 32767 || minl < -32768) lval = Math.Max(maxl / 32767d, minl / -32768d);
 
                 short[] temp = new short[r.Length * 2];
                 for (int i = 0, j = 0; i < r.Length; i++)
