@@ -397,6 +397,8 @@ namespace NiVE2./*Area:Namespace*/
             referenceAssembly = data.ReferenceAssembly;
             useNamespace = data.UseNamespase;
             change = true;
+            error = false;
+            ex = null;
             if (enable)
             {
                 if (compile) Compile();
