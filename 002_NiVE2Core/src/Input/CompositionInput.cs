@@ -37,6 +37,8 @@ namespace NiVE2.Core.Input
     /// </summary>
     public bool CheckInputProperty(double time)
     {
+      if (comp == null)
+        return false;
       if (comp.KeepFrameRate)
         time = Math.Round((int)Math.Round(time * comp.FrameRate, 5, MidpointRounding.ToEven) / comp.FrameRate, ReferenceData.MinimumTimeDigit, MidpointRounding.ToEven);
       return comp.CheckCache(time);
@@ -95,7 +97,7 @@ namespace NiVE2.Core.Input
 
     public override int ChildCode => 1;
 
-    public override string MediaName => comp.ItemName;
+    public override string MediaName => comp != null ? comp.ItemName : d.Setting.Name;
 
     public override bool HaveVideo => true;
 
