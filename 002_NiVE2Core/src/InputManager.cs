@@ -340,9 +340,9 @@ namespace NiVE2.Core
 
                             if (!data[i].FileName.Equals(fileName))
                             {
-                                // Dictionary.Add throws if two saved entries share the same
-                                // original file name and both get relocated.
-                                this.pathDictionary.Add(data[i].FileName, fileName);
+                                // If two saved entries share the same original file name and
+                                // both get relocated, the later location is kept.
+                                this.pathDictionary[data[i].FileName] = fileName;
                             }
                         }
                     }                    
