@@ -887,6 +887,8 @@ namespace NiVE2.Core
 			{
 				this.parentProperty = this.comp.GetExpressionProperty(time)[this.parentLayer.ItemCode].LayerProperty;
 				this.parentMatrixSetTime = time;
+				this.parentMatrix3D = null;
+				this.parentMatrix2D = null;
 			}
 		}
 
@@ -896,6 +898,8 @@ namespace NiVE2.Core
 			{
 				this.parentProperty = property;
 				this.parentMatrixSetTime = time;
+				this.parentMatrix3D = null;
+				this.parentMatrix2D = null;
 			}
 		}
 
@@ -1763,12 +1767,12 @@ namespace NiVE2.Core
 			if (this.effects.Count - 1 <= effect.Turn)
 			{
 				this.effects.Add(eff);
-				eff.Turn = this.effects.Count;
+				eff.Turn = this.effects.Count - 1;
 			}
 			else
 			{
 				this.effects.Insert(eff.Turn, eff);
-				for (int i = eff.Turn; i < this.effects.Count; i++)
+				for (int i = eff.Turn + 1; i < this.effects.Count; i++)
 				{
 					this.effects[i].TurnDown();
 				}
@@ -1940,8 +1944,13 @@ namespace NiVE2.Core
 
 			if (rm)
 			{
-				// Turns are renumbered only inside this branch, so it happens only for still
-				// images.
+				for (int i = 0; i < this.effects.Count; i++)
+				{
+					this.effects[i].Turn = i;
+				}
+
+				// Turns are renumbered above for every layer; the branch below repeats it for
+				// still images.
 				this.haveSimulation = !this.inputChild.IsImage;
 				if (!this.haveSimulation)
 				{
