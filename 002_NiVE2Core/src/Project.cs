@@ -62,9 +62,13 @@ namespace NiVE2.Core {
 					ob.Add(av[i]);
 				}
 
-				// The constructor runs outside the try, so a constructor that throws is not caught
-				// here and aborts the static constructor.
-				EffectBase pl	= (EffectBase)Activator.CreateInstance(av[i]);
+				// The constructor runs in its own try, so a type whose constructor throws is skipped.
+				EffectBase pl;
+				try {
+					pl	= (EffectBase)Activator.CreateInstance(av[i]);
+				} catch {
+					continue;
+				}
 
 				try {
 					if(pl.CheckSupport()) {
@@ -90,7 +94,12 @@ namespace NiVE2.Core {
 					ob.Add(av[i]);
 				}
 
-				InputBase pl	= (InputBase)Activator.CreateInstance(av[i]);
+				InputBase pl;
+				try {
+					pl	= (InputBase)Activator.CreateInstance(av[i]);
+				} catch {
+					continue;
+				}
 
 				try {
 					if(pl.CheckSupport()) {
@@ -110,7 +119,12 @@ namespace NiVE2.Core {
 					ob.Add(av[i]);
 				}
 
-				OutputBase pl	= (OutputBase)Activator.CreateInstance(av[i]);
+				OutputBase pl;
+				try {
+					pl	= (OutputBase)Activator.CreateInstance(av[i]);
+				} catch {
+					continue;
+				}
 
 				try {
 					if(pl.CheckSupport()) {
@@ -130,7 +144,12 @@ namespace NiVE2.Core {
 					ob.Add(av[i]);
 				}
 
-				RendererBase pl	= (RendererBase)Activator.CreateInstance(av[i]);
+				RendererBase pl;
+				try {
+					pl	= (RendererBase)Activator.CreateInstance(av[i]);
+				} catch {
+					continue;
+				}
 
 				try {
 					if(pl.CheckSupport()) {
