@@ -346,12 +346,12 @@ namespace NiVE2.Drawing.Drawing2D
                     GaussianBlur(data, wzone, hzone, img.Width, img.Height);
                     // The draw position moves back by the padding so the original pixels land
                     // where they would have without the blur.
-                    DrawImage(img, new PointF(point.X - offsetw, point.Y - offseth));
+                    DrawImage(img, new PointF(point.X - offsetw, point.Y - offseth), add);
                 }
                 cache.Unlock();
             }
             else
-                DrawImage(image, point);
+                DrawImage(image, point, add);
         }
 
         /// <summary>
@@ -416,12 +416,12 @@ namespace NiVE2.Drawing.Drawing2D
                     }
 
                     GaussianBlurMT(data, wzone, hzone, img.Width, img.Height);
-                    DrawImage(img, new PointF(point.X - offsetw, point.Y - offseth));
+                    DrawImage(img, new PointF(point.X - offsetw, point.Y - offseth), add);
                 }
                 cache.Unlock();
             }
             else
-                DrawImage(image, point);
+                DrawImage(image, point, add);
         }
 
         /// <summary>
