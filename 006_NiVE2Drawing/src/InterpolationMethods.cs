@@ -212,6 +212,8 @@ namespace NiVE2.Drawing
 							speed *= 1 - 2 * yBefore2 + yBefore3;
 						} else if (yBefore <= 2) {
 							speed *= 4 - 8 * yBefore + 5 * yBefore2 - yBefore3;
+						} else {
+							speed = 0.0f;
 						}
 						
 						if (cx > -1 && cx < width && cy > -1 && cy < height) {
