@@ -39,7 +39,7 @@ namespace NiVE2.Drawing
                 {
                     using (Graphics g = Graphics.FromImage(b))
                     {
-                        g.DrawImageUnscaled(image, new Point());
+                        g.DrawImage(image, new Rectangle(0, 0, w, h));
                     }
 
                     var bd = b.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
