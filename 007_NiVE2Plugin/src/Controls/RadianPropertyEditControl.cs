@@ -208,11 +208,15 @@ namespace NiVE2.Plugin.Controls
 
 			if (text.Length > 0)
 			{
-				// A lone "-" or "." would throw in double.Parse, so it is read as 0. A lone "+" is
-				// not caught here.
+				// A lone "-" or "." would throw in double.Parse, so it is read as 0. Other text that
+				// does not parse, such as a lone "+", is read as 0 too.
 				if (text.Length != 1 || (text[0] != '-' && text[0] != '.'))
 				{
-					return double.Parse(text);
+					double value;
+					if (double.TryParse(text, out value))
+					{
+						return value;
+					}
 				}
 			}
 			return 0;
@@ -240,7 +244,11 @@ namespace NiVE2.Plugin.Controls
 			{
 				if (text.Length != 1 || text[0] != '-')
 				{
-					return int.Parse(text);
+					int value;
+					if (int.TryParse(text, out value))
+					{
+						return value;
+					}
 				}
 			}
 			return 0;
@@ -289,7 +297,7 @@ namespace NiVE2.Plugin.Controls
 			else
 			{
 				double angle = ToDouble(text);
-				if (this.ang != angle)
+				if (this.ang != angle && Math.Abs((this.rot * 360d + angle) / 360) < int.MaxValue)
 				{
 					this.ang = angle;
 					CheckValue();
