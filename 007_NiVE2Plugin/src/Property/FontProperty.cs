@@ -62,7 +62,7 @@ namespace NiVE2.Plugin.Property
 		private FontProperty(string name, FontProperty setting)
 			: base(name)
 		{
-			this.fontfamily = setting.FontFamily;
+			this.fontfamily = setting.fontfamily;
 			this.size = setting.Size;
 			this.bold = setting.Bold;
 			this.italic = setting.Italic;
