@@ -105,9 +105,9 @@ namespace NiVE2.PresetPlugin.Effect
                 point = new PointF(point.X * (float)l.ResolutionRate, point.Y * (float)l.ResolutionRate);
             }
             NBitmap sampler = null;
-            // The mask is built only when the shape overlaps the region of interest. Otherwise the
-            // image is returned untouched, which leaves it fully visible for both mask directions.
-            if (size.Width + point.X >= roi.Interest.Left && point.X < roi.Interest.Right && size.Height + point.Y >= roi.Interest.Top && point.Y < roi.Interest.Bottom)
+            // The mask is built when the shape overlaps the region of interest or the outside is
+            // masked. Otherwise the image is returned untouched, which leaves it fully visible.
+            if (((SelectableProperty)property["マスク方向"]).Selected == 1 || (size.Width + point.X >= roi.Interest.Left && point.X < roi.Interest.Right && size.Height + point.Y >= roi.Interest.Top && point.Y < roi.Interest.Bottom))
             {
                 // Keeps the temporary-cache budget locked while the GDI+ bitmap of the same byte
                 // size exists. It is unlocked only after the sampler copy has been made.
@@ -150,6 +150,7 @@ namespace NiVE2.PresetPlugin.Effect
                     // side, clamped to the image. For example, with a shape at x=10, width 50 and
                     // blur 20, it starts at 0 and spans min(90, imageWidth).
                     int filterSize = Util.Ceiling(blur);
+                    point = new PointF(point.X + roi.ImageX, point.Y + roi.ImageY);
                     if (((BooleanProperty)property["高速モード"]).Boolean)
                     {
                         Blur.ChannelNormalBlur(sampler,
