@@ -92,11 +92,11 @@ namespace NiVE2.PresetPlugin.Effect
 			// Tolerance 0 to 200 is scaled to 0 to 255 byte steps, so 100 gives round(127.5) = 128
 			// with midpoint rounding away from zero.
 			int range = (int)Math.Round(((NumberProperty)property["許容範囲"]).DoubleValue * (0xff / 200d), 0, MidpointRounding.AwayFromZero);
-			// The lower bound is clamped at 0; the test below then accepts each channel from this
-			// bound up to bound plus twice the range.
-			int b = Math.Max(c.B - range, 0);
-			int g = Math.Max(c.G - range, 0);
-			int r = Math.Max(c.R - range, 0);
+			// The test below accepts each channel within the range on either side of the key
+			// colour.
+			int b = c.B;
+			int g = c.G;
+			int r = c.R;
 			// x is a byte offset (pixel times 4), while y, width and height stay in pixels.
 			int x = roi.InterestX << 2, y = roi.InterestY, width = roi.InterestWidth, height = roi.InterestHeight;
 			int line = image.Width << 2;
