@@ -509,6 +509,7 @@ namespace NiVE2.PresetPlugin.Effect
                 // keeps the same zone limit as above.
                 for (int iy = roi.Interest.Top; iy < bottom; iy++)
                 {
+                    Array.Clear(offsets, 0, offsets.Length);
                     for (int ix = x, dataPos = ((iy * width) + x) << 2; ix < right; ix++)
                     {
                         int dx = 0;
@@ -666,6 +667,7 @@ namespace NiVE2.PresetPlugin.Effect
             {
                 for (int ix = x; ix < right; ix++)
                 {
+                    Array.Clear(offsets, 0, offsets.Length);
                     for (int iy = y, dataPos = ((iy * width) + ix) << 2; iy < bottom; iy++)
                     {
                         int dy = 0;
