@@ -517,7 +517,7 @@ namespace NiVE2.PresetPlugin.Effect
 
             // On the main chain rad equals bendDir, so bendRad is 0 and the chain never bends.
             // Forks start off at about 90 degrees and curve back toward the main direction.
-            double bendRad = bendDir - rad;
+            double bendRad = Math.IEEERemainder(bendDir - rad, Math.PI * 2);
 
             XorShift rand = new XorShift(seed);
             PerlinNoise1 noiseX = new PerlinNoise1(rand.Next());
