@@ -279,10 +279,10 @@ namespace NiVE2.PresetPlugin.Effect {
 					// Temporal memory is requested before the copy, and the copy is registered as
 					// a weak cache entry.
 					CacheManager.Manager.DemandTemporalMemory(image2.DataSize);
-					image2 = image2.Copy();
-					CacheManager.Manager.AddWeakCache(image2, image2.DataSize);
+					var cached = image2.Copy();
+					CacheManager.Manager.AddWeakCache(cached, cached.DataSize);
 					a.Unlock();
-					this.cache.AddCache(new CacheData(image2));
+					this.cache.AddCache(new CacheData(cached));
 					this.propertyData = fp;
 				}else{
 					var c = cache[0];
