@@ -154,9 +154,9 @@ namespace NiVE2.PresetPlugin.Effect
                 // image plane from the eye.
                 double nearSize = Math.Cos(fov) / Math.Sin(fov);
                 {
-                    // One pixel step on that image plane; across the full width the span is 2 /
+                    // One pixel step on that image plane; across the full height the span is 2 /
                     // nearSize, centred on zero.
-                    double addx = (1 / (double)width / nearSize) * 2;
+                    double addx = (1 / (double)height / nearSize) * 2;
                     double addy = (1 / (double)height / nearSize) * 2;
                     if(((BooleanProperty)property["補間"]).Boolean) {
                         if(Parallel.CanMultiThreading) {
