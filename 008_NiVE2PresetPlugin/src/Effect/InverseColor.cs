@@ -193,9 +193,9 @@ namespace NiVE2.PresetPlugin.Effect
                                     // The HLS value is built from R, G and B in that order, read
                                     // from offsets 2, 1 and 0.
                                     HLS hls = new HLS(data[offset + 2], data[offset + 1], data[offset + 0]);
-                                    // Hue is mirrored as 180 minus H instead of being rotated by
-                                    // 180 degrees; a hue of 30 becomes 150.
-                                    hls.H = 180.0f - hls.H;
+                                    // Hue is rotated by 180 degrees and wrapped into 0 to 360;
+                                    // a hue of 30 becomes 210.
+                                    hls.H = (hls.H + 180.0f) % 360.0f;
                                     // Lightness and saturation are taken on a 0 to 1 scale here,
                                     // so subtracting from 1 flips them within that range.
                                     hls.L = 1.0f - hls.L;
@@ -212,7 +212,7 @@ namespace NiVE2.PresetPlugin.Effect
                                 for (int w = minx, offset = (h * imageWidth + minx) << 2; w < maxx; ++w, offset += 4)
                                 {
                                     HLS hls = new HLS(data[offset + 2], data[offset + 1], data[offset + 0]);
-                                    hls.H = 180.0f - hls.H;
+                                    hls.H = (hls.H + 180.0f) % 360.0f;
                                  
                                     Color c = hls.ToRgb();
 
@@ -374,7 +374,7 @@ namespace NiVE2.PresetPlugin.Effect
                                 for (int w = minx, offset = (h * imageWidth + minx) << 2; w < maxx; ++w, offset += 4)
                                 {
                                     HLS hls = new HLS(data[offset + 2], data[offset + 1], data[offset + 0]);
-                                    hls.H = 180.0f - hls.H;
+                                    hls.H = (hls.H + 180.0f) % 360.0f;
                                     hls.L = 1.0f - hls.L;
                                     hls.S = 1.0f - hls.S;
                                     Color c = hls.ToRgb();
@@ -389,7 +389,7 @@ namespace NiVE2.PresetPlugin.Effect
                                 for (int w = minx, offset = (h * imageWidth + minx) << 2; w < maxx; ++w, offset += 4)
                                 {
                                     HLS hls = new HLS(data[offset + 2], data[offset + 1], data[offset + 0]);
-                                    hls.H = 180.0f - hls.H;
+                                    hls.H = (hls.H + 180.0f) % 360.0f;
 
                                     Color c = hls.ToRgb();
 
