@@ -482,9 +482,9 @@ namespace NiVE2.PresetPlugin.Effect
             tProperty.Add("Z回転", property["トランスフォームZ回転"]);
 
             var transform = new Matrix4D();
-            // The layer transform uses the current image width, while pieces are sized in
-            // layer-width units.
-            MatrixUtil.TransformLayer3D(transform, imgSize.Width, new ReadOnlyDictionary<string, PropertyBase>(tProperty));
+            // The layer transform uses the full-resolution layer width, matching the
+            // layer-width units the pieces are sized in.
+            MatrixUtil.TransformLayer3D(transform, ms, new ReadOnlyDictionary<string, PropertyBase>(tProperty));
             // The field of view is derived from the camera zoom and the layer height at full
             // resolution: 2 * atan(height / 2 / zoom), in degrees. A height of 1080 with zoom
             // 888.9 gives about 62.6°.
