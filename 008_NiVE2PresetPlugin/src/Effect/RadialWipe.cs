@@ -113,10 +113,10 @@ namespace NiVE2.PresetPlugin.Effect
                 float sin = (float)Math.Sin(((NiVE2.Plugin.Property.RadianProperty)property["ワイプ角度"]).Angle * System.Math.PI / 180.0),
                       cos = (float)Math.Cos(((NiVE2.Plugin.Property.RadianProperty)property["ワイプ角度"]).Angle * System.Math.PI / 180.0);
                 // kakudo below maps the -π..π range of atan2 onto -iw..iw through wpi. The cleared
-                // window [MASKX, MASKX + wipeMask] is wipeMask wide, which is at least 2 * iw, so
+                // window [MASKX, MASKX + wipeMask] is wipeMask wide, which is 2 * iw, so
                 // one window can span every angle. For a 1920x1080 image: wipeMask 3840, half
                 // 1920, kakudo runs from -1920 to 1920.
-                float wipeMask = (Util.Max(image.Width, image.Height) * 2);
+                float wipeMask = (image.Width * 2);
                 float half = wipeMask * 0.5f;
                 double wpi = image.Width / Math.PI;
 
