@@ -136,8 +136,8 @@ namespace NiVE2.PresetPlugin.Effect
                 
                 // The bytes are reassembled into a signed 16-bit sample before scaling. Without
                 // the short cast, negative samples would be read as large positive values.
-                short l = (short)((short)(audio[i] | (audio[i + 1] << 8)) * amp_left);
-                short r = (short)((short)(audio[i+2] | (audio[i + 3] << 8))*amp_right);
+                short l = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, (short)(audio[i] | (audio[i + 1] << 8)) * amp_left));
+                short r = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, (short)(audio[i+2] | (audio[i + 3] << 8))*amp_right));
 
                 audio[i] = (byte)(l & 0xFF);
                 audio[i + 1] = (byte)(l >> 8);
