@@ -122,7 +122,7 @@ namespace NiVE2.PresetPlugin.Input {
 
 			// Builds a pattern like dir\prefix{0}.ext, so numbers are formatted into the original
 			// position.
-			name = Path.Combine(Path.GetDirectoryName(file), name.Substring(0,name.Length-i)+"{0}"+Path.GetExtension(file));
+			name = Path.Combine(Path.GetDirectoryName(file).Replace("{", "{{").Replace("}", "}}"), name.Substring(0,name.Length-i).Replace("{", "{{").Replace("}", "}}")+"{0}"+Path.GetExtension(file).Replace("{", "{{").Replace("}", "}}"));
 			// Numbers are zero-padded to the original digit width ("d" + i). Scanning starts from
 			// the picked number and stops at the first gap, so earlier files and files after a gap
 			// are not included.
