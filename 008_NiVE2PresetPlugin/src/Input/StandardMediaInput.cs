@@ -263,9 +263,9 @@ namespace NiVE2.PresetPlugin.Input {
 						if (info.nChannels == 1) {
 							if (info.wBitsPerSample == 8) {
 								for (int i = 0, j = 0; i < left.Length; i++, j++) {
-									// An 8-bit sample is copied unsigned as 0..255 and is not
-									// re-centred or scaled to 16 bits.
-									left[i] = right[i] = ret[j];
+									// An 8-bit sample is unsigned 0..255; it is re-centred
+									// and scaled to 16 bits.
+									left[i] = right[i] = (short)((ret[j] - 128) << 8);
 								}
 							} else {
 								for (int i = 0, j = 0; i < left.Length; i++, j += 2) {
@@ -276,8 +276,8 @@ namespace NiVE2.PresetPlugin.Input {
 						} else {
 							if (info.wBitsPerSample == 8) {
 								for (int i = 0, j = 0; i < left.Length; i++, j += 2) {
-									left[i] = ret[j];
-									right[i] = ret[j + 1];
+									left[i] = (short)((ret[j] - 128) << 8);
+									right[i] = (short)((ret[j + 1] - 128) << 8);
 								}
 							} else {
 								for (int i = 0, j = 0; i < left.Length; i++, j += 4) {
