@@ -370,7 +370,7 @@ namespace NiVE2.PresetPlugin.Renderer
 			NiVE2.Drawing.Drawing2D.BlendableGraphics g = new NiVE2.Drawing.Drawing2D.BlendableGraphics(canvas);
 			bool filter = (bool)st.Property[propertyFiltering];
 			g.Clear((System.Drawing.Color)st.Property[propertyColor]);
-			System.Drawing.Rectangle clip = new System.Drawing.Rectangle(0, 0, Util.Ceiling(canvas.Width * comp.ResolutionRate), Util.Ceiling(canvas.Height * comp.ResolutionRate));
+			System.Drawing.Rectangle clip = new System.Drawing.Rectangle(0, 0, canvas.Width, canvas.Height);
 
 			bool r3d = false;
 
@@ -452,12 +452,12 @@ namespace NiVE2.PresetPlugin.Renderer
 			// rate 1, a copy is returned instead.
 			if (comp.ResolutionRate != 1)
 			{
-				result = new NBitmap(canvas.Width, canvas.Height);
+				result = new NBitmap(s.Width, s.Height);
 				CacheManager.Manager.AddWeakCache(result, result.DataSize);
 				g = new BlendableGraphics(result);
 				Matrix3D scale = new Matrix3D();
 				scale.Scale(1f / (float)comp.ResolutionRate, 1f / (float)comp.ResolutionRate);
-				g.Clip = new System.Drawing.Rectangle(0, 0, canvas.Width, canvas.Height);
+				g.Clip = new System.Drawing.Rectangle(0, 0, s.Width, s.Height);
 				g.Interpolation = false;
 				g.BlendMethod = 1;
 				g.Transform = scale;
