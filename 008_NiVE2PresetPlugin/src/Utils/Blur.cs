@@ -2038,7 +2038,7 @@ namespace NiVE2.PresetPlugin.Utils
                     float temp2 = yc - vy;
 
                     //x loop
-                    for(int tc = 0; tc < width; tc++)
+                    for(int tc = x; tc < width; tc++)
                     {
                         //settlement of value
                         float temp1 = tc - vx;
@@ -2095,9 +2095,9 @@ namespace NiVE2.PresetPlugin.Utils
                         //write
                         if(count > 0 && sa > 0)
                         {
-                            // The row stride used here is width, the interest right edge, as in
-                            // the sample reads above.
-                            num = (yc * width + tc) << 2;
+                            // The row stride used here is imageWidth, as in the sample reads
+                            // above.
+                            num = (yc * imageWidth + tc) << 2;
                             float inverse = 1f / sa;
                             temp[num] = (byte)(sb * inverse);
                             temp[num + 1] = (byte)(sg * inverse);
@@ -2125,7 +2125,7 @@ namespace NiVE2.PresetPlugin.Utils
                 for(int yc = y; yc < height; yc++)
                 {
                     float temp2 = yc - vy;
-                    for(int tc = 0; tc < width; tc++)
+                    for(int tc = x; tc < width; tc++)
                     {
                         //settlement of value
                         float temp1 = tc - vx;
@@ -2154,7 +2154,7 @@ namespace NiVE2.PresetPlugin.Utils
                             if(distanceLimitX > -1 && distanceLimitX < width && distanceLimitY > -1 && distanceLimitY < height)
                             {
                                 //accumulation
-                                num = (distanceLimitY * width + distanceLimitX) << 2;
+                                num = (distanceLimitY * imageWidth + distanceLimitX) << 2;
 
                                 alpha = data[num + 3];
 
@@ -2175,7 +2175,7 @@ namespace NiVE2.PresetPlugin.Utils
                         //write
                         if(count > 0 && sa > 0)
                         {
-                            num = (yc * width + tc) << 2;
+                            num = (yc * imageWidth + tc) << 2;
                             float inverse = 1f / sa;
                             temp[num] = (byte)(sb * inverse);
                             temp[num + 1] = (byte)(sg * inverse);
@@ -2465,8 +2465,8 @@ namespace NiVE2.PresetPlugin.Utils
 
         private static void FastDirectionalBlurST(NBitmap image, Rectangle interest, float zone, float angle)
         {
-            // A square of this side holds the interest rectangle at any rotation.
-            int length = Util.Ceiling(Math.Sqrt(interest.Width * interest.Width + interest.Height * interest.Height));
+            // A square of this side holds the whole image at any rotation.
+            int length = Util.Ceiling(Math.Sqrt(image.Width * image.Width + image.Height * image.Height));
 
             Matrix3D mat = new Matrix3D();
             // Moves the image centre to the origin so the rotation turns about it.
@@ -4527,7 +4527,7 @@ namespace NiVE2.PresetPlugin.Utils
                         float temp2 = yc - vy;
 
                         //x loop
-                        for(int tc = 0; tc < width; tc++)
+                        for(int tc = x; tc < width; tc++)
                         {
                             //settlement of value
                             float temp1 = tc - vx;
@@ -4578,7 +4578,7 @@ namespace NiVE2.PresetPlugin.Utils
                             //write
                             if(count > 0 && sa > 0)
                             {
-                                int num = (yc * width + tc) << 2;
+                                int num = (yc * imageWidth + tc) << 2;
                                 float inverse = 1f / sa;
                                 temp[num] = (byte)(sb * inverse);
                                 temp[num + 1] = (byte)(sg * inverse);
@@ -4601,7 +4601,7 @@ namespace NiVE2.PresetPlugin.Utils
                         float temp2 = yc - vy;
 
                         //x loop
-                        for(int tc = 0; tc < width; tc++)
+                        for(int tc = x; tc < width; tc++)
                         {
                             //settlement of value
                             float temp1 = tc - vx;
@@ -4632,7 +4632,7 @@ namespace NiVE2.PresetPlugin.Utils
                                 if(distanceLimitX > -1 && distanceLimitX < width && distanceLimitY > -1 && distanceLimitY < height)
                                 {
                                     //accumulation
-                                    num = (distanceLimitY * width + distanceLimitX) << 2;
+                                    num = (distanceLimitY * imageWidth + distanceLimitX) << 2;
 
                                     //cache alpha
                                     byte thif = data[num + 3];
@@ -4653,7 +4653,7 @@ namespace NiVE2.PresetPlugin.Utils
                             //write
                             if(count > 0 && sa > 0)
                             {
-                                num = (yc * width + tc) << 2;
+                                num = (yc * imageWidth + tc) << 2;
                                 float inverse = 1f / sa;
                                 temp[num] = (byte)(sb * inverse);
                                 temp[num + 1] = (byte)(sg * inverse);
