@@ -160,7 +160,7 @@ namespace NiVE2.PresetPlugin.Utils
                 double d = dir.DotProduct(PlaneNormal);
                 if (Util.Abs(d) > ScanlineRenderingObject.Epsilon)
                 {
-                    double dis = -(org.DotProduct(PlaneNormal) + td) / d;
+                    double dis = -(org.DotProduct(PlaneNormal) - td) / d;
                     return dis > 0;
                 }
                 return false;
