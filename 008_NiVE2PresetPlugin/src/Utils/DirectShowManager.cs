@@ -1050,7 +1050,8 @@ namespace NiVE2.PresetPlugin.Utils
 			FilterState mode = FilterState.Stopped;
 
 			// Polls with a 1 ms timeout until the state change has finished.
-			while (mediaControl.GetState(1, out mode) != 0)
+			uint hr;
+			while ((hr = mediaControl.GetState(1, out mode)) != 0 && hr != CantCue)
 				;
 
 			return mode;
