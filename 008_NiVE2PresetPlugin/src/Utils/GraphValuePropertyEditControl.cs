@@ -74,9 +74,9 @@ namespace NiVE2.PresetPlugin.Utils
                 Graphics g = e.Graphics;
                 float[] values = gp.ValueArray;
                 // Number of samples averaged per pixel column, e.g. 400 values over a 40 pixel
-                // width gives 10. When there are fewer values than pixels this is 0 and the
-                // division below yields non-finite heights.
-                int split = values.Length / pb.Width;
+                // width gives 10. When there are fewer values than pixels each value gets its
+                // own column.
+                int split = Math.Max(1, values.Length / pb.Width);
                 float y = 0;
                 int x = 0;
                 g.SmoothingMode = SmoothingMode.HighQuality;
@@ -93,6 +93,7 @@ namespace NiVE2.PresetPlugin.Utils
                             c = 0;
                             y /= split;
                             path.AddLine(x + 0.5f, pb.Height - y * pb.Height, x + 0.5f, pb.Height);
+                            y = 0;
                             // Each column is a separate figure so the lines are not joined to each
                             // other.
                             path.StartFigure();
