@@ -129,7 +129,7 @@ namespace NiVE2.PresetPlugin.Utils
 			{
 				{
 					byte[] table = new byte[256];
-					if (luminance > 0)
+					if (contrast > 0)
 					{
 						for (int i = 0; i < table.Length; i++)
 						{
