@@ -41,9 +41,8 @@ namespace NiVE2.PresetPlugin.Utils
             }
             set
             {
-                // The cast goes through PropertySetBase[], so a plain PropertyBase[] that is not
-                // actually a set array throws InvalidCastException.
-                this.Properties = (PropertyBase[])(PropertySetBase[])value;
+                // Value takes the same PropertyBase[] that the getter returns.
+                this.Properties = (PropertyBase[])value;
             }
         }
         
