@@ -664,11 +664,12 @@ namespace NiVE2.PresetPlugin.Utils
 				}
 			}
 
-			// Each grouped object dims the light once by its summed coverage. Coverage over 1 can
-			// make the factor negative, and nothing here clamps it.
+			// Each grouped object dims the light once by its summed coverage. Coverage is capped
+			// at 1 so the factor never turns negative.
 			foreach (int i in c.Keys) {
 				float lp = 1.0f - lt[i];
-				s *= lt[i] + (lp * (1.0f - c[i]));
+				float cv = c[i] > 1.0f ? 1.0f : c[i];
+				s *= lt[i] + (lp * (1.0f - cv));
 			}
 
 			return s;
