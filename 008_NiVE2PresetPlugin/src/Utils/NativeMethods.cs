@@ -143,6 +143,7 @@ namespace NiVE2.PresetPlugin.Utils {
             out IBaseFilter ppFilter);
         [PreserveSig()]
         uint ReconnectEx(
+            [In]IPin ppin,
             [In, MarshalAs(UnmanagedType.LPStruct)]PAMMediaType pmt);
           /// <summary>
           /// pvContext is passed by reference, so the native side receives a pointer to the
@@ -385,7 +386,7 @@ namespace NiVE2.PresetPlugin.Utils {
         [PreserveSig()]
         uint GetTimeFormat(out Guid pFormat);
         [PreserveSig()]
-        uint IsUsingTimeFormat(Guid pFormat);
+        uint IsUsingTimeFormat([In, MarshalAs(UnmanagedType.LPStruct)] Guid pFormat);
         [PreserveSig()]
         uint SetTimeFormat([In] ref Guid pFormat);
         [PreserveSig()]
