@@ -107,6 +107,7 @@ namespace NiVE2.PresetPlugin.Utils
 			{
 				tb = b; tg = g; tr = r; ta = a;
 				code = objCode;
+				w = weight;
 				// Depth and RawDepth start out equal; RawDepth keeps the original value when Depth
 				// is later changed.
 				depth = rawDepth = d;
