@@ -70,7 +70,7 @@ namespace NiVE2.PresetPlugin.Utils
         public bool ApplyImageLighting { get { return this.applyImageLighting; } set { this.applyImageLighting = value; } }
 
         /// <summary>
-        /// X and Y are clamped to at least 0, and Width and Height to at most the canvas size. Any
+        /// X and Y are clamped to at least 0, and Width and Height so the clip ends inside the canvas. Any
         /// clip that differs from the full canvas switches Rasterize to the clipped paths.
         /// </summary>
         public Rectangle Clip
@@ -78,7 +78,9 @@ namespace NiVE2.PresetPlugin.Utils
             get { return this.clip; }
             set
             {
-                this.clip = new Rectangle(Util.Max(value.X, 0), Util.Max(value.Y, 0), Util.Min(value.Width, this.width), Util.Min(value.Height, this.height));
+                int cx = Util.Max(value.X, 0);
+                int cy = Util.Max(value.Y, 0);
+                this.clip = new Rectangle(cx, cy, Util.Min(value.Width, this.width - cx), Util.Min(value.Height, this.height - cy));
                 this.clipped = (this.clip.X != 0 || this.clip.Y != 0 || this.clip.Width != this.width || this.clip.Height != this.height);
             }
         }
