@@ -74,7 +74,7 @@ namespace NiVE2.PresetPlugin.Utils
         /// would give more results than the out parameter can take.
         /// </summary>
         [PreserveSig]
-        uint Next(long cMediaTypes, [MarshalAs(UnmanagedType.LPStruct)] out PAMMediaType ppMediaTypes, out int pcFetched);
+        uint Next(int cMediaTypes, [MarshalAs(UnmanagedType.LPStruct)] out PAMMediaType ppMediaTypes, out int pcFetched);
         [PreserveSig]
         uint Skip(int cMediaTypes);
         /// <summary>
