@@ -168,7 +168,6 @@ namespace NiVE2.Utils.Cache
 
 		private void cache_Disposed(object sender, EventArgs e)
 		{
-			onMemory = false;
 			disposed = true;
 			OnCacheDataDisposed();
 		}
