@@ -67,11 +67,11 @@ namespace NiVE2.Utils.Cache
 				// above.
 				cache.Add(key, data);
 				icache.Add(data, key);
+				// SetParent runs before subscribing; if data had another owner, CacheParentChanged
+				// makes that owner remove it first.
+				data.SetParent(this);
 				data.CacheParentChanged += new EventHandler(data_CacheParentChanged);
 				data.CacheDataDisposed += new EventHandler(data_CacheDataDisposed);
-				// SetParent runs last; if data had another owner, CacheParentChanged makes that
-				// owner remove it first.
-				data.SetParent(this);
 			}
 		}
 
@@ -156,8 +156,9 @@ namespace NiVE2.Utils.Cache
 
 				long swapedLength = 0;
 				// Stops after one full circle or once enough bytes are freed; the entry at the
-				// cursor itself is not visited.
-				while (next != index && size > swapedLength)
+				// cursor itself is visited last.
+				int visited = 0;
+				while (visited++ < keys.Length && size > swapedLength)
 				{
 					if (cache[keys[next]].Locked == false && cache[keys[next]].OnMemory == true)
 					{
@@ -188,7 +189,8 @@ namespace NiVE2.Utils.Cache
 				int next = (index + 1) % keys.Length;
 
 				long releaseLength = 0;
-				while (next != index && size > releaseLength)
+				int visited = 0;
+				while (visited++ < keys.Length && size > releaseLength)
 				{
 					try
 					{
@@ -254,10 +256,13 @@ namespace NiVE2.Utils.Cache
 					{
 						cache[keys[i]].CacheDataDisposed -= new EventHandler(data_CacheDataDisposed);
 						cache[keys[i]].CacheParentChanged -= new EventHandler(data_CacheParentChanged);
+						if (cache[keys[i]].OnMemory)
+							CacheManager.Manager.ReleaseMemory(cache[keys[i]].DataSize);
 						// Disposing every entry also deletes its swap file.
 						if (!cache[keys[i]].Disposed)
 							cache[keys[i]].Dispose();
 					}
+					CacheManager.Manager.RemoveCache(cacheDataSize);
 					cacheDataSize = 0;
 					onMemoryDataSize = 0;
 					cache.Clear();
