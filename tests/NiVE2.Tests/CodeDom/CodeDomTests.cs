@@ -36,6 +36,14 @@ namespace NiVE2.Tests.CodeDom
 			Assert.Equal(first, System.Convert.ToDouble(Run(wiggle, 0.7)));
 			Assert.InRange(first, 7, 13);
 			Assert.NotEqual(first, System.Convert.ToDouble(Run(wiggle, 1.9)));
+
+			// Escaped backslashes, step, one indexed component, a try block's own scope, a lone dot.
+			Assert.Equal("a\\", Run("return \"a\\\\\";", 0));
+			Assert.Equal("a\\x", Run("return \"a\\\\x\";", 0));
+			Assert.Equal(1.0, System.Convert.ToDouble(Run("return step(1, 2);", 0)));
+			Assert.Equal(5.0, ((NiVE2.Drawing.Vertex)Run("var v = [1, 2, 3]; v[1] = 5; return v;", 0)).Y);
+			Assert.Equal(7.0, System.Convert.ToDouble(Run("try { var b = 2; b = [1, 2, 3] * \"x\"; } catch (e) { } var b = 7; return b;", 0)));
+			Assert.Throws<SyntaxException>(() => new TreeManager("return 1 . 2;").CreateTree());
 		}
 
 		private static GeneratedAssembly Compile(string body)
@@ -65,6 +73,10 @@ namespace NiVE2.Tests.CodeDom
 
 			var reflection = Compile("return typeof(string).GetMethods().Length;");
 			Assert.Equal(RefuseCause.AppliedRefuseAttribute, ExpressionAssembly.CheckRefuse(reflection, "NiVE2.T.E", "NiVE2.T").Cause);
+
+			// A method that calls itself is scanned once.
+			var recursive = Compile("return F(3); } int F(int n) { return n > 0 ? F(n - 1) : n;");
+			Assert.Null(ExpressionAssembly.CheckRefuse(recursive, "NiVE2.T.E", "NiVE2.T"));
 		}
 	}
 }

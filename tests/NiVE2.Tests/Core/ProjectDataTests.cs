@@ -159,6 +159,12 @@ namespace NiVE2.Tests.Core
 			Assert.Equal(Color.Cyan.ToArgb(), Pixel(comp.RenderingImage(0), 32, 24).ToArgb());
 			layer.PasteEffect(layer.CopyEffect(layer.GetEffectProperty()));
 			Assert.Equal(Color.Red.ToArgb(), Pixel(comp.RenderingImage(0), 32, 24).ToArgb());
+
+			// Cutting two of three effects of a moving layer renumbers the one left.
+			ILayerProperty nested = NiVE2.Tests.Effects.EffectsB.Nested(project, comp, c => { });
+			IEffectProperty[] three = { nested.AddEffect(Project.EffectPlugin[InverseColor]), nested.AddEffect(Project.EffectPlugin[InverseColor]), nested.AddEffect(Project.EffectPlugin[InverseColor]) };
+			nested.CutEffect(new[] { three[0], three[1] });
+			Assert.Equal(0, three[2].Turn);
 		}
 	}
 }

@@ -60,6 +60,12 @@ namespace NiVE2.Tests.Effects
 			Fx.Set(Halves("ColorKey"), "キーカラー", Color.White);
 			Assert.Equal(0, At(10, 10).A);
 			Assert.Equal(255, At(50, 10).A);
+
+			// The tolerance reaches both sides of the key: a key just darker than white keys white.
+			IEffectProperty fx = Halves("ColorKey");
+			Fx.Set(fx, "キーカラー", Color.FromArgb(250, 250, 250));
+			Fx.Set(fx, "許容範囲", 10.0);
+			Assert.Equal(0, At(10, 10).A);
 		}
 
 		[Fact] public void FillColorPaintsTheLayer() { InProgram.Run(GetType(), nameof(FillColor)); }

@@ -30,6 +30,8 @@ namespace NiVE2.Tests.Effects
 		public static void InverseColor()
 		{
 			Near(Color.FromArgb(0, 155, 255), CoreTests.Pixel(Render(Color.FromArgb(255, 100, 0), 16, 16, "InverseColor", null), 32, 24));
+			// The hue alone turns half way round: green becomes magenta.
+			Near(Color.FromArgb(255, 0, 255), CoreTests.Pixel(Render(Color.FromArgb(0, 255, 0), 16, 16, "InverseColor", m => Set(m, "色空間", 5)), 32, 24));
 		}
 
 		public static void Monochrome()

@@ -78,6 +78,17 @@ namespace NiVE2.Tests.Utils
 			Assert.True(blocks[1].IsDisposed);
 			temporal.Unlock();
 			cache.Dispose();
+
+			// A lone entry is released as well.
+			var single = new CacheDataList();
+			single.AddCache(new CacheData(blocks[0] = new Block(1)));
+			temporal = new LockTemporalCache(700);
+			temporal.Lock();
+			CacheManager.Manager.DemandTemporalMemory(0);
+			Assert.Equal(0, single.Count);
+			Assert.True(blocks[0].IsDisposed);
+			temporal.Unlock();
+			single.Dispose();
 		}
 	}
 }
