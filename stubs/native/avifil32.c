@@ -1,6 +1,6 @@
 /*
  * Stand-in for avifil32.dll (Video for Windows' AVIFile library), which cannot be had off Windows.
- * Written from its callers in 008_NiVE2PresetPlugin (AviUtils, VfwOutput): it exports, under the
+ * Written from its callers in NiVE2.PresetPlugin (AviUtils, VfwOutput): it exports, under the
  * names AviUtils' DllImports use, the functions VfwOutput calls, and writes a real RIFF AVI 1.0
  * file: hdrl (avih, one strl per stream with strh and strf), LIST movi with the chunks handed to
  * AVIStreamWrite, and the idx1 index. Only uncompressed video ('DIB ') is passed through
