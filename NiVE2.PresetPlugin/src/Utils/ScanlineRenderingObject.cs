@@ -133,7 +133,7 @@ namespace NiVE2.PresetPlugin.Utils {
 		/// <summary>
 		/// 矩形情報を指定するメソッド
 		/// </summary>
-		/// <param name="vertex">左上,右上,左下,右下の順で指定する</param>
+		/// <param name="vertex">外周を回る順(左上,左下,右下,右上など)で指定する</param>
 		/// <param name="model"></param>
 		/// <param name="world"></param>
 		/// <returns></returns>
