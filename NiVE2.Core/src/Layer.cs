@@ -1949,15 +1949,12 @@ namespace NiVE2.Core
 					this.effects[i].Turn = i;
 				}
 
-				// Turns are renumbered above for every layer; the branch below repeats it for
-				// still images.
 				this.haveSimulation = !this.inputChild.IsImage;
 				if (!this.haveSimulation)
 				{
 					for (int i = 0; i < this.effects.Count; i++)
 					{
 						this.haveSimulation |= (this.effects[i].SimulationEffect && this.effects[i].EnableEffect);
-						this.effects[i].Turn = i;
 					}
 				}
 
