@@ -29,6 +29,10 @@ namespace NiVE2.PresetPlugin.Utils
 		{
 			try
 			{
+				// Off Windows there is no COM, and some Mono builds abort instead of throwing when
+				// the class is created, so it is not tried there.
+				if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+					throw new PlatformNotSupportedException();
 				return Activator.CreateInstance(Type.GetTypeFromCLSID(clsid));
 			}
 			catch (Exception)
