@@ -387,9 +387,8 @@ namespace NiVE2.Core
 								PropertyBase pb = Array.Find(progress.Properties , delegate (PropertyBase x) { return pn.Equals(x.PropertyName); });
 
 								if(pb != null){
-									// Only the last result is kept, so the returned value reflects
-									// the final scripted property processed.
-									ret = pm.ProcessiongProperty(pb , time , item , propertyContainer);
+									// True when any scripted property of the sets was processed.
+									ret |= pm.ProcessiongProperty(pb , time , item , propertyContainer);
 								}
 							}
 						}

@@ -59,6 +59,7 @@ namespace NiVE2./*Area:Namespace*/
     public class GeneratedExpressionCode : IExpression
     {
         System.Timers.Timer timer = null;
+        System.Threading.Thread runner = null;
         List<PropertyBase> Monitor = null;
 
         #region IExpression メンバ
@@ -73,10 +74,16 @@ namespace NiVE2./*Area:Namespace*/
 
         public void Expression(double time, ExpressionPropertyContainer property, IExpressionItem thisItem, IExpressionComposition[] composition)
         {
+            runner = System.Threading.Thread.CurrentThread;
             timer.Start();
             try
             {
                 /*Area:MainMethod*/
+            }
+            catch (System.Threading.ThreadAbortException)
+            {
+                System.Threading.Thread.ResetAbort();
+                throw new CodeTimeoutException();
             }
             catch (Exception e)
             {
@@ -100,7 +107,7 @@ namespace NiVE2./*Area:Namespace*/
         {
             timer.Stop();
             timer.Dispose();
-            throw new CodeTimeoutException();
+            runner.Abort();
         }
 
         /*Area:Method,Field*/

@@ -36,6 +36,8 @@ namespace NiVE2.Data
 
         #endregion
 
+        private static readonly DataBinder binder = new DataBinder();
+
         /// <summary>
         /// データのディープコピーを行います。
         /// </summary>
@@ -149,12 +151,12 @@ namespace NiVE2.Data
         /// </summary>
         public static void SaveData(ProjectData data, string path, int version)
         {
+            DataBox data2 = new DataBox();
+            data2.DataVersion = version;
+            data2.SerializedData = Serialize(data, version);
             using (System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite))
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                DataBox data2 = new DataBox();
-                data2.DataVersion = version;
-                data2.SerializedData = Serialize(data, version);
 
                 formatter.Serialize(stream, data2);
             }
@@ -183,6 +185,7 @@ namespace NiVE2.Data
                 using (System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    formatter.Binder = binder;
 
                     DataBox data = (DataBox)formatter.Deserialize(stream);
 
@@ -205,6 +208,7 @@ namespace NiVE2.Data
                 using (System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    formatter.Binder = binder;
 
                     DataBox data = (DataBox)formatter.Deserialize(stream);
 
@@ -235,6 +239,7 @@ namespace NiVE2.Data
                 using (System.IO.FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    formatter.Binder = binder;
 
                     return (PresetData)formatter.Deserialize(stream);
                 }
@@ -310,6 +315,7 @@ namespace NiVE2.Data
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream(data))
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Binder = binder;
                 try
                 {
                     return ((ICastAsData)formatter.Deserialize(stream)).CastAsData();
@@ -376,5 +382,36 @@ namespace NiVE2.Data
         /// UIデータの最新バージョン
         /// </summary>
         public static readonly int NewestUIDataVersion = 2;
+    }
+
+    /// <summary>
+    /// プロジェクトとプリセットのファイルが持つ型だけを結び付けます。プログラムとプラグインのアセンブリ(プログラムのフォルダ以下)の型と、
+    /// フレームワークの型のうちプリミティブ・列挙型・下の一覧の型です。ほかの型は読み込みを止めます。
+    /// </summary>
+    internal sealed class DataBinder : System.Runtime.Serialization.SerializationBinder
+    {
+        private static readonly string[] frameworkTypes = {
+            "System.String", "System.Object", "System.UnitySerializationHolder",
+            "System.Collections.Generic.List`1", "System.Collections.Generic.Dictionary`2", "System.Collections.Generic.KeyValuePair`2",
+            "System.Collections.Generic.GenericEqualityComparer`1", "System.Collections.Generic.ObjectEqualityComparer`1",
+            "System.Drawing.Color", "System.Drawing.Size", "System.Drawing.SizeF" };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName);
+            if (type == null || !IsAllowed(type))
+                throw new System.Runtime.Serialization.SerializationException(typeName);
+            return type;
+        }
+
+        private static bool IsAllowed(Type type)
+        {
+            if (type.HasElementType)
+                return IsAllowed(type.GetElementType());
+            if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                return IsAllowed(type.GetGenericTypeDefinition()) && Array.TrueForAll(type.GetGenericArguments(), IsAllowed);
+            return type.IsPrimitive || type.IsEnum || Array.IndexOf(frameworkTypes, type.FullName) >= 0 ||
+                type.Assembly.Location.StartsWith(AppDomain.CurrentDomain.BaseDirectory, StringComparison.OrdinalIgnoreCase);
+        }
     }
 }

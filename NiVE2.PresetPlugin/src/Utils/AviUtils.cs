@@ -206,7 +206,7 @@ namespace NiVE2.PresetPlugin.Utils
 			ref BITMAPINFOHEADER format,
 			ref int formatSize);
 
-		[DllImport("avifil32.dll", SetLastError = true)]
+		[DllImport("msvfw32.dll", SetLastError = true)]
 		public static extern bool ICCompressorChoose(
 			IntPtr hwnd,
 			uint uiFlags,

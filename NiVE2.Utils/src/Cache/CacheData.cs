@@ -115,6 +115,7 @@ namespace NiVE2.Utils.Cache
 						CacheManager.Manager.SwapInData(fi.Length);
 						File.Delete(swapPath);
 						onMemory = true;
+						parentCollection.SwapedIn(size);
 					}
 				}
 			}

@@ -34,6 +34,11 @@ namespace NiVE2.Utils.Cache
 		/// </summary>
 		internal abstract long ReleaseData(long size);
 
+		/// <summary>
+		/// An entry of size bytes came back into memory from its swap file.
+		/// </summary>
+		internal abstract void SwapedIn(long size);
+
 		public virtual void Dispose()
 		{
 			disposed = true;

@@ -229,6 +229,11 @@ namespace NiVE2.Utils.Cache
 				return 0;
 		}
 
+		internal override void SwapedIn(long size)
+		{
+			onMemoryDataSize += size;
+		}
+
 		/// <summary>
 		/// The data was moved to another collection, so it is dropped from this one.
 		/// </summary>

@@ -207,6 +207,11 @@ namespace NiVE2.Tests.Core
 			Assert.Null(layer.LayerMaterialExpression.Exception);
 			Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 4, 24).ToArgb());
 			Assert.Equal(0, Pixel(frame, 32, 24).A);
+
+			// An expression that runs past its timer is stopped.
+			layer.LayerMaterialExpression.MainCode = "timer.Interval = 50; for (int i = 0; i < 40; i++) System.Threading.Thread.Sleep(50);";
+			comp.RenderingImage(0.5);
+			Assert.Equal(new NiVE2.CodeDom.CodeTimeoutException().Message, layer.LayerMaterialExpression.Exception.Message);
 		}
 
 		[Fact]
@@ -271,6 +276,16 @@ namespace NiVE2.Tests.Core
 			NBitmap frame = comp.RenderingImage(0);
 			Assert.Equal(Color.Red.ToArgb(), Pixel(frame, 12, 12).ToArgb());
 			Assert.Equal(0, Pixel(frame, 32, 24).A);
+
+			// The start point's script counts though a later point's script gives nothing.
+			IPropertyManager start = Manager(path, "開始点");
+			start.SetScript("return [44, 4, 0];");
+			start.EnablePropertyScript = true;
+			IPropertyManager again = Manager(AddSet(Manager(path, "ポイント"), typeof(LinearPointPropertySet)), "点");
+			again.DefaultProperty = new VertexProperty("点", new PointF(4, 20), double.MaxValue, double.MinValue);
+			again.SetScript("var a = 1;");
+			again.EnablePropertyScript = true;
+			Assert.Equal(Color.Red.ToArgb(), Pixel(comp.RenderingImage(0), 30, 6).ToArgb());
 		}
 
 		/// <summary>

@@ -72,6 +72,26 @@ namespace NiVE2.Tests.Data
 			var box = new DataBox() { DataVersion = DataController.NewestProjectDataVersion + 1, SerializedData = new byte[0] };
 			File.WriteAllBytes(path, DataController.SerializeObject(box));
 			Assert.Null(DataController.LoadData(path));
+
+			// A type that project and preset data don't hold is not made.
+			ProjectData foreign = Project();
+			foreign.Input[0].InnerData = new System.Version(1, 2);
+			DataController.SaveData(foreign, path);
+			Assert.Null(DataController.LoadData(path));
+			DataController.SavePresetData(new PresetData() { Type = PresetDataType.Effect, Identity = new System.Version(1, 2) }, path);
+			Assert.Null(DataController.LoadPresetData(path));
+			File.Delete(path);
+		}
+
+		[Fact]
+		public void SavingAProjectThatCannotBeSerializedKeepsTheFile()
+		{
+			string path = Path.GetTempFileName();
+			DataController.SaveData(Project(), path);
+			ProjectData broken = Project();
+			broken.Input[0].InnerData = new System.Diagnostics.Stopwatch();
+			Assert.ThrowsAny<System.Runtime.Serialization.SerializationException>(() => DataController.SaveData(broken, path));
+			Assert.Equal("comp", DataController.LoadData(path).Composition[0].CompositionName);
 			File.Delete(path);
 		}
 

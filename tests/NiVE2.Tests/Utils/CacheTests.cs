@@ -53,6 +53,8 @@ namespace NiVE2.Tests.Utils
 
 			cache[1].LockData();
 			Assert.True(cache[1].OnMemory);
+			// Another entry made room for it, and it counts in memory again.
+			Assert.Equal(800, cache.OnMemoryDataSize);
 			Assert.All(blocks[1].Bytes, b => Assert.Equal(2, b));
 			cache[1].UnlockData();
 			cache.Dispose();
